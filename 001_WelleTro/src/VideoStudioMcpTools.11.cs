@@ -1,0 +1,5 @@
+namespace WelleTro;
+
+public static partial class VideoStudioMcpTools
+{
+}

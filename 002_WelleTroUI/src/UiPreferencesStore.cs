@@ -1,0 +1,112 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace WelleTro.UI;
+
+/// <summary>
+/// Stores the interface toggles and migrates older files forward by settings_version.
+/// </summary>
+public sealed class UiPreferencesStore
+{
+    private readonly string _path;
+    private PreferencesDocument _document = new();
+
+    public UiPreferencesStore()
+    {
+        var directory = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "IxvoTro", "VideoStudio");
+        Directory.CreateDirectory(directory);
+        _path = Path.Combine(directory, "ui-preferences.json");
+        Load();
+    }
+
+    public bool AutoSaveProjectChanges => _document.AutoSaveProjectChanges;
+    public bool RunInBackground => _document.RunInBackground;
+    public bool StartWithWindows => _document.StartWithWindows;
+
+    public void SetAutoSaveProjectChanges(bool enabled)
+    {
+        // Unchanged values skip the write.
+        if (_document.AutoSaveProjectChanges == enabled) return;
+        _document.AutoSaveProjectChanges = enabled;
+        Save();
+    }
+
+    public void SetRunInBackground(bool enabled)
+    {
+        if (_document.RunInBackground == enabled) return;
+        _document.RunInBackground = enabled;
+        Save();
+    }
+
+    public void SetStartWithWindows(bool enabled)
+    {
+        if (_document.StartWithWindows == enabled) return;
+        _document.StartWithWindows = enabled;
+        Save();
+    }
+
+    private void Load()
+    {
+        try
+        {
+            // With no file, the defaults apply and nothing is written until a setter changes a
+            // value.
+            if (!File.Exists(_path)) return;
+            _document = JsonSerializer.Deserialize<PreferencesDocument>(File.ReadAllText(_path), FcJson.Options) ?? new PreferencesDocument();
+            // Before version 3, start_minimized carried the background meaning, so it is copied
+            // across and start-with-system starts off.
+            if (_document.SettingsVersion < 3)
+            {
+                _document.RunInBackground = _document.StartMinimized;
+                _document.StartWithWindows = false;
+            }
+            // Clearing start_minimized and saving at version 4 makes this migration run once; the
+            // version-3 step must come first so it still reads the old value.
+            if (_document.SettingsVersion < 4)
+            {
+                _document.StartMinimized = false;
+                _document.SettingsVersion = 4;
+                Save();
+            }
+        }
+        catch
+        {
+            // An unreadable file falls back to defaults without overwriting it.
+            _document = new PreferencesDocument();
+        }
+    }
+
+    private void Save()
+    {
+        try
+        {
+            File.WriteAllText(_path, JsonSerializer.Serialize(
+                _document,
+                new JsonSerializerOptions(FcJson.Options) { WriteIndented = true }));
+        }
+        catch
+        {
+            // Best-effort UI state; never block editing on storage failures.
+        }
+    }
+
+    private sealed class PreferencesDocument
+    {
+        [JsonPropertyName("auto_save_project_changes")]
+        public bool AutoSaveProjectChanges { get; set; }
+
+        [JsonPropertyName("run_in_background")]
+        public bool RunInBackground { get; set; }
+
+        [JsonPropertyName("start_minimized")]
+        public bool StartMinimized { get; set; }
+
+        [JsonPropertyName("start_with_windows")]
+        public bool StartWithWindows { get; set; }
+
+        [JsonPropertyName("settings_version")]
+        public int SettingsVersion { get; set; } = 4;
+    }
+}
