@@ -10,7 +10,7 @@ public sealed class AiUpscaleOptionsForm : ProfessionalForm
     /// the same change here, and any unknown index falls back to best quality.
     /// </summary>
     public AiUpscaleProfile SelectedProfile => _profile.SelectedIndex switch
-    { 1 => AiUpscaleProfile.GameFidelityUiSafe, 2 => AiUpscaleProfile.FastAnimeCartoon, _ => AiUpscaleProfile.GeneralBestQuality };
+    { 1 => AiUpscaleProfile.GameFidelity, 2 => AiUpscaleProfile.AnimeSprite, _ => AiUpscaleProfile.General };
 
     private readonly ComboBox _profile = new() { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
     private readonly Label _description = new() { AutoSize = true, Dock = DockStyle.Fill };
@@ -51,8 +51,8 @@ public sealed class AiUpscaleOptionsForm : ProfessionalForm
     {
         _description.Text = SelectedProfile switch
         {
-            AiUpscaleProfile.FastAnimeCartoon => "Fast 2D / Anime uses realesr-animevideov3. It is optimized for animation, sprites and other 2D game footage. WELTETEC uses a lower-overhead frame-budgeted pipeline and safely increases worker depth on suitable high-VRAM NVIDIA GPUs.",
-            AiUpscaleProfile.GameFidelityUiSafe => "Game – Fidelity / UI Safe is the recommended mode for PSP/PS2-era and other low-resolution game footage. WELTETEC enhances detail with x4plus, separately Lanczos-upscales the original source, detects strong high-frequency text/UI edges, and restores deterministic source pixels around those edges before final timeline scaling. This greatly reduces AI-warped fonts/HUDs while retaining enhancement in the image interior.",
+            AiUpscaleProfile.AnimeSprite => "Fast 2D / Anime uses realesr-animevideov3. It is optimized for animation, sprites and other 2D game footage. WELTETEC uses a lower-overhead frame-budgeted pipeline and safely increases worker depth on suitable high-VRAM NVIDIA GPUs.",
+            AiUpscaleProfile.GameFidelity => "Game – Fidelity / UI Safe is the recommended mode for PSP/PS2-era and other low-resolution game footage. WELTETEC enhances detail with x4plus, separately Lanczos-upscales the original source, detects strong high-frequency text/UI edges, and restores deterministic source pixels around those edges before final timeline scaling. This greatly reduces AI-warped fonts/HUDs while retaining enhancement in the image interior.",
             _ => "Best Quality uses realesrgan-x4plus. Use it when maximum general-purpose detail matters more than processing time, especially for 3D or mixed footage."
         };
     }

@@ -1,5 +1,3 @@
-global using FlaUI.Core.AutomationElements;
-global using FlaUI.UIA3;
 using System.Runtime.Versioning;
 
 [assembly: SupportedOSPlatform("windows")]

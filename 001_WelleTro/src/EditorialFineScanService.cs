@@ -3,7 +3,6 @@ using System.Drawing.Imaging;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json;
-using WelleTro.Core;
 
 namespace WelleTro;
 

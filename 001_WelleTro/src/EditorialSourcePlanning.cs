@@ -2,7 +2,6 @@ namespace WelleTro;
 
 using System.IO.Compression;
 using System.Text.Json;
-using WelleTro.Core;
 
 /// <summary>
 /// Records one spoken word matched to an action in a segment; Applied tells whether the timeline

@@ -1,6 +1,5 @@
 using System.Drawing.Imaging;
 using System.Text.Json;
-using WelleTro.Core;
 
 namespace WelleTro;
 

@@ -1,9 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using FlaUI.Core.AutomationElements;
-using FlaUI.Core.Definitions;
-using FlaUI.UIA3;
-using WelleTro.Mcp;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.DependencyInjection;
@@ -131,7 +127,7 @@ public sealed partial class MainForm : ProfessionalForm
             // Loading the project can throw on a missing or malformed file; any failure leaves
             // projectOpen false, which only hides the manual-montage items instead of blocking the
             // menu.
-            try { projectOpen = projectAvailable && ProjectDocument.Load(_projectFile.Text.Trim()).Kind == ProjectRecipeKind.ManualMontage; } catch { }
+            try { projectOpen = projectAvailable && ProjectDocument.Load(_projectFile.Text.Trim()).Kind == ProjectRecipeKind.RenderReady; } catch { }
 
             _addSourceUrlMenuItem.Enabled = projectAvailable;
             _addLocalSourceMenuItem.Enabled = projectAvailable && projectOpen;

@@ -209,7 +209,7 @@ public sealed partial class MainForm : ProfessionalForm
             // Free-form projects can also name a source as an alternative on a timeline item.
             // Those references are stripped automatically, whereas direct timeline references are
             // left in place and only warned about.
-            if (document.Kind == ProjectRecipeKind.FreeFormRender)
+            if (document.Kind == ProjectRecipeKind.RenderReady)
             {
                 timelineReferences = document.RenderProject.Timeline.Count(x =>
                     !string.IsNullOrWhiteSpace(x.SourceId) && selected.Contains(x.SourceId));
@@ -301,7 +301,7 @@ public sealed partial class MainForm : ProfessionalForm
             // restore from.
             string backup = CreateSourceManagementBackup(ws, sources.Count == 1 ? "remove_" + FcHash.SafeFileName(sources[0].Id) : $"remove_{sources.Count}_sources");
 
-            if (document.Kind == ProjectRecipeKind.FreeFormRender)
+            if (document.Kind == ProjectRecipeKind.RenderReady)
             {
                 FcProject p = document.RenderProject;
                 p.Sources.RemoveAll(x => selected.Contains(x.Id));
@@ -479,7 +479,7 @@ public sealed partial class MainForm : ProfessionalForm
                 if (File.Exists(parentProjectFile))
                 {
                     ProjectDocument doc = ProjectDocument.Load(parentProjectFile);
-                    parentProjectName = doc.Kind == ProjectRecipeKind.FreeFormRender
+                    parentProjectName = doc.Kind == ProjectRecipeKind.RenderReady
                         ? doc.RenderProject.ProjectName
                         : doc.SemanticProject.Name;
                 }
@@ -577,7 +577,7 @@ public sealed partial class MainForm : ProfessionalForm
             {
                 Workspace ws = RequireWorkspace();
                 ProjectDocument document = ProjectDocument.Load(ws.ProjectFile);
-                if (document.Kind == ProjectRecipeKind.FreeFormRender)
+                if (document.Kind == ProjectRecipeKind.RenderReady)
                 {
                     FcProject project = document.RenderProject;
                     // The narration is rebuilt on every open, so the mixer hears current edits. A

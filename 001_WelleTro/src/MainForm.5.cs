@@ -1,9 +1,3 @@
-using WelleTro.Core;
-using WelleTro.Models;
-using WelleTro.Rendering;
-using WelleTro.Sdk;
-using WelleTro.Services;
-using WelleTro.Services.Llm;
 using NAudio.Wave;
 using Application = System.Windows.Forms.Application;
 using BorderStyle = System.Windows.Forms.BorderStyle;

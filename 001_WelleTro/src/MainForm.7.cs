@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.IO.Compression;
 using System.Diagnostics;
 using System.Windows.Forms;
-using WelleTro.Core;
 
 namespace WelleTro;
 
@@ -554,7 +553,7 @@ private static string BuildSourceAvailabilitySummary(IReadOnlyList<SourceAvailab
                 return;
             }
             // Unparseable saved settings fall back to the Standard profile and a 2160 target.
-            var savedProfile = AiUpscaleJobStore.TryParseProfile(job, out var profile) ? profile : AiUpscaleProfile.Standard;
+            var savedProfile = AiUpscaleJobStore.TryParseProfile(job, out var profile) ? profile : AiUpscaleProfile.General;
             var savedTarget = AiUpscaleJobStore.TryParseTarget(job, out var target) ? target : AiVideoUpscaleTarget.UltraHd2160;
             var form = new AiVideoUpscaleForm(new[] { job.InputPath }, new ToolLocator(), savedProfile, savedTarget, mode, closeWindowWhenComplete: true);
             form.ToolsChanged += RefreshToolStatus;
@@ -568,7 +567,7 @@ private static string BuildSourceAvailabilitySummary(IReadOnlyList<SourceAvailab
                 MessageBox.Show(this, "The saved AI build project can no longer be found. The resume state has been kept.", "WelleTro", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            var profile = AiUpscaleJobStore.TryParseProfile(job, out var savedProfile) ? savedProfile : AiUpscaleProfile.Standard;
+            var profile = AiUpscaleJobStore.TryParseProfile(job, out var savedProfile) ? savedProfile : AiUpscaleProfile.General;
             // The saved project is loaded into the UI first because the build reads the current
             // workspace through RequireWorkspace.
             _projectFile.Text = job.ProjectFile;

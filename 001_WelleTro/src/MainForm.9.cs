@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using WelleTro;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using WelleTro.Core;
 using SearchOption = System.IO.SearchOption;
 
 namespace WelleTro;

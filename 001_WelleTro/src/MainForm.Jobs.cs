@@ -4,9 +4,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using IxvoTro.Core;
-using IxvoTro.Youtube;
-using IxvoTro.Rendering;
 
 namespace WelleTro;
 
@@ -14,7 +11,7 @@ public sealed partial class MainForm
 {
     // ----- Build -----
 
-    private async Task BuildAsync(BuildQuality quality, CancellationToken ct, AiUpscaleProfile aiProfile = AiUpscaleProfile.Faithful)
+    private async Task BuildAsync(BuildQuality quality, CancellationToken ct, AiUpscaleProfile aiProfile = AiUpscaleProfile.General)
     {
         var ws = RequireWorkspace();
         var doc = ProjectDocument.Load(ws.ProjectFile);

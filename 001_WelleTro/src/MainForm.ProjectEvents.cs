@@ -1,6 +1,3 @@
-using IxvoTro.Rendering;
-using IxvoTro.Core;
-using IxvoTro.Youtube;
 using System;
 using System.IO;
 using System.Linq;
@@ -207,7 +204,7 @@ public sealed partial class MainForm
         }
         catch (Exception ex) { ShowError(ex); }
     }
-    private double GetTimelinePreviewStartTime(IxvoTro.Core.FcProject project, string? requestedTimelineItemId)
+    private double GetTimelinePreviewStartTime(FcProject project, string? requestedTimelineItemId)
     {
         if (!string.IsNullOrWhiteSpace(requestedTimelineItemId))
         {

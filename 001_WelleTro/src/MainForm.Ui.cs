@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.IO;
 using System.Text.RegularExpressions;
-using WelleTro.Core;
-using WelleTro.ExternalUpscaler;
 using Microsoft.Web.WebView2.Core;
 
 namespace WelleTro;

@@ -1,7 +1,6 @@
 using System.Net.NetworkInformation;
 using System.Text.Json;
 using System.Windows.Forms;
-using WelleTro.Core;
 using Microsoft.Web.WebView2.Core;
 
 namespace WelleTro;

@@ -678,7 +678,7 @@ internal static class McpFastProjectService
     {
         var document = ProjectDocument.Load(file);
         // Only format-2 render-ready projects are accepted, both on cached reads and before edits.
-        if (document.Kind != ProjectRecipeKind.Format2RenderReady)
+        if (document.Kind != ProjectRecipeKind.RenderReady)
             throw new InvalidOperationException("Fast project tools are available only for render-ready format-2 projects. Use the full project/scene-analysis workflow for semantic director projects.");
         return document.RenderProject;
     }

@@ -182,7 +182,7 @@ public sealed class McpQualityAiRescueService
         progress?.Invoke(pending.Count, pending.Count, "Complete", 1);
         string profileName = profile switch
         {
-            AiUpscaleProfile.Fast2D => "Fast 2D / Anime",
+            AiUpscaleProfile.AnimeSprite => "Fast 2D / Anime",
             AiUpscaleProfile.GameFidelity => "Game – Fidelity / UI Safe",
             _ => "Best Quality",
         };
@@ -235,7 +235,7 @@ public sealed class McpQualityAiRescueService
                 OriginalRangeStart = source.OriginalRangeStart,
                 OriginalRangeEnd = source.OriginalRangeEnd,
                 LocalTimeOrigin = source.LocalTimeOrigin,
-                Notes = AppendNote(source.Notes, $"AI-upscaled MCP quality rescue to {info.Height}p (required >={requiredHeight}p) using {(profile == AiUpscaleProfile.Fast2D ? "Fast 2D / Anime" : profile == AiUpscaleProfile.GameFidelity ? "Game – Fidelity / UI Safe" : "Best Quality")}."),
+                Notes = AppendNote(source.Notes, $"AI-upscaled MCP quality rescue to {info.Height}p (required >={requiredHeight}p) using {(profile == AiUpscaleProfile.AnimeSprite ? "Fast 2D / Anime" : profile == AiUpscaleProfile.GameFidelity ? "Game – Fidelity / UI Safe" : "Best Quality")}."),
             };
             // The new source is placed right after its original so the list keeps related sources
             // together.

@@ -32,7 +32,7 @@ public sealed class NarrationAutomationService {
             var document = ProjectDocument.Load(_workspace.ProjectFile);
             // Only format-2 projects with a stored voice profile override the settings. Any load
             // error below leaves the settings as loaded.
-            if (document.Kind != ProjectRecipeKind.Fc || document.RenderProject?.NarrationVoice is not { } profile) return;
+            if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject?.NarrationVoice is not { } profile) return;
             // Any provider value other than "qwen" falls back to chatterbox.
             settings.Provider = string.Equals(profile.Provider, "qwen", StringComparison.OrdinalIgnoreCase) ? "qwen" : "chatterbox";
             settings.ChatterboxLanguage = string.IsNullOrWhiteSpace(profile.Language) ? settings.ChatterboxLanguage : profile.Language;
@@ -116,7 +116,7 @@ public sealed class NarrationAutomationService {
         CancellationToken ct,
         Action<int, int, string>? progress = null) {
         var initialDocument = ProjectDocument.Load(_workspace.ProjectFile);
-        if (initialDocument.Kind != ProjectRecipeKind.Fc)
+        if (initialDocument.Kind != ProjectRecipeKind.RenderReady)
             throw new InvalidOperationException("Chapter narration can be attached only to a render-ready format-2 project.");
         var loaded = NarrationScriptService.Load(_workspace);
         if (!loaded.Exists || string.IsNullOrWhiteSpace(loaded.Text))
@@ -453,7 +453,7 @@ public sealed class NarrationAutomationService {
 
     private void AttachWholeNarration(string audioPath, string srtPath) {
         var document = ProjectDocument.Load(_workspace.ProjectFile);
-        if (document.Kind != ProjectRecipeKind.Fc) throw new InvalidOperationException("Narration can be attached only to a render-ready format-2 project.");
+        if (document.Kind != ProjectRecipeKind.RenderReady) throw new InvalidOperationException("Narration can be attached only to a render-ready format-2 project.");
         var project = document.RenderProject!;
         // Attaching a single narration file clears the chapter parts and turns off auto-build.
         // Otherwise a later build could replace this narration with assembled chapters.

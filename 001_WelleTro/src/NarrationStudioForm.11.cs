@@ -1,4 +1,3 @@
-using WelleTro.Core;
 using System.Text.Json;
 
 namespace WelleTro;

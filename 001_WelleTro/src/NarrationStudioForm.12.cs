@@ -1,7 +1,6 @@
 using System.Drawing.Drawing2D;
 using System.Security.Cryptography;
 using System.Text.Json;
-using WelleTro.Core;
 using NAudio.Wave;
 
 namespace WelleTro;

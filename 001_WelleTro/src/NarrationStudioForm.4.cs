@@ -1,4 +1,3 @@
-using FrictionTamer.VideoCore;
 using NAudio.Wave;
 using System.Text.Json;
 

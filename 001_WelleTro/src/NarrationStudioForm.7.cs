@@ -31,7 +31,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
             try
             {
                 var doc = ProjectDocument.Load(_workspace.ProjectFile);
-                if (doc.Kind == ProjectRecipeKind.NarratedVideo && !string.IsNullOrWhiteSpace(doc.RenderProject.Narration))
+                if (doc.Kind == ProjectRecipeKind.RenderReady && !string.IsNullOrWhiteSpace(doc.RenderProject.Narration))
                 {
                     var projectedWhole = _workspace.Resolve(doc.RenderProject.Narration);
                     if (File.Exists(projectedWhole))

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Linq;
 using System.Windows.Forms;
-using WelleTro.Core;
 using NAudio.Wave;
 using ModelContextProtocol;
 using ModelContextProtocol.Client;
@@ -62,7 +61,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
 
         try
         {
-            return ProjectDocument.Load(_workspace.ProjectFile).Kind == ProjectRecipeKind.RenderProject;
+            return ProjectDocument.Load(_workspace.ProjectFile).Kind == ProjectRecipeKind.RenderReady;
         }
         catch
         {
@@ -82,7 +81,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         try
         {
             var document = ProjectDocument.Load(_workspace.ProjectFile);
-            if (document.Kind != ProjectRecipeKind.RenderProject || document.RenderProject is null)
+            if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject is null)
                 return new List<string>();
 
             return (document.RenderProject.PronunciationReviewIgnored ?? new List<string>())
@@ -106,7 +105,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         try
         {
             var document = ProjectDocument.Load(_workspace.ProjectFile);
-            if (document.Kind != ProjectRecipeKind.RenderProject || document.RenderProject is null)
+            if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject is null)
                 return;
 
             // The same cleaning as on load, so the equality check below compares like with like.
@@ -145,7 +144,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         try
         {
             var document = WelleTro.Core.ProjectDocument.Load(_workspace.ProjectFile);
-            if (document.Kind != WelleTro.Core.ProjectRecipeKind.RenderProject || document.RenderProject is null)
+            if (document.Kind != WelleTro.Core.ProjectRecipeKind.RenderReady || document.RenderProject is null)
                 return null;
 
             var v = document.RenderProject.NarrationVoice;
@@ -220,7 +219,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         try
         {
             var document = WelleTro.Core.ProjectDocument.Load(_workspace.ProjectFile);
-            if (document.Kind != WelleTro.Core.ProjectRecipeKind.RenderProject || document.RenderProject is null)
+            if (document.Kind != WelleTro.Core.ProjectRecipeKind.RenderReady || document.RenderProject is null)
                 return;
 
             // Reference audio is left out for Qwen expressive, and the transcript is kept only for

@@ -1,4 +1,3 @@
-using WelleTro.Core;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;

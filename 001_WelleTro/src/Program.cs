@@ -395,7 +395,7 @@ namespace WelleTro
             try
             {
                 var document = ProjectDocument.Load(_workspace.ProjectFile);
-                if (document.Kind == ProjectRecipeKind.WeltetecRecipe)
+                if (document.Kind == ProjectRecipeKind.RenderReady)
                 {
                     var project = document.RenderProject;
                     if (!string.IsNullOrWhiteSpace(project.Narration) && !string.IsNullOrWhiteSpace(project.Subtitles))

@@ -5,7 +5,6 @@ using System.Text.Json.Serialization;
 using AngleSharp.Html.Dom;
 using AngleSharp.Html.Parser;
 using NAudio.Wave;
-using WelleTro.Core;
 
 namespace WelleTro;
 

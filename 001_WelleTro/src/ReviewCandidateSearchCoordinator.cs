@@ -163,7 +163,7 @@ internal static class ReviewCandidateSearchCoordinator
             ?? throw new KeyNotFoundException($"Review marker '{markerId}' was not found.");
         var ws = new Workspace(session.ProjectFile);
         var document = ProjectDocument.Load(ws.ProjectFile);
-        if (document.Kind != ProjectRecipeKind.RenderProject || document.RenderProject == null)
+        if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject == null)
             throw new InvalidOperationException("Automatic Review alternatives require a render-ready project.");
 
         var project = document.RenderProject;
@@ -513,7 +513,7 @@ internal static class ReviewCandidateSearchCoordinator
             ?? throw new KeyNotFoundException($"Review marker '{markerId}' was not found.");
         var ws = new Workspace(session.ProjectFile);
         var document = ProjectDocument.Load(ws.ProjectFile);
-        if (document.Kind != ProjectRecipeKind.RenderProject || document.RenderProject == null)
+        if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject == null)
             throw new InvalidOperationException("Source-constrained Review alternatives require a render-ready project.");
 
         var project = document.RenderProject;

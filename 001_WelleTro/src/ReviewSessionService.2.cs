@@ -27,7 +27,7 @@ public static partial class ReviewSessionService
 
         var workspace = new Workspace(doc.ProjectFile);
         var loaded = ProjectDocument.Load(workspace.ProjectFile);
-        if (loaded.Kind != ProjectRecipeKind.Render || loaded.RenderProject is null)
+        if (loaded.Kind != ProjectRecipeKind.RenderReady || loaded.RenderProject is null)
             throw new InvalidOperationException("Candidate trial requires a render-ready project.");
         var project = loaded.RenderProject;
 
@@ -197,7 +197,7 @@ public static partial class ReviewSessionService
         var candidate = marker.Candidates.First(x => string.Equals(x.CandidateId, trial.CandidateId, StringComparison.OrdinalIgnoreCase));
         var workspace = new Workspace(doc.ProjectFile);
         var loaded = ProjectDocument.Load(workspace.ProjectFile);
-        if (loaded.Kind != ProjectRecipeKind.Render || loaded.RenderProject is null)
+        if (loaded.Kind != ProjectRecipeKind.RenderReady || loaded.RenderProject is null)
             throw new InvalidOperationException("Candidate approval requires a render-ready project.");
         var project = loaded.RenderProject;
         var segment = project.Timeline.FirstOrDefault(x => string.Equals(x.Id, marker.SegmentId, StringComparison.OrdinalIgnoreCase))
@@ -368,7 +368,7 @@ public static partial class ReviewSessionService
 
         var workspace = new Workspace(doc.ProjectFile);
         var loaded = ProjectDocument.Load(workspace.ProjectFile);
-        if (loaded.Kind != ProjectRecipeKind.Render || loaded.RenderProject is null)
+        if (loaded.Kind != ProjectRecipeKind.RenderReady || loaded.RenderProject is null)
             throw new InvalidOperationException("Narration delivery application requires a render-ready project.");
         var project = loaded.RenderProject;
         var selected = NarrationTakeService.Load(workspace).FirstOrDefault(x => string.Equals(x.Id, takeId, StringComparison.OrdinalIgnoreCase))
@@ -609,7 +609,7 @@ public static partial class ReviewSessionService
     {
         var workspace = new Workspace(doc.ProjectFile);
         var loaded = ProjectDocument.Load(workspace.ProjectFile);
-        if (loaded.Kind != ProjectRecipeKind.Render || loaded.RenderProject is null)
+        if (loaded.Kind != ProjectRecipeKind.RenderReady || loaded.RenderProject is null)
             throw new InvalidOperationException("Narration breaks require a render-ready project.");
         // Uses the same containment rule as the break itself, without the resume check.
         var segment = loaded.RenderProject.Timeline.OrderBy(x => x.TimelineStart)

@@ -1,11 +1,8 @@
-using WelleTro.Models;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
-using FlaUI.Core.AutomationElements;
-using FlaUI.Core.Definitions;
 
 namespace WelleTro;
 
@@ -65,7 +62,7 @@ public static partial class ReviewSessionService {
         var narrationContext = "";
         try {
             var project = ProjectDocument.Load(doc.ProjectFile);
-            var render = project.Kind == ProjectRecipeKind.Render ? project.RenderProject : null;
+            var render = project.Kind == ProjectRecipeKind.RenderReady ? project.RenderProject : null;
             if (render is not null && render.NarrationWordTimings.Count > 0) {
                 // Up to 40 words overlapping 5 s either side of the cursor, in spoken order.
                 var nearby = render.NarrationWordTimings
@@ -231,7 +228,7 @@ public static partial class ReviewSessionService {
 
         var ws = new Workspace(Path.GetFullPath(doc.ProjectFile));
         var project = ProjectDocument.Load(ws.ProjectFile);
-        if (project.Kind != ProjectRecipeKind.Render || project.RenderProject is null)
+        if (project.Kind != ProjectRecipeKind.RenderReady || project.RenderProject is null)
             throw new InvalidOperationException("Don't change markers require a render-ready project.");
 
         var render = project.RenderProject;

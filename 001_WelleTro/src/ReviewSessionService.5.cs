@@ -65,7 +65,7 @@ namespace WelleTro
 
             var workspace = new Workspace(Path.GetFullPath(doc.ProjectFile));
             var project = ProjectDocument.Load(doc.ProjectFile);
-            var render = project.Kind == ProjectRecipeKind.Render && project.RenderProject != null
+            var render = project.Kind == ProjectRecipeKind.RenderReady && project.RenderProject != null
                 ? project.RenderProject
                 : null;
             if (render == null)
@@ -323,7 +323,7 @@ namespace WelleTro
                 ?? throw new KeyNotFoundException("Review candidate '" + candidateId + "' was not found.");
             var workspace = new Workspace(Path.GetFullPath(doc.ProjectFile));
             var project = ProjectDocument.Load(doc.ProjectFile);
-            var render = project.Kind == ProjectRecipeKind.Render && project.RenderProject != null
+            var render = project.Kind == ProjectRecipeKind.RenderReady && project.RenderProject != null
                 ? project.RenderProject
                 : null;
             if (render == null)

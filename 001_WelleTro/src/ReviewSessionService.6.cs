@@ -7,10 +7,6 @@ using System.Text.Json;
 using System.Runtime.InteropServices;
 using AngleSharp.Html.Dom;
 using AngleSharp.Html.Parser;
-using FlaUI.Core.AutomationElements;
-using FlaUI.Core.Definitions;
-using FlaUI.UIA3;
-using WelleTro.Bridge.Native;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using Microsoft.AspNetCore.Builder;
@@ -52,7 +48,7 @@ public static partial class ReviewSessionService
         // state when the alternatives were prepared.
         var workspace = new Workspace(doc.ProjectFile);
         var documentModel = ProjectDocument.Load(workspace.ProjectFile);
-        if (documentModel.Kind != ProjectRecipeKind.Render ||
+        if (documentModel.Kind != ProjectRecipeKind.RenderReady ||
             documentModel.RenderProject is null)
             throw new InvalidOperationException(
                 "Review candidate application requires a render-ready project.");

@@ -260,7 +260,7 @@ internal sealed class ReviewWebServerHost
                 // the catch below.
                 var workspace = new Workspace(Path.GetFullPath(doc.ProjectFile));
                 var project = ProjectDocument.Load(doc.ProjectFile);
-                var source = project.Kind == ProjectRecipeKind.Faceless ? project.RenderProject.Sources.FirstOrDefault(x => string.Equals(x.Id, sourceId, StringComparison.OrdinalIgnoreCase)) : null;
+                var source = project.Kind == ProjectRecipeKind.RenderReady ? project.RenderProject.Sources.FirstOrDefault(x => string.Equals(x.Id, sourceId, StringComparison.OrdinalIgnoreCase)) : null;
                 if (source == null)
                     return Results.NotFound();
                 var media = SourceLocalMediaResolver.FindExistingMedia(workspace, source);

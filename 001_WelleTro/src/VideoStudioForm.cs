@@ -4,8 +4,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using AngleSharp;
-using FlaUI.Core.AutomationElements;
-using FlaUI.UIA3;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 

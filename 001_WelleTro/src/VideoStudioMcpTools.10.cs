@@ -1,9 +1,6 @@
 using System.ComponentModel;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using WelleTro.Compiler;
-using WelleTro.Project;
-using WelleTro.Services;
 using ModelContextProtocol.Server;
 using ModelContextProtocol;
 
@@ -355,7 +352,7 @@ public static partial class VideoStudioMcpTools
         [Description("job_id returned by a start_* tool.")] string job_id)
         => BridgeJobManager.Cancel(job_id);
 
-    private static BridgeJobSnapshot StartBuild(BuildQuality quality, AiUpscaleProfile aiProfile = AiUpscaleProfile.Restrained)
+    private static BridgeJobSnapshot StartBuild(BuildQuality quality, AiUpscaleProfile aiProfile = AiUpscaleProfile.General)
     {
         var projectPath = McpBridgeRuntime.RequireWorkspace().ProjectFile;
         // The job captures only the project path and reloads the workspace and document inside the
@@ -367,7 +364,7 @@ public static partial class VideoStudioMcpTools
             var document = ProjectDocument.Load(projectPath);
             // Only format-2 render projects can be built. Semantic/director projects are rejected
             // before any QA or rendering work starts.
-            if (document.Kind != ProjectRecipeKind.RenderV2)
+            if (document.Kind != ProjectRecipeKind.RenderReady)
                 throw new InvalidOperationException("The current project is semantic/director, not render-ready. Resolve scene analysis and write/load a format-2 project first.");
             var tools = new ToolLocator();
             var project = document.RenderProject;

@@ -1,12 +1,10 @@
 using System.ComponentModel;
 using System.Text.Json;
-using WelleTro.Core.Validation;
 using ModelContextProtocol.Server;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace WelleTro;
 
-[McpServerToolType]
 public static partial class VideoStudioMcpTools
 {
     [McpServerTool(Name = "set_strict_visual_qa", ReadOnly = false, Destructive = false, Idempotent = true, OpenWorld = false, UseStructuredContent = true)]

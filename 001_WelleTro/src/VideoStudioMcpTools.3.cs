@@ -23,7 +23,7 @@ public static partial class VideoStudioMcpTools
     {
         var workspace = McpBridgeRuntime.RequireWorkspace();
         var doc = ProjectDocument.Load(workspace.ProjectFile);
-        if (doc.Kind != ProjectRecipeKind.Editorial || doc.RenderProject == null)
+        if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject == null)
             throw new InvalidOperationException("Rendered alignment review requires a render-ready project.");
         var review = new McpAlignmentReviewService(workspace, new ToolLocator(), McpBridgeRuntime.Log);
         // The service reports the actual start cue and cue count it used, which may differ from
@@ -64,7 +64,7 @@ public static partial class VideoStudioMcpTools
 
         var workspace = McpBridgeRuntime.RequireWorkspace();
         var doc = ProjectDocument.Load(workspace.ProjectFile);
-        if (doc.Kind != ProjectRecipeKind.Editorial || doc.RenderProject == null)
+        if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject == null)
             throw new InvalidOperationException("Rendered segment review requires a render-ready project.");
 
         var review = new McpAlignmentReviewService(workspace, new ToolLocator(), McpBridgeRuntime.Log);
@@ -92,7 +92,7 @@ public static partial class VideoStudioMcpTools
 
         var workspace = McpBridgeRuntime.RequireWorkspace();
         var doc = ProjectDocument.Load(workspace.ProjectFile);
-        if (doc.Kind != ProjectRecipeKind.Editorial || doc.RenderProject == null)
+        if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject == null)
             throw new InvalidOperationException("Rendered segment detail requires a render-ready project.");
 
         var review = new McpAlignmentReviewService(workspace, new ToolLocator(), McpBridgeRuntime.Log);
@@ -251,7 +251,7 @@ public static partial class VideoStudioMcpTools
 
         var workspace = McpBridgeRuntime.RequireWorkspace();
         var doc = ProjectDocument.Load(workspace.ProjectFile);
-        if (doc.Kind != ProjectRecipeKind.Editorial || doc.RenderProject == null)
+        if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject == null)
             throw new InvalidOperationException("Rendered alignment verification requires a render-ready project.");
         var project = doc.RenderProject;
         var director = new EditorialDirectorService(workspace, new ToolLocator(), McpBridgeRuntime.Log);
@@ -334,7 +334,7 @@ public static partial class VideoStudioMcpTools
         // Reordering them would change which blocker is reported first and the progress figure
         // shown. Only a project that is not render-ready asks for the user; every later phase is
         // left to continue automatically.
-        if (doc.Kind != ProjectRecipeKind.Editorial || doc.RenderProject == null)
+        if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject == null)
             return new ProductionRunStateResult { Phase = "capability", ApproximateProgressPercent = 0, RequiresUserInput = true, ShouldContinueAutomatically = false, NextAction = "Open or create a render-ready project.", Blockers = new List<string> { "Active project is not render-ready." } };
         var project = doc.RenderProject;
         var review = new ProductionReviewService(workspace, new ToolLocator(), McpBridgeRuntime.Log);
@@ -397,7 +397,7 @@ public static partial class VideoStudioMcpTools
     {
         var workspace = McpBridgeRuntime.RequireWorkspace();
         var doc = ProjectDocument.Load(workspace.ProjectFile);
-        if (doc.Kind != ProjectRecipeKind.Editorial || doc.RenderProject == null)
+        if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject == null)
             throw new InvalidOperationException("Pronunciation regression requires a render-ready project.");
         // A null term is treated as blank, which audits every in-use guide.
         return new ProductionReviewService(workspace, new ToolLocator(), McpBridgeRuntime.Log).PronunciationRegressionAudit(doc.RenderProject, term?.Trim() ?? "");
@@ -416,7 +416,7 @@ public static partial class VideoStudioMcpTools
         if (string.IsNullOrWhiteSpace(segment_id)) throw new ArgumentException("segment_id is required.");
         var workspace = McpBridgeRuntime.RequireWorkspace();
         var doc = ProjectDocument.Load(workspace.ProjectFile);
-        if (doc.Kind != ProjectRecipeKind.Editorial || doc.RenderProject == null) throw new InvalidOperationException("High-risk review requires a render-ready project.");
+        if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject == null) throw new InvalidOperationException("High-risk review requires a render-ready project.");
         // The reply assumes the service returns exactly three frame paths, in early, probe and
         // late order, and the labels below follow that order.
         var (row, frames) = await new ProductionReviewService(workspace, new ToolLocator(), McpBridgeRuntime.Log).BuildHighRiskFramesAsync(doc.RenderProject, segment_id.Trim(), CancellationToken.None).ConfigureAwait(false);
@@ -452,7 +452,7 @@ public static partial class VideoStudioMcpTools
     {
         var workspace = McpBridgeRuntime.RequireWorkspace();
         var doc = ProjectDocument.Load(workspace.ProjectFile);
-        if (doc.Kind != ProjectRecipeKind.Editorial || doc.RenderProject == null)
+        if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject == null)
             throw new InvalidOperationException("High-risk review requires a render-ready project.");
         // Both flags are passed through unchanged. The production state check above calls the same
         // builder with both set to false.

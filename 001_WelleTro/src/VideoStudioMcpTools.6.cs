@@ -123,7 +123,7 @@ public static partial class VideoStudioMcpTools
             var project = ProjectDocument.Load(projectPath);
             // Render-project artifact paths are published only for friendly-render projects that
             // actually have a render project.
-            if (project.Kind == ProjectRecipeKind.FriendlyRender && project.RenderProject is { } render)
+            if (project.Kind == ProjectRecipeKind.RenderReady && project.RenderProject is { } render)
                 PublishNarrationArtifactPaths(ws, render);
             return JsonSerializer.Serialize(result, FcJson.Options);
         });
@@ -151,7 +151,7 @@ public static partial class VideoStudioMcpTools
         try
         {
             var project = ProjectDocument.Load(projectPath);
-            if (project.Kind == ProjectRecipeKind.FriendlyRender && project.RenderProject is not null)
+            if (project.Kind == ProjectRecipeKind.RenderReady && project.RenderProject is not null)
                 ignoredList = project.RenderProject.PronunciationReviewIgnored ?? new List<string>();
         }
         catch

@@ -191,7 +191,7 @@ public static partial class VideoStudioMcpTools
         var normalized = profile.Trim().ToLowerInvariant();
         // Profile aliases are matched after trimming and lowercasing, so "Fast 2D / Anime" is
         // accepted. Any other value throws before a job starts.
-        var aiProfile = normalized switch { "2d" or "anime" or "fast" or "fast 2d" or "fast 2d / anime" => AiUpscaleProfile.Fast2DAnime, "game" or "ui safe" or "ui_safe" or "game fidelity" or "game_fidelity" => AiUpscaleProfile.GameFidelity, "best" or "general" or "best quality" => AiUpscaleProfile.General, _ => throw new InvalidOperationException("profile must be 'game'/'game_fidelity', '2d'/'anime', or 'general'/'best'.") };
+        var aiProfile = normalized switch { "2d" or "anime" or "fast" or "fast 2d" or "fast 2d / anime" => AiUpscaleProfile.AnimeSprite, "game" or "ui safe" or "ui_safe" or "game fidelity" or "game_fidelity" => AiUpscaleProfile.GameFidelity, "best" or "general" or "best quality" => AiUpscaleProfile.General, _ => throw new InvalidOperationException("profile must be 'game'/'game_fidelity', '2d'/'anime', or 'general'/'best'.") };
         // Only the project path is captured; the job builds its own Workspace so that background
         // work does not share the caller's instance.
         var projectPath = McpBridgeRuntime.RequireWorkspace().ProjectFile;

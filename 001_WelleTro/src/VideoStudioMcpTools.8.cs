@@ -21,8 +21,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Channels;
 using System.Windows.Forms;
-using WelleTro.Html;
-using WelleTro.UI;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -52,7 +50,7 @@ public static partial class VideoStudioMcpTools
 
         // Format-2 render projects are the only kind with configured narration, subtitle, part and
         // edit assets. Other project kinds report only the script and discovered files.
-        if (document.Kind == ProjectRecipeKind.RenderProject && document.RenderProject is { } p)
+        if (document.Kind == ProjectRecipeKind.RenderReady && document.RenderProject is { } p)
         {
             AddNarrationAsset(result.Configured, workspace, "project-narration", p.Narration);
             AddNarrationAsset(result.Configured, workspace, "project-subtitles", p.Subtitles);
@@ -211,7 +209,7 @@ public static partial class VideoStudioMcpTools
         if (string.IsNullOrWhiteSpace(source_id)) throw new ArgumentException("source_id is required.");
         Workspace workspace = McpBridgeRuntime.RequireWorkspace();
         ProjectDocument document = ProjectDocument.Load(workspace.ProjectFile);
-        if (document.Kind != ProjectRecipeKind.RenderProject || document.RenderProject is null)
+        if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject is null)
             throw new InvalidOperationException("Source audio audition requires a render-ready format-2 project.");
         // The source ID is trimmed and matched case-insensitively. The first match wins if IDs
         // differ only by case.
@@ -390,7 +388,7 @@ public static partial class VideoStudioMcpTools
                 throw new InvalidOperationException($"That project is already open in WELTETEC instance {occupant.InstanceId} (PID {occupant.ProcessId}). Bind/reuse that window instead of loading a duplicate copy.");
         }
         McpBridgeRuntime.SetCurrentProject(target);
-        return new ProjectWriteResult { File = target, Kind = doc.Kind == ProjectRecipeKind.RenderProject ? "render-ready-format-2" : "semantic-director", Loaded = true };
+        return new ProjectWriteResult { File = target, Kind = doc.Kind == ProjectRecipeKind.RenderReady ? "render-ready-format-2" : "semantic-director", Loaded = true };
     }
 
     [McpServerTool(Name = "preflight", ReadOnly = true, Destructive = false, Idempotent = true, OpenWorld = false, UseStructuredContent = true)]
@@ -402,7 +400,7 @@ public static partial class VideoStudioMcpTools
         FcProjectState state = ws.LoadState();
         ToolLocator tools = new(null);
         List<string> issues = new();
-        if (doc.Kind == ProjectRecipeKind.SemanticRecipe)
+        if (doc.Kind == ProjectRecipeKind.SemanticDirector)
         {
             SemanticFcProject project = doc.SemanticProject!;
             var scout = new SourceScoutService(ws, tools, McpBridgeRuntime.Log);

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Text.Json;
-using WelleTro.Core;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
 

@@ -15,7 +15,7 @@ public static partial class VideoStudioMcpTools
         // not unsaved editor state.
         Workspace ws = McpBridgeRuntime.RequireWorkspace();
         ProjectDocument doc = ProjectDocument.Load(ws.ProjectFile);
-        if (doc.Kind != ProjectRecipeKind.RenderProject || doc.RenderProject == null)
+        if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject == null)
         {
             // Unlike the other tools, a project that is not render-ready is reported as a blocker
             // result instead of an exception. The capability check can then always answer, even on
@@ -35,7 +35,7 @@ public static partial class VideoStudioMcpTools
         ProjectDocument doc = ProjectDocument.Load(ws.ProjectFile);
         // Here, unlike the capability check, a project that is not render-ready is an error,
         // because the gate needs the timeline.
-        if (doc.Kind != ProjectRecipeKind.RenderProject || doc.RenderProject == null) throw new InvalidOperationException("Alignment readiness requires a render-ready project.");
+        if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject == null) throw new InvalidOperationException("Alignment readiness requires a render-ready project.");
         FcProject project = doc.RenderProject;
         FcProjectState state = ws.LoadState();
         ToolLocator tools = new();
@@ -140,7 +140,7 @@ public static partial class VideoStudioMcpTools
             ProjectDocument doc = ProjectDocument.Load(projectPath);
             // The project kind is checked inside the job, so a project that is not render-ready
             // fails the job rather than the start call.
-            if (doc.Kind != ProjectRecipeKind.RenderProject || doc.RenderProject is null) throw new InvalidOperationException("Editorial Auto-Match requires a render-ready project.");
+            if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject is null) throw new InvalidOperationException("Editorial Auto-Match requires a render-ready project.");
             Directory.CreateDirectory(ws.BackupsDir);
             // The backup name carries a timestamp to the second. Two runs in the same second share
             // a name, and the copy overwrites the first backup.
@@ -163,7 +163,7 @@ public static partial class VideoStudioMcpTools
     public static List<FcEditorialReasoningEvent> GetEditorialReasoning([Description("Optional segment ID.")] string segment_id = "", [Description("Newest events to return, 1-500.")] int max_results = 100)
     {
         ProjectDocument doc = ProjectDocument.Load(McpBridgeRuntime.RequireWorkspace().ProjectFile);
-        if (doc.Kind != ProjectRecipeKind.RenderProject || doc.RenderProject is null) throw new InvalidOperationException("Editorial reasoning requires a render-ready project.");
+        if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject is null) throw new InvalidOperationException("Editorial reasoning requires a render-ready project.");
         IEnumerable<FcEditorialReasoningEvent> events = doc.RenderProject.EditorialReasoningTrail ?? [];
         if (!string.IsNullOrWhiteSpace(segment_id)) events = events.Where(x => string.Equals(x.SegmentId, segment_id, StringComparison.OrdinalIgnoreCase));
         // The trail is reversed, so "newest" means last stored. The requested count is clamped, so
@@ -283,7 +283,7 @@ public static partial class VideoStudioMcpTools
         {
             Workspace ws = new(projectPath);
             ProjectDocument doc = ProjectDocument.Load(ws.ProjectFile);
-            if (doc.Kind != ProjectRecipeKind.RenderProject || doc.RenderProject is null) throw new InvalidOperationException("Editorial QA Reel requires a render-ready project.");
+            if (doc.Kind != ProjectRecipeKind.RenderReady || doc.RenderProject is null) throw new InvalidOperationException("Editorial QA Reel requires a render-ready project.");
             // The padding is passed on unchanged. Any limit on it is left to the reel builder.
             string output = await new EditorialDirectorService(ws, new ToolLocator(), McpBridgeRuntime.Log).BuildEditorialQaReelAsync(doc.RenderProject, ids.Length == 0 ? null : ids, padding_seconds, ct).ConfigureAwait(false);
             return JsonSerializer.Serialize(new { path = output, relativePath = ProjectRelative(ws, output), segmentIds = ids }, FcJson.Options);

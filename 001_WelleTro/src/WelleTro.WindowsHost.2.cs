@@ -51,11 +51,4 @@ namespace WelleTro {
         /// </summary>
         SystemAndMicrophone = 3,
     }
-    public enum UiActionRole {
-        Default = 0,
-        Primary = 1,
-        Secondary = 2,
-        Destructive = 3,
-        Warning = 4,
-    }
 }

@@ -52,12 +52,12 @@ public static partial class VideoStudioMcpTools
     [McpServerTool(Name = "start_build_preview", ReadOnly = false, Destructive = false, Idempotent = false,
         OpenWorld = false, UseStructuredContent = true), Description(
         "Starts a fast 720p local preview render of the currently loaded render-ready project. Returns a job_id; poll get_job_status. Does not upload the rendered video to ChatGPT.")]
-    public static BridgeJobSnapshot StartBuildPreview() => StartBuild(BuildQuality.Preview, AiUpscaleProfile.Best);
+    public static BridgeJobSnapshot StartBuildPreview() => StartBuild(BuildQuality.Preview, AiUpscaleProfile.General);
 
     [McpServerTool(Name = "start_build_1080p", ReadOnly = false, Destructive = false, Idempotent = false,
         OpenWorld = false, UseStructuredContent = true), Description(
         "Starts the final 1080p local render of the current render-ready project. Technical Preflight is mandatory. Normal projects keep the fast non-blocking editorial workflow; projects that explicitly enable Strict Visual QA also require current strict visual proof before final rendering. Returns a job_id; poll get_job_status.")]
-    public static BridgeJobSnapshot StartBuild1080p() => StartBuild(BuildQuality.Final1080p, AiUpscaleProfile.Best);
+    public static BridgeJobSnapshot StartBuild1080p() => StartBuild(BuildQuality.Final1080p, AiUpscaleProfile.General);
 
     [McpServerTool(Name = "start_create_shorts_from_project", ReadOnly = false, Destructive = false, Idempotent = false,
         OpenWorld = false, UseStructuredContent = true), Description(
@@ -148,7 +148,7 @@ public static partial class VideoStudioMcpTools
     [McpServerTool(Name = "start_build_4k", ReadOnly = false, Destructive = false, Idempotent = false,
         OpenWorld = false, UseStructuredContent = true), Description(
         "Starts the final 4K local render of the current render-ready project. Technical Preflight is mandatory; editorial review never blocks rendering. Returns a job_id; poll get_job_status.")]
-    public static BridgeJobSnapshot StartBuild4K() => StartBuild(BuildQuality.Final4K, AiUpscaleProfile.Best);
+    public static BridgeJobSnapshot StartBuild4K() => StartBuild(BuildQuality.Final4K, AiUpscaleProfile.General);
 
     [McpServerTool(Name = "start_build_4k_ai", ReadOnly = false, Destructive = false, Idempotent = false,
         OpenWorld = false, UseStructuredContent = true), Description(
@@ -162,9 +162,9 @@ public static partial class VideoStudioMcpTools
         var normalized = profile.Trim().ToLowerInvariant();
         var parsed = normalized switch
         {
-            "2d" or "anime" or "fast" or "fast 2d" or "fast 2d / anime" => AiUpscaleProfile.Fast2dAnime,
+            "2d" or "anime" or "fast" or "fast 2d" or "fast 2d / anime" => AiUpscaleProfile.AnimeSprite,
             "game" or "ui_safe" or "ui safe" or "game_fidelity" or "game fidelity" => AiUpscaleProfile.GameFidelity,
-            "best" or "general" or "best quality" => AiUpscaleProfile.Best,
+            "best" or "general" or "best quality" => AiUpscaleProfile.General,
             _ => throw new InvalidOperationException("profile must be 'game'/'game_fidelity', 'general'/'best', or '2d'/'anime'.")
         };
         return StartBuild(BuildQuality.Final4KAiUpscaled, parsed);

@@ -4,7 +4,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using WelleTro.Application;
-using WelleTro.Core;
 
 namespace WelleTro.UI;
 
@@ -71,8 +70,8 @@ internal sealed class RequiredFootageQualityFallbackWindow : Window
         var mode = _aiMode.SelectedIndex switch
         {
             1 => AiUpscaleProfile.GameFidelity,
-            2 => AiUpscaleProfile.FastAnime,
-            _ => AiUpscaleProfile.BestQuality
+            2 => AiUpscaleProfile.AnimeSprite,
+            _ => AiUpscaleProfile.General
         };
         // The AI mode is always included, even for actions other than AI Upscale; the dialog text
         // says it applies only to the AI Upscale choice.

@@ -9,7 +9,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using WelleTro.Application;
-using WelleTro.Core.Models;
 
 namespace WelleTro.UI;
 

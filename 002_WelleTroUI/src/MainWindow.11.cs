@@ -12,7 +12,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using WelleTro.Application;
-using WelleTro.Core;
 
 namespace WelleTro.UI;
 

@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Layout;
 using Avalonia.Platform.Storage;
-using WelleTro.Core;
 using WelleTro.Application;
 using WelleTro.UI;
 

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using WelleTro.Application;
-using WelleTro.Core;
 
 namespace WelleTro.UI;
 

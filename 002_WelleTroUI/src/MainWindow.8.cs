@@ -19,7 +19,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 
 using WelleTro.Application;
-using WelleTro.Core;
 using Avalonia.Collections;
 
 namespace WelleTro.UI;

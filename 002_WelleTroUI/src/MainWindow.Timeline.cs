@@ -3,7 +3,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using WelleTro.Application;
-using WelleTro.Core;
 
 namespace WelleTro.UI;
 
@@ -427,16 +426,16 @@ public sealed partial class MainWindow
         if (string.IsNullOrWhiteSpace(selectedMode)) return;
 
         // Any label not matched here, including the default, maps to BestQuality.
-        var profile = string.Equals(selectedMode, "Fast 2D / Anime", StringComparison.OrdinalIgnoreCase) ? AiUpscaleProfile.FastTwoDimensional :
+        var profile = string.Equals(selectedMode, "Fast 2D / Anime", StringComparison.OrdinalIgnoreCase) ? AiUpscaleProfile.AnimeSprite :
             string.Equals(selectedMode, "Game – Fidelity / UI Safe", StringComparison.OrdinalIgnoreCase) ? AiUpscaleProfile.GameFidelity :
-            AiUpscaleProfile.BestQuality;
+            AiUpscaleProfile.General;
         // Ids are joined with newlines into one string value, because the parameter bag only holds
         // strings.
         await RunPlatformAsync("timeline.quality_ai_upscale", true, true, null, new Dictionary<string, string>
         {
             ["timelineIds"] = string.Join("\n", timelineIds),
             ["manualSelected"] = "true",
-            ["aiProfile"] = profile == AiUpscaleProfile.FastTwoDimensional ? "anime_sprite" :
+            ["aiProfile"] = profile == AiUpscaleProfile.AnimeSprite ? "anime_sprite" :
                 profile == AiUpscaleProfile.GameFidelity ? "game_fidelity" : "general"
         });
     }
@@ -462,13 +461,13 @@ public sealed partial class MainWindow
         }
         var selectedMode = await new OptionPickerWindow(regenerateAi ? "Regenerate AI-Upgraded Clips" : "AI Upscale Quality-Review Clips", $"AI mode for {sourceIds.Length} {(sourceIds.Length == 1 ? "selected quality clip" : "selected quality clips")}", new[] { "Best Quality", "Game – Fidelity / UI Safe", "Fast 2D / Anime" }, "Best Quality").ShowDialog<string?>(this);
         if (string.IsNullOrWhiteSpace(selectedMode)) return;
-        var profile = string.Equals(selectedMode, "Fast 2D / Anime", StringComparison.OrdinalIgnoreCase) ? AiUpscaleProfile.FastTwoDimensional :
+        var profile = string.Equals(selectedMode, "Fast 2D / Anime", StringComparison.OrdinalIgnoreCase) ? AiUpscaleProfile.AnimeSprite :
                       string.Equals(selectedMode, "Game – Fidelity / UI Safe", StringComparison.OrdinalIgnoreCase) ? AiUpscaleProfile.GameFidelity :
-                      AiUpscaleProfile.BestQuality;
+                      AiUpscaleProfile.General;
         await RunPlatformAsync("timeline.quality_ai_upscale", true, true, null, new Dictionary<string, string>
         {
             ["sourceIds"] = string.Join("\n", sourceIds),
-            ["aiProfile"] = profile == AiUpscaleProfile.FastTwoDimensional ? "anime_sprite" :
+            ["aiProfile"] = profile == AiUpscaleProfile.AnimeSprite ? "anime_sprite" :
                             profile == AiUpscaleProfile.GameFidelity ? "game_fidelity" : "general"
         });
     }

@@ -9,9 +9,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using Avalonia.VisualTree;
-using WelleTro.Core;
-using WelleTro.Core.Render;
-using WelleTro.Core.Speech;
 
 namespace WelleTro.UI;
 

@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using WelleTro.Application;
-using WelleTro.Core;
 using System;
 using System.Linq;
 

@@ -370,7 +370,7 @@ public sealed partial class MainWindow
                 // The disk copy is loaded separately to get the new state to compare against; only
                 // a timeline recipe with a render project gives rows to diff.
                 var disk = ProjectDocument.Load(binding.ProjectPath);
-                if (disk.Kind == ProjectRecipeKind.Timeline && disk.RenderProject is { } newProjectForChanges)
+                if (disk.Kind == ProjectRecipeKind.RenderReady && disk.RenderProject is { } newProjectForChanges)
                 {
                     foreach (var change in DescribeMcpTimelineChanges(oldProjectForChanges, newProjectForChanges))
                     {

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using WelleTro.Core;
 
 namespace WelleTro.Application;
 
@@ -177,7 +176,7 @@ public sealed class ProjectSession
         var document = ProjectDocument.Load(path);
         // Recipe files are not ready to run; they must first be resolved to a
         // render-ready project.
-        if (document.Kind != ProjectRecipeKind.RenderProject || document.RenderProject is null)
+        if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject is null)
         {
             throw new InvalidOperationException("Semantic director recipes must first be resolved to a render-ready project.");
         }

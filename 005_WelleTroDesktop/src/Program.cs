@@ -39,7 +39,7 @@ internal sealed class AlignmentReviewWindow : Window
         var document = ProjectDocument.Load(projectPath);
         // Only render projects can be reviewed; the constructor throws before any UI is built for
         // any other kind.
-        if (document.Kind != ProjectRecipeKind.RenderProject || document.RenderProject is null) throw new InvalidOperationException("Rendered Alignment Review requires a render-ready project.");
+        if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject is null) throw new InvalidOperationException("Rendered Alignment Review requires a render-ready project.");
         _project = document.RenderProject;
         _review = new McpAlignmentReviewService(_workspace, new ToolLocator(null), _ => { });
         // A requested start below 1 is raised to 1.

@@ -139,7 +139,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
             var document = ProjectDocument.Load(projectPath);
             var scout = new SourceScoutService(ws, _tools, EmitLog);
             var declaredProductionSources =
-                (document.Kind == ProjectRecipeKind.Render
+                (document.Kind == ProjectRecipeKind.RenderReady
                     ? document.RenderProject!.Sources.Select(static x => (x.Id, x.Url))
                     : document.SemanticProject!.Sources.Select(static x => (x.Id, x.Url))).ToList();
             foreach (var source in declaredProductionSources)
@@ -196,7 +196,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
                     AnalysisKind = existing?.AnalysisKind ?? ""
                 };
             }
-            if (document.Kind == ProjectRecipeKind.Render)
+            if (document.Kind == ProjectRecipeKind.RenderReady)
             {
                 foreach (var source in document.RenderProject!.Sources)
                 {
@@ -516,7 +516,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
         var document = ProjectDocument.Load(path);
         var scout = new SourceScoutService(ws, _tools, EmitLog);
         IReadOnlyList<SourceScoutManifest> manifests;
-        if (document.Kind == ProjectRecipeKind.Render)
+        if (document.Kind == ProjectRecipeKind.RenderReady)
         {
             manifests = await scout.ScoutAsync(document.RenderProject!, ct,
                 p => Progress("Source scout",
@@ -650,14 +650,14 @@ internal sealed class WindowsPlatformServices : IPlatformServices
     {
         if (request.Arguments is null ||
             !request.Arguments.TryGetValue("aiProfile", out var raw))
-            return AiUpscaleProfile.BestQuality;
+            return AiUpscaleProfile.General;
         // Unknown or missing profiles fall back to BestQuality.
         return raw?.Trim().ToLowerInvariant() switch
         {
-            "anime_sprite" or "fast_2d_anime" or "anime" => AiUpscaleProfile.Fast2DAnime,
+            "anime_sprite" or "fast_2d_anime" or "anime" => AiUpscaleProfile.AnimeSprite,
             "game_ui_safe" or "game_fidelity" or "game" or "ui_safe" =>
-                AiUpscaleProfile.GameFidelityUiSafe,
-            _ => AiUpscaleProfile.BestQuality
+                AiUpscaleProfile.GameFidelity,
+            _ => AiUpscaleProfile.General
         };
     }
 
@@ -665,10 +665,10 @@ internal sealed class WindowsPlatformServices : IPlatformServices
         AiUpscaleProfile profile,
         bool includeEngine = false) => profile switch
     {
-        AiUpscaleProfile.Fast2DAnime => includeEngine
+        AiUpscaleProfile.AnimeSprite => includeEngine
             ? "Fast 2D / Anime (realesr-animevideov3)"
             : "Fast 2D / Anime",
-        AiUpscaleProfile.GameFidelityUiSafe => includeEngine
+        AiUpscaleProfile.GameFidelity => includeEngine
             ? "Game – Fidelity / UI Safe (x4plus + deterministic edge protection)"
             : "Game – Fidelity / UI Safe",
         _ => includeEngine ? "Best Quality (realesrgan-x4plus)" : "Best Quality"
@@ -1450,10 +1450,10 @@ internal sealed class WindowsPlatformServices : IPlatformServices
         // AiModeLabel writes an en dash but notes may also be edited by hand.
         if (notes?.Contains("Game – Fidelity / UI Safe", StringComparison.OrdinalIgnoreCase) == true ||
             notes?.Contains("Game - Fidelity / UI Safe", StringComparison.OrdinalIgnoreCase) == true)
-            return AiUpscaleProfile.GameFidelityUiSafe;
+            return AiUpscaleProfile.GameFidelity;
         if (notes?.Contains("Fast 2D / Anime", StringComparison.OrdinalIgnoreCase) == true)
-            return AiUpscaleProfile.Fast2DAnime;
-        return AiUpscaleProfile.BestQuality;
+            return AiUpscaleProfile.AnimeSprite;
+        return AiUpscaleProfile.General;
     }
 
     private PlatformCommandResult ApproveQualityReviewClips(PlatformCommandRequest request)
@@ -1527,7 +1527,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
         var state = ws.LoadState();
         var issues = new List<string>();
 
-        if (document.Kind == ProjectRecipeKind.Semantic)
+        if (document.Kind == ProjectRecipeKind.SemanticDirector)
         {
             var scout = new SourceScoutService(ws, _tools, EmitLog);
             foreach (var source in document.SemanticProject!.Sources)
@@ -1630,7 +1630,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
             var f = p.TotalUnits <= 0 ? (double?)null : (double)p.CompletedUnits / p.TotalUnits;
             Progress("Scene Analysis", $"{p.SourceId} / {p.WindowId}: {p.Stage}", f);
         });
-        var file = document.Kind == ProjectRecipeKind.Semantic
+        var file = document.Kind == ProjectRecipeKind.SemanticDirector
             ? await service.CreateAsync(document.SemanticProject!, ws.LoadState(), outputFile, ct)
             : await service.CreateAsync(document.RenderProject!, ws.LoadState(), outputFile, sourceIds, ct);
         return PlatformCommandResult.Ok("Scene analysis created.", file);
@@ -1650,7 +1650,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
             // A direct AI 4K build starts from a clean proxy folder for its
             // build settings.
             var document = ProjectDocument.Load(path);
-            if (document.Kind == ProjectRecipeKind.Render)
+            if (document.Kind == ProjectRecipeKind.RenderReady)
             {
                 var project = document.RenderProject!;
                 var settings = BuildSettings.For(BuildQuality.Ai4K, project.Fps <= 0 ? 30 : project.Fps, aiProfile);
@@ -1672,7 +1672,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
         string? projectPath,
         BuildQuality quality,
         CancellationToken ct,
-        AiUpscaleProfile aiProfile = AiUpscaleProfile.BestQuality)
+        AiUpscaleProfile aiProfile = AiUpscaleProfile.General)
     {
         var (ws, project) = RequireRenderProject(projectPath);
         StrictVisualQaService? strictQa = null;
@@ -1817,7 +1817,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
     {
         var path = RequireProjectPath(projectPath);
         var document = ProjectDocument.Load(path);
-        if (document.Kind != ProjectRecipeKind.Render || document.RenderProject is null)
+        if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject is null)
             throw new InvalidOperationException("Browser Review requires a render-ready project.");
 
         var ws = new Workspace(path);
@@ -2298,7 +2298,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
     {
         var path = RequireProjectPath(projectPath);
         var document = ProjectDocument.Load(path);
-        if (document.Kind != ProjectRecipeKind.Render || document.RenderProject is null)
+        if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject is null)
             throw new InvalidOperationException("This action requires a render-ready .ftproject.");
         return (new Workspace(path), document.RenderProject);
     }
