@@ -76,6 +76,7 @@ public static class BridgeInstanceCoordinator
             BridgeSharedState.RegisterUiInstance(
                 PrimaryUiProcessId,
                 InstanceId,
+                null,
                 backgroundStartup: _backgroundStartupUi);
             return acquired;
         }

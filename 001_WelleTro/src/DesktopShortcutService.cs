@@ -214,7 +214,7 @@ public static class DesktopShortcutService
             return Path.GetFullPath(installerPrimary);
         }
 
-        return Application.ExecutablePath;
+        return Environment.ProcessPath!;
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using Keys = WelleTro.HotkeyKeys;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -1,10 +1,7 @@
 using System.Drawing.Drawing2D;
 using System.Net.Http;
 using System.Text.Json;
-using System.Windows.Forms;
 using WelleTro;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using SearchOption = System.IO.SearchOption;
 
 namespace WelleTro;

@@ -4,8 +4,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using AngleSharp;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace WelleTro;
 

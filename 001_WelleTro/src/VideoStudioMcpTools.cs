@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO.Compression;
-using System.Windows.Forms;
 using System.Text.Json;
 using AngleSharp.Html.Parser;
 using AngleSharp.Dom;
