@@ -94,7 +94,7 @@ internal sealed class RequiredFootageTransportIssueUi
     public string RequiredFootage => FormatDuration(RequiredDurationSeconds);
     public string TimelineClips => AffectedTimelineItemCount.ToString();
     public string FailedRanges => FailedRangeCount.ToString();
-    private static string FormatDuration(double seconds)
+    internal static string FormatDuration(double seconds)
     {
         // Negative durations are clamped to zero so they show as "0s" instead of a negative time.
         seconds = Math.Max(0d, seconds);
@@ -110,3 +110,32 @@ internal sealed class RequiredFootageTransportIssueUi
     }
 }
 internal sealed record RequiredFootageTransportFallbackChoice(IReadOnlyList<string> SourceIds);
+
+/// <summary>
+/// Row model for sources whose best offered resolution is below the project's requirement, read
+/// from the platform's requiredFootageQualityIssues JSON. Rows start selected.
+/// </summary>
+internal sealed class RequiredFootageQualityIssueUi
+{
+    public string SourceId { get; set; } = "";
+    public int RequiredHeight { get; set; }
+    public int HighestAvailableHeight { get; set; }
+    public int FailedRangeCount { get; set; }
+    public double RequiredDurationSeconds { get; set; }
+    public int AffectedTimelineItemCount { get; set; }
+    public double? BestQualityAiEtaSeconds { get; set; }
+    public double? FastAnimeAiEtaSeconds { get; set; }
+    public bool IsSelected { get; set; } = true;
+    public string Highest => HighestAvailableHeight > 0 ? HighestAvailableHeight + "p" : "Unknown";
+    public string Required => RequiredHeight > 0 ? RequiredHeight + "p" : "Unknown";
+    public string RequiredFootage => RequiredFootageTransportIssueUi.FormatDuration(RequiredDurationSeconds);
+    public string TimelineClips => AffectedTimelineItemCount.ToString();
+    // An ETA exists only once that AI mode has comparable completed jobs on this computer.
+    public string BestQualityAiEta => BestQualityAiEtaSeconds is { } eta ? "~" + RequiredFootageTransportIssueUi.FormatDuration(eta) : "Unknown";
+    public string FastAnimeAiEta => FastAnimeAiEtaSeconds is { } eta ? "~" + RequiredFootageTransportIssueUi.FormatDuration(eta) : "Unknown";
+}
+
+internal sealed record RequiredFootageQualityFallbackChoice(
+    RequiredFootageQualityFallbackAction Action,
+    IReadOnlyList<string> SourceIds,
+    AiUpscaleProfile AiProfile);

@@ -12,6 +12,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using WelleTro.Application;
+using Path = System.IO.Path;
 
 namespace WelleTro.UI;
 

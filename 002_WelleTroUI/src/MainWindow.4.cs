@@ -243,7 +243,7 @@ public sealed partial class MainWindow : Window
         });
         var file = files.FirstOrDefault();
         if (file is null) return;
-        await RunPlatformAsync("project.apply_revision", save: true, parameters: new Dictionary<string, string> { ["revision"] = file.Path.LocalPath });
+        await RunPlatformAsync("project.apply_revision", requiresProject: true, arguments: new Dictionary<string, string> { ["revision"] = file.Path.LocalPath });
     }
 
     private async Task HandleStartupRevisionAsync()
@@ -268,7 +268,7 @@ public sealed partial class MainWindow : Window
         }
         // If opening the lone project failed or was redirected to another window, the platform
         // command still runs against whatever this session holds.
-        await RunPlatformAsync("project.apply_revision", save: true, parameters: new Dictionary<string, string> { ["revision"] = revision });
+        await RunPlatformAsync("project.apply_revision", requiresProject: true, arguments: new Dictionary<string, string> { ["revision"] = revision });
     }
 
 

@@ -61,10 +61,8 @@ public sealed partial class MainWindow : Window
 
         await RunPlatformAsync(
             "timeline.quality_approve_below_minimum",
-            save: true,
-            refreshRuntime: true,
-            input: null,
-            extraParameters: new Dictionary<string, string> { ["sourceIds"] = string.Join('\n', sourceIds) });
+            requiresProject: true,
+            arguments: new Dictionary<string, string> { ["sourceIds"] = string.Join('\n', sourceIds) });
     }
 
     private bool IsSourceMeasuredBelowMinimum(FcSource source)
@@ -449,7 +447,7 @@ public sealed partial class MainWindow : Window
         {
             return;
         }
-        await RunPlatformAsync("sources.download_required", save: true, refreshRuntime: true, input: null, extraParameters: null);
+        await RunPlatformAsync("sources.download_required", requiresProject: true);
     }
 
     private async Task DownloadRequiredFootageForSelectedAsync()
@@ -497,10 +495,8 @@ public sealed partial class MainWindow : Window
 
         await RunPlatformAsync(
             "sources.download_required_selected",
-            save: true,
-            refreshRuntime: true,
-            input: null,
-            extraParameters: new Dictionary<string, string> { ["sourceIds"] = string.Join('\n', usedIds) });
+            requiresProject: true,
+            arguments: new Dictionary<string, string> { ["sourceIds"] = string.Join('\n', usedIds) });
     }
 
     private Task CreateSceneAnalysisAsync()
@@ -609,6 +605,6 @@ public sealed partial class MainWindow : Window
         {
             extraParameters["source_ids"] = string.Join('|', sourceIds);
         }
-        await RunPlatformAsync("workflow.scene_analysis", save: true, refreshRuntime: false, input: null, extraParameters: extraParameters);
+        await RunPlatformAsync("workflow.scene_analysis", requiresProject: true, arguments: extraParameters);
     }
 }

@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
     /// first to their own runners, which don't use the foreground busy lock. Everything else runs
     /// as a single foreground operation guarded by _busy.
     /// </summary>
-    async Task RunPlatformAsync(string command, bool requiresProject, bool showResult = false, string? itemId = null, IReadOnlyDictionary<string, string>? arguments = null)
+    async Task RunPlatformAsync(string command, bool requiresProject = false, bool showResult = false, string? itemId = null, IReadOnlyDictionary<string, string>? arguments = null)
     {
         if (IsRequiredFootageCommand(command))
         {
@@ -646,7 +646,7 @@ public sealed partial class MainWindow : Window
             Dispatcher.UIThread.Post(() =>
             {
                 if (generation == _transientStatusGeneration && ReferenceEquals(_status.Text, message))
-                    _status.Text = T("Ready. Open a project to start editing.");
+                    _status.Text = "Ready. Open a project to start editing.";
             });
         });
     }

@@ -6,7 +6,7 @@ namespace WelleTro.UI
 {
     internal sealed record SourceChoiceEditResult(int Rank, string SourceId, double SourceStart, double? Duration, double? Speed, string Label, string Reason, double? Score);
 
-    internal sealed record TimelineChoicesResult(List<FcSourceAlternative> Alternatives, FcSourceAlternative PromoteAlternative);
+    internal sealed record TimelineChoicesResult(List<FcSourceAlternative> Alternatives, FcSourceAlternative? PromoteAlternative);
 
     internal sealed class SourceChoiceEditWindow : Window
     {
@@ -26,7 +26,7 @@ namespace WelleTro.UI
             // 1.23456 appears as "1.235".
             _rank = DialogUi.Text((value?.Rank ?? 2).ToString()); _start = DialogUi.Text((value?.SourceStart ?? 0).ToString("0.###"));
             _duration = DialogUi.Text(value?.Duration?.ToString("0.###") ?? ""); _speed = DialogUi.Text(value?.Speed?.ToString("0.###") ?? "");
-            _label = DialogUi.Text(value?.Label); _reason = DialogUi.Text(value?.Reason, multi: true); _score = DialogUi.Text(value?.Score?.ToString("0.###") ?? "");
+            _label = DialogUi.Text(value?.Label); _reason = DialogUi.Text(value?.Reason, multiline: true); _score = DialogUi.Text(value?.Score?.ToString("0.###") ?? "");
             var help = new TextBlock { Text = "Duration and speed may be left blank to inherit the segment's current values.", Opacity = 0.68, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
             var form = DialogUi.FormGrid(("Rank", _rank), ("Source", _source), ("Source start (seconds)", _start), ("Duration (optional)", _duration), ("Speed (optional)", _speed), ("Label", _label), ("Reason", _reason), ("Score (optional)", _score));
             var root = new StackPanel { Spacing = 10 }; root.Children.Add(help); root.Children.Add(form);

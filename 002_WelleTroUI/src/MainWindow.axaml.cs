@@ -94,10 +94,10 @@ public sealed partial class MainWindow : Window
     private const int MaxPendingDiagnostics = 1200;
     private const int MaxVisibleDiagnostics = 1600;
     /// <summary>
-    /// Repeated diagnostics are folded here by key, keeping a count and the last text, path and
-    /// category, instead of filling the pending queue.
+    /// Diagnostics past the pending cap are folded here by operation id, keeping a count and the
+    /// operation's name, command and project path, instead of filling the pending queue.
     /// </summary>
-    private readonly Dictionary<string, (int Count, string Text, string Path, string Category)>
+    private readonly Dictionary<string, (int Count, string OperationName, string Command, string ProjectPath)>
         _suppressedPendingDiagnostics = new(StringComparer.OrdinalIgnoreCase);
     private readonly DataGrid _sources = new()
     {
@@ -190,6 +190,7 @@ public sealed partial class MainWindow : Window
     private bool _explicitExitRequested;
     private bool _initialOpenHandled;
     private readonly bool _windowsStartupBackground;
+    private readonly SavedWindowBounds? _restoredBounds;
     private TrayIcon? _backgroundTrayIcon;
     private bool _chatProjectSyncInFlight;
     private readonly DispatcherTimer _chatBindingTimer = new()
@@ -209,33 +210,25 @@ public sealed partial class MainWindow : Window
         _platform = platform;
         _startupRevision = startupRevision;
         _windowsStartupBackground = windowsStartupBackground;
+        _restoredBounds = _preferences.WindowBounds;
         // The guard flag is raised while the checkbox is set from preferences. Change handlers
         // that check this flag ignore this start-up sync and do not write the value straight back.
         _syncingAutoSaveControls = true;
         _autoSave.IsChecked = _preferences.AutoSaveProjectChanges;
         _syncingAutoSaveControls = false;
         UpdateAutoSaveMenuHeader();
-        _autoSaveMenuItem.Click += (_, _) =>
+        _autoSaveMenuItem.Click += async (_, _) =>
         {
             // A menu click that arrives while the controls are being synced is ignored, so the
             // preference is not toggled twice.
             if (_syncingAutoSaveControls) return;
-            _preferences.AutoSaveProjectChanges = !_preferences.AutoSaveProjectChanges;
-            SetAutoSaveControlEnabled(_preferences.AutoSaveProjectChanges, "main menu");
+            await SetAutoSaveEnabledAsync(!_preferences.AutoSaveProjectChanges);
         };
         UpdateBackgroundStartupMenuHeaders();
-        _runInBackgroundMenuItem.Click += (_, _) =>
-        {
-            _preferences.RunInBackground = !_preferences.RunInBackground;
-            UpdateBackgroundStartupMenuHeaders();
-            UpdateTrayIconVisibility();
-        };
-        _startWithWindowsMenuItem.Click += (_, _) =>
-        {
-            _preferences.StartWithWindowsInBackground =
-                !_preferences.StartWithWindowsInBackground;
-            UpdateBackgroundStartupMenuHeaders();
-        };
+        _runInBackgroundMenuItem.Click += (_, _) => SetRunInBackground(!_preferences.RunInBackground);
+        // The startup entry goes through the platform first; the preference follows only when it
+        // succeeded.
+        _startWithWindowsMenuItem.Click += OnStartWithWindowsClick;
         Title = "WelleTro 1.0.14";
         Width = 1420; Height = 900; MinWidth = 1040; MinHeight = 700;
         // When started in the background, the window stays out of the taskbar and does not take
@@ -281,26 +274,20 @@ public sealed partial class MainWindow : Window
             // for the save to finish.
             _ = AutoSaveIfEnabledAsync();
         });
-        _platform.OperationLogEmitted += (_, e) => Dispatcher.UIThread.Post(() => LogRelay(e.Text));
-        _platform.ProjectBindingChanged += (_, e) =>
-            Dispatcher.UIThread.Post(() =>
-            {
-                _playingTimelineProjectPath = e.ProjectPath;
-                UpdateChatBindingStatus(e.ProjectPath, e.RevealRequested);
-            });
-        _platform.ProgressChanged += (_, e) =>
-            Dispatcher.UIThread.Post(() => UpdateProgress(e));
-        _platform.TimelinePlaybackChanged += (_, e) =>
-            Dispatcher.UIThread.Post(() => UpdateTimelinePlaybackState(e));
+        // QueuePlatformLog is safe on any thread; it batches lines and posts their flush itself.
+        _platform.OperationLogEmitted += (_, e) => QueuePlatformLog(e);
+        _platform.ProjectBindingChanged += OnChatProjectBinding;
+        _platform.ProgressChanged += OnProgress;
+        _platform.TimelinePlaybackChanged += OnTimelinePlayback;
         _platform.ExitAllRequested += (_, _) => Dispatcher.UIThread.Post(() =>
         {
             _explicitExitRequested = true;
             Close();
         });
-        // The timer is stopped at shutdown, so no chat project sync begins while the window is
-        // being torn down.
-        _chatBindingTimer.Tick += async (_, _) => await SyncChatProjectAsync();
-        Opened += async (_, _) =>
+        // Broker ownership can move between windows at any time, so the MCP badge is re-read on a
+        // timer. The timer is stopped at shutdown, before the window is torn down.
+        _chatBindingTimer.Tick += (_, _) => RefreshChatBindingBadge();
+        Opened += (_, _) =>
         {
             // Saved window bounds are applied once the window has opened, so they replace the
             // default size set in the constructor.
@@ -311,48 +298,9 @@ public sealed partial class MainWindow : Window
                 Height = bounds.Height;
                 WindowState = bounds.WindowState;
             }
-            // A background-start window skips project loading entirely and only makes sure the
-            // tray icon exists.
-            if (_windowsStartupBackground)
-            {
-                // A background-start window remains hidden and taskbar-free
-                // until its activation path actually starts.
-                EnsureBackgroundTrayIcon();
-                return;
-            }
-            try
-            {
-                // A start-time revision is consumed by the foreground open
-                // command, so the project is not loaded here as well.
-                if (string.IsNullOrWhiteSpace(_startupRevision) || IsWebAppPath(startupProject))
-                {
-                    // If no startup project is given, the application root folder is loaded
-                    // instead.
-                    var path = string.IsNullOrWhiteSpace(startupProject)
-                        ? PlatformPaths.AppRoot() : startupProject!.Trim();
-                    await _session.LoadAsync(path, Dispatcher.UIThread);
-                }
-                // The revision path starts the initial open without awaiting it. Refresh and the
-                // load log are left to that command, not done here.
-                if (!string.IsNullOrWhiteSpace(_startupRevision)
-                    && !IsWebAppPath(startupProject))
-                    _ = OpenOrActivateInitialProjectAsync(_platform.RegisterCurrentProject(),
-                        app: null, server: null, windowsStartupBackground: false);
-                else
-                {
-                    Refresh();
-                    if (_session.IsLoaded) Log("Loaded " + _session.ProjectJsonPath + ".");
-                    else if (!string.IsNullOrWhiteSpace(_session.Diagnostics.LastLoadError))
-                    {
-                        Log("Selected project could not be opened.");
-                        Log(_session.Diagnostics.LastLoadError!);
-                    }
-                }
-            }
-            catch (Exception ex) { Notify("Open failed", ex.Message, 4500, logToArea: true); }
-            // This runs after both a successful load and a failed one, so a platform error from
-            // the app load is always recorded.
-            RecordPlatformError("app-load");
+            // Startup opening, hotkeys, onboarding, the startup revision and hiding a
+            // background-start window to the tray all run from OnLoaded, once.
+            OnLoaded(startupProject);
         };
         Closing += MainWindowClosing;
     }
@@ -419,6 +367,9 @@ public sealed partial class MainWindow : Window
 
         // No user-facing status or diagnostics should race window destruction.
         _chatBindingTimer.Stop();
+        // A minimised window has no useful position to restore, so the last saved bounds stay.
+        if (WindowState != WindowState.Minimized)
+            _preferences.SetWindowBounds(new SavedWindowBounds(Position.X, Position.Y, Width, Height, WindowState));
         DisposeBackgroundTrayIcon();
         // The token sources are captured into locals and the fields are cleared. The background
         // task then cancels exactly these instances, and later reads of the fields find nothing to

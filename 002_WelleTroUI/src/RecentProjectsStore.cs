@@ -162,3 +162,21 @@ internal sealed class RecentProjectsStore
         public int SettingsVersion { get; set; } = 1;
     }
 }
+
+internal sealed class RecentProjectEntry
+{
+    [JsonPropertyName("path")]
+    public string Path { get; set; } = "";
+    [JsonPropertyName("project_name")]
+    public string ProjectName { get; set; } = "";
+    [JsonPropertyName("last_opened_utc")]
+    public DateTime LastOpenedUtc { get; set; } = DateTime.UtcNow;
+    [JsonIgnore]
+    public bool Exists => File.Exists(Path);
+    /// <summary>
+    /// The project name when one was recorded, else the file name without its extension.
+    /// </summary>
+    [JsonIgnore]
+    public string DisplayName => string.IsNullOrWhiteSpace(ProjectName)
+        ? System.IO.Path.GetFileNameWithoutExtension(Path) : ProjectName.Trim();
+}

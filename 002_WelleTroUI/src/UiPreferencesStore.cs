@@ -1,5 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Avalonia;
+using Avalonia.Controls;
 
 namespace WelleTro.UI;
 
@@ -24,6 +26,7 @@ public sealed class UiPreferencesStore
     public bool AutoSaveProjectChanges => _document.AutoSaveProjectChanges;
     public bool RunInBackground => _document.RunInBackground;
     public bool StartWithWindows => _document.StartWithWindows;
+    public SavedWindowBounds? WindowBounds => _document.WindowBounds;
 
     public void SetAutoSaveProjectChanges(bool enabled)
     {
@@ -44,6 +47,13 @@ public sealed class UiPreferencesStore
     {
         if (_document.StartWithWindows == enabled) return;
         _document.StartWithWindows = enabled;
+        Save();
+    }
+
+    public void SetWindowBounds(SavedWindowBounds bounds)
+    {
+        if (_document.WindowBounds == bounds) return;
+        _document.WindowBounds = bounds;
         Save();
     }
 
@@ -106,7 +116,50 @@ public sealed class UiPreferencesStore
         [JsonPropertyName("start_with_windows")]
         public bool StartWithWindows { get; set; }
 
+        [JsonPropertyName("window_bounds")]
+        public SavedWindowBounds? WindowBounds { get; set; }
+
         [JsonPropertyName("settings_version")]
         public int SettingsVersion { get; set; } = 4;
+    }
+}
+
+/// <summary>
+/// The main window's position, size and state when it last closed.
+/// </summary>
+public sealed record SavedWindowBounds(
+    [property: JsonPropertyName("x")] int X,
+    [property: JsonPropertyName("y")] int Y,
+    [property: JsonPropertyName("width")] double Width,
+    [property: JsonPropertyName("height")] double Height,
+    [property: JsonPropertyName("window_state")] WindowState WindowState)
+{
+    [JsonIgnore]
+    public PixelPoint Position => new(X, Y);
+}
+
+/// <summary>
+/// Remembers that the welcome and AI setup window has been shown, with a marker file beside the
+/// other interface settings, so it opens by itself only once per user.
+/// </summary>
+internal static class FirstRunOnboardingStore
+{
+    private static string MarkerPath => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "IxvoTro", "VideoStudio", "first-run-complete.json");
+
+    public static bool ShouldShow => !File.Exists(MarkerPath);
+
+    public static void MarkShown()
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(MarkerPath)!);
+            File.WriteAllText(MarkerPath, JsonSerializer.Serialize(new { completed_utc = DateTime.UtcNow }));
+        }
+        catch
+        {
+            // A marker that cannot be written only means the welcome window shows again.
+        }
     }
 }

@@ -231,3 +231,109 @@ internal sealed class SourceEditWindow : Window
 }
 
 internal sealed record TimelineTimingResult(double TimelineStart, double SourceStart, double Duration, double Speed);
+
+internal static class UiProjectHelpers
+{
+    /// <summary>
+    /// Lowercases the text, turns every character that is not a letter or digit into '_',
+    /// collapses runs and trims them from the ends: " My Clip (v2) " gives "my_clip_v2". Text
+    /// that reduces to nothing gives the fallback.
+    /// </summary>
+    public static string SafeId(string? text, string fallback)
+    {
+        var id = new string((text ?? "").Trim().ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
+        while (id.Contains("__", StringComparison.Ordinal)) id = id.Replace("__", "_", StringComparison.Ordinal);
+        id = id.Trim('_');
+        return id.Length == 0 ? fallback : id;
+    }
+
+    /// <summary>
+    /// The end of the last-ending timeline item, so gaps count and overlaps do not add up.
+    /// </summary>
+    public static double Duration(FcProject project)
+        => project.Timeline.Count == 0 ? 0 : Math.Max(0, project.Timeline.Max(x => x.TimelineStart + x.Duration));
+
+    public static string FormatDuration(double seconds)
+    {
+        var value = TimeSpan.FromSeconds(Math.Max(0, seconds));
+        return value.TotalHours >= 1 ? value.ToString(@"h\:mm\:ss") : value.ToString(@"m\:ss");
+    }
+}
+
+/// <summary>
+/// Modal message with a row of buttons. The result is the label of the button that was clicked,
+/// or null when the window is closed another way. The last button is the primary one.
+/// </summary>
+internal sealed class MessageWindow : Window
+{
+    public MessageWindow(string title, string message, params string[] buttons)
+    {
+        Title = title;
+        Width = 640;
+        Height = 400;
+        MinWidth = 420;
+        MinHeight = 220;
+        // A read-only text box keeps long reports and stack traces selectable and copyable.
+        var text = new TextBox
+        {
+            Text = message ?? "",
+            IsReadOnly = true,
+            AcceptsReturn = true,
+            TextWrapping = TextWrapping.Wrap,
+            BorderThickness = new Thickness(0),
+            Background = Brushes.Transparent
+        };
+        var panel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8 };
+        for (var i = 0; i < buttons.Length; i++)
+        {
+            var label = buttons[i];
+            panel.Children.Add(DialogUi.Button(label, () => Close(label), i == buttons.Length - 1));
+        }
+        var grid = new Grid { Margin = new Thickness(18), RowDefinitions = new RowDefinitions("*,Auto"), RowSpacing = 12 };
+        grid.Children.Add(new ScrollViewer { Content = text });
+        Grid.SetRow(panel, 1);
+        grid.Children.Add(panel);
+        Content = grid;
+    }
+}
+
+/// <summary>
+/// Modal single choice from a fixed list. The result is the chosen option, or null on Cancel. A
+/// current value that is not among the options is offered first so it can be kept.
+/// </summary>
+internal sealed class OptionPickerWindow : Window
+{
+    private readonly ListBox _options;
+
+    public OptionPickerWindow(string title, string prompt, IReadOnlyList<string> options, string? current)
+    {
+        Title = title;
+        Width = 520;
+        Height = 420;
+        MinWidth = 380;
+        MinHeight = 300;
+        var items = options.ToList();
+        if (!string.IsNullOrWhiteSpace(current) && !items.Contains(current, StringComparer.OrdinalIgnoreCase)) items.Insert(0, current);
+        _options = new ListBox
+        {
+            ItemsSource = items,
+            SelectedItem = items.FirstOrDefault(x => string.Equals(x, current, StringComparison.OrdinalIgnoreCase)) ?? items.FirstOrDefault()
+        };
+        _options.DoubleTapped += (_, _) => Choose();
+        var panel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8 };
+        panel.Children.Add(DialogUi.Button("Cancel", () => Close(null)));
+        panel.Children.Add(DialogUi.Button("OK", Choose, true));
+        var grid = new Grid { Margin = new Thickness(18), RowDefinitions = new RowDefinitions("Auto,*,Auto"), RowSpacing = 12 };
+        grid.Children.Add(new TextBlock { Text = prompt, TextWrapping = TextWrapping.Wrap });
+        Grid.SetRow(_options, 1);
+        grid.Children.Add(_options);
+        Grid.SetRow(panel, 2);
+        grid.Children.Add(panel);
+        Content = grid;
+    }
+
+    private void Choose()
+    {
+        if (_options.SelectedItem is string value) Close(value);
+    }
+}

@@ -75,17 +75,17 @@ public sealed partial class MainWindow
         _sourceAddUrl.Click += async (_, _) => await AddSourceAsync(false);
         _sourceAddLocal.Click += async (_, _) => await AddSourceAsync(true);
         _sourceEdit.Click += async (_, _) => await EditSelectedSourceAsync();
-        _sourceWeb.Click += async (_, _) => await RunPlatformAsync("sources.webpage_montage", requireProject: true);
-        _sourceCapture.Click += async (_, _) => await RunPlatformAsync("sources.capture", requireProject: true);
-        _sourceCheck.Click += async (_, _) => await RunPlatformAsync("sources.check_availability", requireProject: true);
-        _sourceScout.Click += async (_, _) => await RunPlatformAsync("sources.scout_analysis", requireProject: true, rememberForegroundOperation: true);
+        _sourceWeb.Click += async (_, _) => await RunPlatformAsync("sources.webpage_montage", requiresProject: true);
+        _sourceCapture.Click += async (_, _) => await RunPlatformAsync("sources.capture", requiresProject: true);
+        _sourceCheck.Click += async (_, _) => await RunPlatformAsync("sources.check_availability", requiresProject: true);
+        _sourceScout.Click += async (_, _) => await RunPlatformAsync("sources.scout_analysis", requiresProject: true, showResult: true);
         _sourceRequired.Click += async (_, _) => await DownloadRequiredFootageAsync();
-        _sourceDownload.Click += async (_, _) => await RunPlatformAsync("sources.download_all", requireProject: true);
-        _timelineWatch.Click += async (_, _) => await RunPlatformAsync("timeline.watch_full", requireProject: true);
+        _sourceDownload.Click += async (_, _) => await RunPlatformAsync("sources.download_all", requiresProject: true);
+        _timelineWatch.Click += async (_, _) => await RunPlatformAsync("timeline.watch_full", requiresProject: true);
         _timelineLive.Click += async (_, _) => await RunLiveTimelinePreviewAsync();
-        _timelineBrowserReview.Click += async (_, _) => await RunPlatformAsync("timeline.browser_review", requireProject: true, rememberForegroundOperation: true);
+        _timelineBrowserReview.Click += async (_, _) => await RunPlatformAsync("timeline.browser_review", requiresProject: true, showResult: true);
         _timelineAudio.Click += async (_, _) => await OpenProjectAudioAsync();
-        _timelineNarration.Click += async (_, _) => await RunPlatformAsync("workflow.edit_narration", requireProject: true);
+        _timelineNarration.Click += async (_, _) => await RunPlatformAsync("workflow.edit_narration", requiresProject: true);
         _sources.SelectionChanged += (_, _) => RefreshActionAvailability();
         _timeline.SelectionChanged += (_, _) => RefreshActionAvailability();
         // Each realised row binds its background to the item's RowBackground, so per-row highlight
@@ -145,8 +145,8 @@ public sealed partial class MainWindow
         menu.Items.Add(Menu("Add / Create Source",
             Item("Add Source from URL…", () => AddSourceAsync(false)),
             Item("Add Local Video / Image…", () => AddSourceAsync(true)),
-            Item("Webpage Images / Art Montage…", () => RunPlatformAsync("sources.webpage_montage", requireProject: true)),
-            Item("Capture Screen / Window / Region…", () => RunPlatformAsync("sources.capture", requireProject: true))));
+            Item("Webpage Images / Art Montage…", () => RunPlatformAsync("sources.webpage_montage", requiresProject: true)),
+            Item("Capture Screen / Window / Region…", () => RunPlatformAsync("sources.capture", requiresProject: true))));
         menu.Items.Add(Menu("Selected Source",
             Item("Edit / Replace Source…", EditSelectedSourceAsync),
             Item("Build Montage from Selected Webpage URL…", () => RunSelectedPlatformAsync("sources.webpage_montage_selected", true)),
@@ -161,14 +161,14 @@ public sealed partial class MainWindow
             Item("Remove from Project (Keep Media File)", () => RemoveSelectedSourcesAsync(false)),
             Item("Remove from Project + Delete Media File…", () => RemoveSelectedSourcesAsync(true))));
         menu.Items.Add(Menu("Project Actions",
-            Item("Scout Sources for Analysis", () => RunPlatformAsync("sources.scout_analysis", requireProject: true, rememberForegroundOperation: true)),
+            Item("Scout Sources for Analysis", () => RunPlatformAsync("sources.scout_analysis", requiresProject: true, showResult: true)),
             Item("Create Scene Analysis for Timeline Sources…", CreateSceneAnalysisForTimelineAsync),
             Item("Create Scene Analysis for All Registered Sources…", CreateSceneAnalysisForAllRegisteredAsync),
             Item("Download Required Footage…", DownloadRequiredFootageAsync),
-            Item("Download Full Sources", () => RunPlatformAsync("sources.download_all", requireProject: true)),
-            Item("Check Source Availability…", () => RunPlatformAsync("sources.check_availability", requireProject: true)),
-            Item("Preflight (Technical)", () => RunPlatformAsync("workflow.preflight", requireProject: true, rememberForegroundOperation: true)),
-            Item("Build Preview", () => RunPlatformAsync("build.preview", requireProject: true))));
+            Item("Download Full Sources", () => RunPlatformAsync("sources.download_all", requiresProject: true)),
+            Item("Check Source Availability…", () => RunPlatformAsync("sources.check_availability", requiresProject: true)),
+            Item("Preflight (Technical)", () => RunPlatformAsync("workflow.preflight", requiresProject: true, showResult: true)),
+            Item("Build Preview", () => RunPlatformAsync("build.preview", requiresProject: true))));
         return menu;
     }
 
@@ -176,9 +176,9 @@ public sealed partial class MainWindow
     {
         var menu = new ContextMenu();
         menu.Items.Add(Menu("Preview / Watch",
-            Item("Watch Full Video / Follow Timeline", () => RunPlatformAsync("timeline.watch_full", requireProject: true)),
+            Item("Watch Full Video / Follow Timeline", () => RunPlatformAsync("timeline.watch_full", requiresProject: true)),
             Item("Live Cut Preview (No Render)", RunLiveTimelinePreviewAsync),
-            Item("Open Browser Review", () => RunPlatformAsync("timeline.browser_review", requireProject: true, rememberForegroundOperation: true)),
+            Item("Open Browser Review", () => RunPlatformAsync("timeline.browser_review", requiresProject: true, showResult: true)),
             Item("Watch Source from This Time", () => RunSelectedPlatformAsync("timeline.watch_source", false))));
         menu.Items.Add(Menu("Source / Asset",
             Item("Edit Source / Asset…", EditSelectedTimelineSourceOrAssetAsync),
@@ -202,7 +202,7 @@ public sealed partial class MainWindow
         menu.Items.Add(Menu("Quality",
             Item("AI Upscale Selected Clip(s)…", AiUpscaleSelectedTimelineClipsAsync),
             Item("AI Rescue Selected Below-Minimum / Review Clip(s)…", () => AiUpscaleSelectedQualityReviewClipsAsync()),
-            Item("Regenerate Selected AI-Upgraded Clip(s)…", () => AiUpscaleSelectedQualityReviewClipsAsync(forceRegenerate: true)),
+            Item("Regenerate Selected AI-Upgraded Clip(s)…", () => AiUpscaleSelectedQualityReviewClipsAsync(regenerateAi: true)),
             Item("Use Existing AI-Upgraded Version(s)…", UseExistingQualityAiForSelectedAsync),
             Item("Use Existing AI-Upgraded Versions for All Review Clips…", UseExistingQualityAiForAllAsync),
             Sep(),
@@ -220,12 +220,12 @@ public sealed partial class MainWindow
                 Item("Ducked", () => SetTimelineMusicModeAsync("duck")),
                 Item("Muted", () => SetTimelineMusicModeAsync("mute"))),
             Item("Add BGM Section for Selected Range…", AddBgmSectionAsync),
-            Item("Manage BGM Sections…", () => RunPlatformAsync("timeline.music_sections", requireProject: true)),
+            Item("Manage BGM Sections…", () => RunPlatformAsync("timeline.music_sections", requiresProject: true)),
             Item("Project Audio & Subtitles…", OpenProjectAudioAsync)));
         menu.Items.Add(Menu("Project",
-            Item("Preflight (Technical)", () => RunPlatformAsync("workflow.preflight", requireProject: true, rememberForegroundOperation: true)),
+            Item("Preflight (Technical)", () => RunPlatformAsync("workflow.preflight", requiresProject: true, showResult: true)),
             Item("Strict Visual QA / Visual Contracts…", ToggleStrictVisualQaAsync),
-            Item("Build Preview", () => RunPlatformAsync("build.preview", requireProject: true))));
+            Item("Build Preview", () => RunPlatformAsync("build.preview", requiresProject: true))));
         return menu;
     }
 

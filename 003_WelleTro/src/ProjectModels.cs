@@ -10,8 +10,8 @@ public sealed class FcSourceAlternative
     [JsonPropertyName("rank")] public int Rank { get; set; }
     [JsonPropertyName("source_id")] public string SourceId { get; set; } = "";
     [JsonPropertyName("source_start")] public double SourceStart { get; set; }
-    [JsonPropertyName("duration")] public double Duration { get; set; }
-    [JsonPropertyName("speed")] public double Speed { get; set; } = 1.0;
+    [JsonPropertyName("duration")] public double? Duration { get; set; }
+    [JsonPropertyName("speed")] public double? Speed { get; set; }
     [JsonPropertyName("label")] public string? Label { get; set; }
     [JsonPropertyName("reason")] public string? Reason { get; set; }
     [JsonPropertyName("score")] public double? Score { get; set; }
