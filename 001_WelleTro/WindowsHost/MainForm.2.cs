@@ -36,10 +36,10 @@ public sealed partial class MainForm : ProfessionalForm
         _audioMix.Click += async (_, _) => await OpenAudioMixerAsync();
         _preview.Click += async (_, _) => await RunTaskAsync(ct => BuildAsync(BuildQuality.Preview, ct), "Building preview…");
         _portraitPreview.Click += async (_, _) => await RunTaskAsync(ct => BuildAsync(BuildQuality.PortraitPreview, ct), "Building portrait preview…");
-        _fullHd.Click += async (_, _) => await RunTaskAsync(ct => BuildAsync(BuildQuality.FullHd, ct), "Building 1080p…");
-        _shortsFullHd.Click += async (_, _) => await RunTaskAsync(ct => BuildAsync(BuildQuality.ShortsFullHd, ct), "Building Short 1080×1920…");
+        _fullHd.Click += async (_, _) => await RunTaskAsync(ct => BuildAsync(BuildQuality.FullHD, ct), "Building 1080p…");
+        _shortsFullHd.Click += async (_, _) => await RunTaskAsync(ct => BuildAsync(BuildQuality.ShortsFullHD, ct), "Building Short 1080×1920…");
         _createShorts.Click += (_, _) => OpenShortsCreator();
-        _fourK.Click += async (_, _) => await RunTaskAsync(ct => BuildAsync(BuildQuality.FourK, ct), "Building 4K…");
+        _fourK.Click += async (_, _) => await RunTaskAsync(ct => BuildAsync(BuildQuality.UltraHD, ct), "Building 4K…");
         _fourKAi.Click += (_, _) => StartAi4KBuild();
         _aiUpscaleVideos.Click += (_, _) => OpenAiVideoUpscaler();
         _revision.Click += (_, _) => ApplyRevision();

@@ -463,7 +463,7 @@ private static string BuildSourceAvailabilitySummary(IReadOnlyList<SourceAvailab
         _projectAiBuildActive = true;
         try
         {
-            await BuildAsync(BuildQuality.Ultra, ct, profile).ConfigureAwait(true);
+            await BuildAsync(BuildQuality.UltraHDAI, ct, profile).ConfigureAwait(true);
             AiUpscaleJobStore.Complete(job);
         }
         catch (OperationCanceledException)
@@ -499,7 +499,7 @@ private static string BuildSourceAvailabilitySummary(IReadOnlyList<SourceAvailab
             var project = document.RenderProject!;
             // A non-positive project frame rate falls back to 30 so the settings name, and
             // therefore both directory paths, match what the Ultra build computes.
-            var settings = BuildSettings.For(BuildQuality.Ultra, project.Fps <= 0 ? 30 : project.Fps, profile);
+            var settings = BuildSettings.For(BuildQuality.UltraHDAI, project.Fps <= 0 ? 30 : project.Fps, profile);
             var ultraRoot = Path.Combine(workspace.WorkDir, settings.Name);
             // The per-quality work directory is always wiped, even on resume, so Ultra
             // intermediates are rebuilt from scratch; only the cache directory below survives a
@@ -541,7 +541,7 @@ private static string BuildSourceAvailabilitySummary(IReadOnlyList<SourceAvailab
             Log("Forgot saved AI upscale job: " + name);
             return;
         }
-        var mode = prompt.Choice == AiUpscaleResumePromptChoice.Resume ? AiUpscaleResumeMode.Resume : AiUpscaleResumeMode.Restart;
+        var mode = prompt.Choice == AiUpscaleResumePromptChoice.Continue ? AiUpscaleResumeMode.Resume : AiUpscaleResumeMode.Restart;
 
         if (job.IsStandalone)
         {

@@ -25,11 +25,11 @@ public sealed partial class MainForm
         string buildLabel = quality switch
         {
             BuildQuality.Preview => isShorts ? "Building portrait preview…" : "Building preview…",
-            BuildQuality.ShortsPreview => "Building portrait preview…",
-            BuildQuality.FullHd => isShorts ? "Building Short 1080×1920…" : "Building 1080p…",
-            BuildQuality.ShortsFullHd => "Building Short 1080×1920…",
-            BuildQuality.FourK => "Building 4K…",
-            BuildQuality.FourKAi => "Building AI 4K…",
+            BuildQuality.PortraitPreview => "Building portrait preview…",
+            BuildQuality.FullHD => isShorts ? "Building Short 1080×1920…" : "Building 1080p…",
+            BuildQuality.ShortsFullHD => "Building Short 1080×1920…",
+            BuildQuality.UltraHD => "Building 4K…",
+            BuildQuality.UltraHDAI => "Building AI 4K…",
             _ => "Building…"
         };
         _mainBuildProgress.Value = 0;

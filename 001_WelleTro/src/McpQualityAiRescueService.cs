@@ -109,10 +109,10 @@ public sealed class McpQualityAiRescueService
             // output.
             string output = Path.Combine(directory, Path.GetFileNameWithoutExtension(item.File) + ".quality_ai.mp4");
             // Doubling is used when it reaches the floor. For example, 300p needing 720p gives
-            // 600p, which is short, so the source is quadrupled.
+            // 600p, which is short, so the 2160p target is used.
             var target = item.State.Height * 2 < item.RequiredHeight
-                ? AiVideoUpscaleTarget.Quadruple
-                : AiVideoUpscaleTarget.Double;
+                ? AiVideoUpscaleTarget.UltraHd2160
+                : AiVideoUpscaleTarget.DoubleSize;
             progress?.Invoke(index + 1, pending.Count, item.Source.Id, (double)index / pending.Count);
             // The index is copied so the progress callback reports this item even if it fires
             // late.

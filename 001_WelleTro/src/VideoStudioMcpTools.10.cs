@@ -377,7 +377,7 @@ public static partial class VideoStudioMcpTools
                 // unchanged project file is not rewritten on every build.
                 if (strictQa.RefreshStrictContracts(project) > 0)
                     FcJson.Save(projectPath, project);
-                if (quality is BuildQuality.Preview or BuildQuality.AiPreview)
+                if (quality is BuildQuality.Preview or BuildQuality.PortraitPreview)
                 {
                     // Preview builds repair before rendering when any non-B-roll timeline entry
                     // still lacks proof. For evidence entries that means an unverified action
@@ -449,7 +449,7 @@ public static partial class VideoStudioMcpTools
             // Rendered-pixel verification runs only for preview qualities and only when strict QA
             // was set up above. Final builds have already been gated by the blocker check before
             // rendering.
-            if (strictQa != null && quality is BuildQuality.Preview or BuildQuality.AiPreview)
+            if (strictQa != null && quality is BuildQuality.Preview or BuildQuality.PortraitPreview)
             {
                 var qaResult = await strictQa.VerifyRenderedAsync(project, output, ct).ConfigureAwait(false);
                 // The cap of 2 bounds the worst case at three renders and three verifications per
@@ -492,9 +492,9 @@ public static partial class VideoStudioMcpTools
             var kindLabel = quality switch
             {
                 BuildQuality.Preview => "Preview file",
-                BuildQuality.Build1080p => "1080p build",
-                BuildQuality.Build4K => "4K build",
-                BuildQuality.AiBuild4K => "AI 4K build",
+                BuildQuality.FullHD => "1080p build",
+                BuildQuality.UltraHD => "4K build",
+                BuildQuality.UltraHDAI => "AI 4K build",
                 _ => "Build output"
             };
             McpActivityRelay.Publish($"[ChatGPT] {kindLabel}: {output}", "mcp.activity", projectPath);

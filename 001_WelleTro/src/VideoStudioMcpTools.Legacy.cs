@@ -40,7 +40,7 @@ public static partial class VideoStudioMcpTools
         FcProjectState state = ws.LoadState();
         ToolLocator tools = new();
         // Preflight runs without studio animation, so the gate checks the plain render path only.
-        IReadOnlyList<string> technical = new RendererService(ws, tools, McpBridgeRuntime.Log).Preflight(project, state, studioAnimation: false);
+        IReadOnlyList<string> technical = new RendererService(ws, tools, McpBridgeRuntime.Log).Preflight(project, state, exactQualityRequested: false);
         // Only preflight lines starting with "ERROR:", in any case, count as technical errors.
         // Every line, warnings included, is still copied into the issues list.
         int technicalErrors = technical.Count(x => x.StartsWith("ERROR:", StringComparison.OrdinalIgnoreCase));

@@ -57,7 +57,7 @@ public static partial class VideoStudioMcpTools
     [McpServerTool(Name = "start_build_1080p", ReadOnly = false, Destructive = false, Idempotent = false,
         OpenWorld = false, UseStructuredContent = true), Description(
         "Starts the final 1080p local render of the current render-ready project. Technical Preflight is mandatory. Normal projects keep the fast non-blocking editorial workflow; projects that explicitly enable Strict Visual QA also require current strict visual proof before final rendering. Returns a job_id; poll get_job_status.")]
-    public static BridgeJobSnapshot StartBuild1080p() => StartBuild(BuildQuality.Final1080p, AiUpscaleProfile.General);
+    public static BridgeJobSnapshot StartBuild1080p() => StartBuild(BuildQuality.FullHD, AiUpscaleProfile.General);
 
     [McpServerTool(Name = "start_create_shorts_from_project", ReadOnly = false, Destructive = false, Idempotent = false,
         OpenWorld = false, UseStructuredContent = true), Description(
@@ -135,7 +135,7 @@ public static partial class VideoStudioMcpTools
                         BridgeJobManager.ReportProgress("Create Shorts", $"Short {i + 1}/{created.Count}: {item.Title} • {p.Stage}", fraction, item: i, total: created.Count);
                     });
                     output = await new RendererService(childWorkspace, new ToolLocator(), McpBridgeRuntime.Log)
-                        .BuildAsync(child.RenderProject, childWorkspace.LoadState(), BuildQuality.Portrait1080p, ct, progress: childProgress).ConfigureAwait(false);
+                        .BuildAsync(child.RenderProject, childWorkspace.LoadState(), BuildQuality.ShortsFullHD, ct, progress: childProgress).ConfigureAwait(false);
                 }
                 outputs.Add(new { item.Title, item.ProjectFile, item.StartSeconds, item.EndSeconds, duration_seconds = item.EndSeconds - item.StartSeconds, build = output });
             }
@@ -148,7 +148,7 @@ public static partial class VideoStudioMcpTools
     [McpServerTool(Name = "start_build_4k", ReadOnly = false, Destructive = false, Idempotent = false,
         OpenWorld = false, UseStructuredContent = true), Description(
         "Starts the final 4K local render of the current render-ready project. Technical Preflight is mandatory; editorial review never blocks rendering. Returns a job_id; poll get_job_status.")]
-    public static BridgeJobSnapshot StartBuild4K() => StartBuild(BuildQuality.Final4K, AiUpscaleProfile.General);
+    public static BridgeJobSnapshot StartBuild4K() => StartBuild(BuildQuality.UltraHD, AiUpscaleProfile.General);
 
     [McpServerTool(Name = "start_build_4k_ai", ReadOnly = false, Destructive = false, Idempotent = false,
         OpenWorld = false, UseStructuredContent = true), Description(
@@ -167,7 +167,7 @@ public static partial class VideoStudioMcpTools
             "best" or "general" or "best quality" => AiUpscaleProfile.General,
             _ => throw new InvalidOperationException("profile must be 'game'/'game_fidelity', 'general'/'best', or '2d'/'anime'.")
         };
-        return StartBuild(BuildQuality.Final4KAiUpscaled, parsed);
+        return StartBuild(BuildQuality.UltraHDAI, parsed);
     }
 
     [McpServerTool(Name = "start_review_session", ReadOnly = false, Destructive = false, Idempotent = false,

@@ -298,9 +298,9 @@ internal sealed class WindowsPlatformServices : IPlatformServices
                 case "workflow.scene_analysis": return await SceneAnalysisAsync(request, ct);
                 case "build.preview": return await BuildAsync(request.ProjectPath, BuildQuality.Preview, ct);
                 case "build.portrait_preview": return await BuildAsync(request.ProjectPath, BuildQuality.PortraitPreview, ct);
-                case "build.1080p": return await BuildAsync(request.ProjectPath, BuildQuality.Final1080p, ct);
-                case "build.shorts_1080p": return await BuildAsync(request.ProjectPath, BuildQuality.Shorts1080p, ct);
-                case "build.4k": return await BuildAsync(request.ProjectPath, BuildQuality.Final4K, ct);
+                case "build.1080p": return await BuildAsync(request.ProjectPath, BuildQuality.FullHD, ct);
+                case "build.shorts_1080p": return await BuildAsync(request.ProjectPath, BuildQuality.ShortsFullHD, ct);
+                case "build.4k": return await BuildAsync(request.ProjectPath, BuildQuality.UltraHD, ct);
                 case "build.ai4k": return await BuildAi4KDirectAsync(request, ct);
                 case "build.watch_latest": return WatchLatestBuild(request.ProjectPath);
                 case "timeline.browser_review": return await OpenBrowserReviewAsync(request.ProjectPath, ct);
@@ -862,10 +862,10 @@ internal sealed class WindowsPlatformServices : IPlatformServices
                     item.Source.AllowBelowMinimum = false;
                     continue;
                 }
-                // If doubling the current height reaches the requirement, the Preserve target is
-                // used; otherwise Target1080p. Example: 540p with 1080 required gives 1080 ≥ 1080,
-                // so Preserve; 480p gives 960 < 1080, so Target1080p.
-                var target = item.State.Height * 2 >= item.Required ? AiVideoUpscaleTarget.Preserve : AiVideoUpscaleTarget.Target1080p;
+                // If doubling the current height reaches the requirement, the DoubleSize target is
+                // used; otherwise UltraHd2160. Example: 540p with 1080 required gives 1080 ≥ 1080,
+                // so DoubleSize; 480p gives 960 < 1080, so UltraHd2160.
+                var target = item.State.Height * 2 >= item.Required ? AiVideoUpscaleTarget.DoubleSize : AiVideoUpscaleTarget.UltraHd2160;
                 var dir = Path.GetDirectoryName(item.Local)!;
                 var output = Path.Combine(dir, Path.GetFileNameWithoutExtension(item.Local) + ".quality_ai.mp4");
                 AiUpscaleOutputRecipeStore.DeleteMarker(output);
@@ -916,7 +916,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
                 });
                 var upscaler = new AiVideoUpscaleService(_tools, EmitLog);
                 await upscaler.UpscaleAsync(item.Local, output, aiProfile, target, ct, aiProgress,
-                    AiUpscaleResumeMode.CleanRestart, item.Required).ConfigureAwait(false);
+                    AiUpscaleResumeMode.Restart, item.Required).ConfigureAwait(false);
                 itemClock.Stop();
                 completedAiMediaSeconds += localWeight;
                 completedAiWallSeconds += itemClock.Elapsed.TotalSeconds;
@@ -1099,11 +1099,11 @@ internal sealed class WindowsPlatformServices : IPlatformServices
             var tempProbe = await probe.ProbeAsync(tempInput, ct).ConfigureAwait(false);
             var minHeight = Math.Max(source.MinHeight, project.QualityRules.MinimumSourceHeight);
             // The target height is at least 1080, at least the project or source minimum, and
-            // never below the clip's own height. The Preserve/Target1080p rule is then the same
+            // never below the clip's own height. The DoubleSize/UltraHd2160 rule is then the same
             // doubling test as for quality review.
             var targetHeight = Math.Max(tempProbe.Height, Math.Max(1080, minHeight));
             var target = tempProbe.Height * 2 >= targetHeight
-                ? AiVideoUpscaleTarget.Preserve : AiVideoUpscaleTarget.Target1080p;
+                ? AiVideoUpscaleTarget.DoubleSize : AiVideoUpscaleTarget.UltraHd2160;
             // localSettled fixes the settled weight at this clip's start. Progress callbacks that
             // arrive after the loop moves on then still place this clip correctly.
             double localWeight = Math.Max(0.25, item.Duration), localSettled = settledWeight;
@@ -1117,7 +1117,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
                 Progress("AI selected clip upscale", item.Id + " • " + p.Stage, overallFraction, timer.Elapsed, eta);
             });
             await upscaler.UpscaleAsync(tempInput, output, aiProfile, target, ct, aiProgress,
-                AiUpscaleResumeMode.CleanRestart, targetHeight).ConfigureAwait(false);
+                AiUpscaleResumeMode.Restart, targetHeight).ConfigureAwait(false);
             var aiInfo = await probe.ProbeAsync(output, ct).ConfigureAwait(false);
             // A zero width or a height below the target fails the whole run. No backup has been
             // taken and nothing has been saved at this point.
@@ -1653,13 +1653,13 @@ internal sealed class WindowsPlatformServices : IPlatformServices
             if (document.Kind == ProjectRecipeKind.RenderReady)
             {
                 var project = document.RenderProject!;
-                var settings = BuildSettings.For(BuildQuality.Ai4K, project.Fps <= 0 ? 30 : project.Fps, aiProfile);
+                var settings = BuildSettings.For(BuildQuality.UltraHDAI, project.Fps <= 0 ? 30 : project.Fps, aiProfile);
                 var proxyDir = Path.Combine(ws.WorkDir, settings.Name);
                 // The proxy folder for these settings is deleted so a direct AI 4K build does not
                 // reuse old proxies. A failure to delete is ignored.
                 try { if (Directory.Exists(proxyDir)) Directory.Delete(proxyDir, true); } catch { }
             }
-            var result = await BuildAsync(path, BuildQuality.Ai4K, ct, aiProfile).ConfigureAwait(false);
+            var result = await BuildAsync(path, BuildQuality.UltraHDAI, ct, aiProfile).ConfigureAwait(false);
             AiUpscaleJobStore.Complete(job);
             return result;
         }
