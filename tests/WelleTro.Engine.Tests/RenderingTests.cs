@@ -136,6 +136,89 @@ public class RenderingTests
         Assert.InRange((await Probe(changed.OutputFile)).DurationSeconds, 1.95, 2.1);
     }
 
+    [Fact]
+    public async Task Ai_upscale_through_the_stand_in_doubles_the_frame_and_records_its_recipe()
+    {
+        var stubs = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs)!;
+        var tools = new ToolLocator(Path.Combine(stubs, "stubs"));
+        var dir = TestEnvironment.NewFolder();
+        var input = TestEnvironment.MakeClip(Path.Combine(dir, "clip.mp4"), 1);
+        var output = Path.Combine(dir, "clip.quality_ai.mp4");
+
+        await new AiVideoUpscaleService(tools, _ => { }).UpscaleAsync(input, output, AiUpscaleProfile.AnimeSprite,
+            AiVideoUpscaleTarget.DoubleSize, CancellationToken.None, null, AiUpscaleResumeMode.Restart, 0);
+
+        var info = await Probe(output);
+        Assert.Equal((640, 480), (info.Width, info.Height));
+        Assert.True(info.HasAudio);
+        Assert.InRange(info.DurationSeconds, 0.9, 1.1);
+        Assert.True(AiUpscaleOutputRecipeStore.IsVerifiedCurrent(output));
+        File.AppendAllText(output, "changed");
+        Assert.False(AiUpscaleOutputRecipeStore.IsVerifiedCurrent(output));
+        AiUpscaleOutputRecipeStore.DeleteMarker(output);
+        Assert.False(File.Exists(AiUpscaleOutputRecipeStore.MarkerPath(output)));
+    }
+
+    [Fact]
+    public void Revision_changes_the_project_in_place_and_leaves_a_backup()
+    {
+        var (ws, project) = NewProject();
+        var original = File.ReadAllText(ws.ProjectFile);
+        var revision = Path.Combine(ws.Root, "r.ftrevision");
+        File.WriteAllText(revision, """
+            { "format_version": 1, "operations": [
+                { "segment_id": "s1", "patch": { "duration": 0.5, "overlay": { "text": "Hi" } } },
+                { "segment_id": "s1", "action": "insert", "item": { "id": "s3", "type": "black", "timeline_start": 0.5, "duration": 0.5 } },
+                { "segment_id": "s2", "action": "remove" } ],
+              "narration_operations": [ { "action": "add", "edit": { "type": "insert_pause", "start_seconds": 0.5, "duration": 2 } } ] }
+            """);
+
+        Assert.Equal(ws.ProjectFile, new RevisionService().Apply(ws.ProjectFile, revision));
+
+        var revised = ProjectDocument.Load(ws.ProjectFile).RenderProject;
+        Assert.Equal(["s1", "s3"], revised.Timeline.Select(x => x.Id));
+        Assert.Equal((0.5, "Hi"), (revised.Timeline[0].Duration, revised.Timeline[0].Overlay!.Text));
+        Assert.Equal(2.5, revised.Timeline[1].TimelineStart);
+        Assert.Equal(2, Assert.Single(revised.NarrationEdits).TimelineDeltaSeconds);
+        var backup = Assert.Single(Directory.GetFiles(ws.BackupsDir, "Film_BEFORE_REVISION_*.ftproject"));
+        Assert.Equal(original, File.ReadAllText(backup));
+
+        File.WriteAllText(revision, """{ "operations": [ { "segment_id": "nope", "patch": { "duration": 1 } } ] }""");
+        var before = File.ReadAllText(ws.ProjectFile);
+        Assert.Throws<KeyNotFoundException>(() => new RevisionService().Apply(ws.ProjectFile, revision));
+        Assert.Equal(before, File.ReadAllText(ws.ProjectFile));
+    }
+
+    [Fact]
+    public async Task Shorts_ranges_give_portrait_child_projects_with_their_range_of_timeline_narration_and_subtitles()
+    {
+        var (ws, project) = NewProject();
+        Directory.CreateDirectory(ws.AssetsDir);
+        TestEnvironment.MakeClip(Path.Combine(ws.AssetsDir, "voice.mp4"), 2.5);
+        File.WriteAllText(Path.Combine(ws.AssetsDir, "voice.srt"), "1\n00:00:00,200 --> 00:00:00,900\nOne\n\n2\n00:00:01,300 --> 00:00:02,000\nTwo\n");
+        project.Narration = "Assets/voice.mp4";
+        project.Subtitles = "Assets/voice.srt";
+
+        var shorts = await new ShortsProjectService(ws, Tools, _ => { }).CreateAsync(project,
+            [new ShortProjectRange("First", 0.5, 1.5), new ShortProjectRange("Second", 1.2, 9)], CancellationToken.None);
+
+        Assert.Equal([(0.5, 1.5), (1.2, 2.5)], shorts.Select(x => (x.StartSeconds, x.EndSeconds)));
+        var first = ProjectDocument.Load(shorts[0].ProjectFile).RenderProject;
+        Assert.Equal("shorts", first.OutputLayout);
+        Assert.Equal([(0.0, 0.5, 1.0, "s1"), (0.5, 0.5, 0.0, "s2")], first.Timeline.Select(x => (x.TimelineStart, x.Duration, x.SourceStart, x.Id)));
+        var second = ProjectDocument.Load(shorts[1].ProjectFile).RenderProject;
+        Assert.Equal(1.3, second.Timeline.Sum(x => x.Duration), 3);
+        var childWs = new Workspace(shorts[1].ProjectFile);
+        Assert.Contains("00:00:00,100 --> 00:00:00,800", File.ReadAllText(childWs.Resolve(second.Subtitles!)));
+        Assert.InRange((await Probe(childWs.Resolve(second.Narration!))).DurationSeconds, 1.25, 1.35);
+
+        var output = await Renderer(childWs).BuildAsync(second, childWs.LoadState(), BuildQuality.Preview, CancellationToken.None);
+        var info = await Probe(output);
+        Assert.Equal((720, 1280), (info.Width, info.Height));
+        Assert.InRange(info.DurationSeconds, 1.25, 1.35);
+    }
+
     private sealed class SynchronousProgress<T>(Action<T> report) : IProgress<T>
     {
         public void Report(T value) => report(value);
