@@ -34,10 +34,32 @@ public sealed partial class RendererService
             g.Clear(System.Drawing.Color.Transparent);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-            DrawLegacyOverlay(g, overlay, width, height);
+            if (IsLegacyStyle(overlay.Style)) DrawLegacyOverlay(g, overlay, width, height);
+            else TextTreatmentRenderer.Draw(g, overlay.Text ?? "", overlay.Style, TreatmentOptions(overlay), width, height);
         }
         bitmap.Save(path, ImageFormat.Png);
     }
+
+    private static TextTreatmentOptions TreatmentOptions(FcOverlay o) => new(
+        PositionToPlacement(o.Position), o.PanelWidthPercent, o.PanelHeightPercent, o.TextOverhangPercent, o.Palette, o.TextColorMode,
+        o.FontFamily, o.TextSizePercent, o.PanelPrimaryColor, o.PanelSecondaryColor, o.DarkPrimaryColor, o.DarkSecondaryColor,
+        o.PrimaryTextColor, o.AccentTextColor, o.EdgeColor, o.TextOffsetXPercent, o.TextOffsetYPercent, o.PanelAngleDegrees,
+        o.PanelOpacityPercent);
+
+    /// <summary>The overlay's nine positions as the treatment's placements.</summary>
+    private static string PositionToPlacement(string? position) => (position ?? "").Trim().ToLowerInvariant() switch
+    {
+        "top_left" => "top-left",
+        "top_center" => "top",
+        "top_right" => "top-right",
+        "center_left" => "full-left",
+        "center" => "center",
+        "center_right" => "full-right",
+        "bottom_left" => "bottom-left",
+        "bottom_center" => "bottom",
+        "bottom_right" => "bottom-right",
+        _ => "top-left",
+    };
 
     private static bool IsLegacyStyle(string? style)
         => string.IsNullOrWhiteSpace(style) || style.Trim().Equals("legacy", StringComparison.OrdinalIgnoreCase);
@@ -49,8 +71,8 @@ public sealed partial class RendererService
     private static void DrawLegacyOverlay(Graphics g, FcOverlay overlay, int width, int height)
     {
         var scale = height / 1080f;
-        var margin = height * 0.04f;
-        using var font = new Font(FontFamilyOrDefault(overlay.FontFamily), Math.Max(6, overlay.FontSize * scale), FontStyle.Bold, GraphicsUnit.Pixel);
+        var margin = height * 20f / 360f;
+        using var font = new Font(FontFamilyOrDefault("Segoe UI"), Math.Max(6, overlay.FontSize * scale), FontStyle.Regular, GraphicsUnit.Pixel);
         var maxWidth = width * 0.8f;
         var size = g.MeasureString(overlay.Text, font, (int)maxWidth);
         var pad = font.Size * 0.35f;
@@ -63,7 +85,7 @@ public sealed partial class RendererService
             : position.StartsWith("center_", StringComparison.Ordinal) || position == "center" ? (height - boxHeight) / 2 : margin;
         if (overlay.Box)
         {
-            var alpha = (int)Math.Round(170 * Math.Clamp(overlay.PanelOpacityPercent, 0, 100) / 100.0);
+            var alpha = (int)Math.Round(160 * Math.Clamp(overlay.PanelOpacityPercent, 0, 100) / 100.0);
             using var box = new SolidBrush(System.Drawing.Color.FromArgb(alpha, 0, 0, 0));
             g.FillRectangle(box, x, y, boxWidth, boxHeight);
         }

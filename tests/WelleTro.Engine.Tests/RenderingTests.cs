@@ -97,22 +97,25 @@ public class RenderingTests
     }
 
     [Fact]
-    public async Task Overlay_and_narration_change_the_rendered_picture_and_sound()
+    public async Task Overlays_text_treatments_and_narration_change_the_rendered_picture_and_sound()
     {
         var (ws, project) = NewProject();
-        project.Timeline.RemoveAt(1);
-        project.Timeline[0].Type = "black";
+        project.Timeline[0].Type = project.Timeline[1].Type = "black";
         var renderer = Renderer(ws);
         var plain = await renderer.BuildAsync(project, ws.LoadState(), BuildQuality.Preview, CancellationToken.None);
         Assert.True(Pixel(plain, 0.5, 0.5, 0.5).R < 20);
         Assert.True(MeanVolume(plain) < -80);
 
         project.Timeline[0].Overlay = new FcOverlay { Text = "█████", Position = "center", FontSize = 200, Box = false };
+        project.Timeline[1].Overlay = new FcOverlay { Text = "BIG NEWS", Style = "bold-overhang", Position = "center_left", Palette = "gold", StartSeconds = 0.5 };
         Directory.CreateDirectory(ws.AssetsDir);
         TestEnvironment.MakeClip(Path.Combine(ws.AssetsDir, "voice.mp4"), 1);
         project.Narration = "Assets/voice.mp4";
         var dressed = await renderer.BuildAsync(project, ws.LoadState(), BuildQuality.Preview, CancellationToken.None);
         Assert.True(Pixel(dressed, 0.5, 0.5, 0.5).R > 200);
+        Assert.True(Pixel(dressed, 1.2, 0.05, 0.5).R < 20);
+        var panel = Pixel(dressed, 2.0, 0.05, 0.5);
+        Assert.True(panel.R > 200 && panel.G > 150 && panel.B < 80, panel.ToString());
         Assert.True(MeanVolume(dressed) > -40);
     }
 
