@@ -185,6 +185,14 @@ public sealed partial class RendererService
         return new TimelineReviewBuildResult(result.Output, result.Segments, result.Duration, result.Reused);
     }
 
+    /// <summary>Renders a project at its preview quality into exactly <paramref name="output"/>.</summary>
+    internal async Task<string> RenderClipAsync(FcProject project, FcProjectState state, string output, CancellationToken ct)
+    {
+        var settings = BuildSettings.For(EffectiveQuality(project, BuildQuality.Preview), project.Fps <= 0 ? 30 : project.Fps);
+        await RenderAsync(project, state, settings, output, reuseExisting: false, ct, null).ConfigureAwait(false);
+        return output;
+    }
+
     private static BuildQuality EffectiveQuality(FcProject project, BuildQuality quality)
     {
         if (!string.Equals(project.OutputLayout, "shorts", StringComparison.OrdinalIgnoreCase)) return quality;

@@ -222,6 +222,88 @@ public class RenderingTests
         Assert.InRange(info.DurationSeconds, 1.25, 1.35);
     }
 
+    [Fact]
+    public void New_project_and_the_handoff_examples_are_files_this_version_reads_and_revises()
+    {
+        var parent = TestEnvironment.NewFolder();
+        var file = NewProjectService.Create(parent, "My Film");
+        Assert.Equal(Path.Combine(parent, "My Film", "My Film.ftproject"), file);
+        Assert.Equal("My Film", ProjectDocument.Load(file).RenderProject.ProjectName);
+        Assert.True(Directory.Exists(Path.Combine(parent, "My Film", "Assets", "Narration")));
+        Assert.Throws<InvalidOperationException>(() => NewProjectService.Create(parent, "My Film"));
+
+        var zip = new HandoffExportService().Export(Path.Combine(parent, "handoff.zip"));
+        var unpacked = TestEnvironment.NewFolder();
+        System.IO.Compression.ZipFile.ExtractToDirectory(zip, unpacked);
+        Assert.Contains("revision format 1", File.ReadAllText(Path.Combine(unpacked, "README.md")));
+        var project = Path.Combine(unpacked, "example_project.ftproject");
+        new RevisionService().Apply(project, Path.Combine(unpacked, "example_revision.ftrevision"));
+        Assert.Equal(["seg_002", "seg_003"], ProjectDocument.Load(project).RenderProject.Timeline.Select(x => x.Id));
+    }
+
+    [Fact]
+    public async Task Publishing_pack_round_trips_and_renders_thumbnails_from_the_latest_render()
+    {
+        var (ws, project) = NewProject();
+        project.Sources[0].Url = "https://example.com/a";
+        project.Sources[0].Title = "Clip A";
+        FcJson.Save(ws.ProjectFile, project);
+        var service = new YouTubePublishingService(ws, Tools, _ => { });
+        Assert.Throws<InvalidOperationException>(() => YouTubePublishingService.ParsePackageJson("""{ "format_version": 1, "titles": [] }"""));
+        var package = YouTubePublishingService.ParsePackageJson("""
+            { "format_version": 1, "titles": [ { "label": "A", "text": "Title" } ], "descriptions": [ { "text": "Desc" } ],
+              "thumbnails": [ { "label": "A", "frame_timestamps_seconds": [0.5, 1.5], "headline": "WOW", "layout": "text-right" } ] }
+            """);
+        Assert.Equal(service.PackagePath, service.Save(package));
+        await Assert.ThrowsAsync<FileNotFoundException>(() => service.RenderThumbnailsAsync(package, CancellationToken.None));
+
+        var video = await Renderer(ws).BuildAsync(project, ws.LoadState(), BuildQuality.Preview, CancellationToken.None);
+        var context = service.GetContext();
+        Assert.Equal((video, service.PackagePath), (context.LatestOutputVideo, context.ExistingPublishPackage));
+        Assert.Equal("Sources:\n• Clip A — https://example.com/a", context.SourceBlock.Replace("\r", ""));
+        var thumbnails = await service.RenderThumbnailsAsync(package, CancellationToken.None);
+        Assert.Equal(["Film_thumbnail_A_1.png", "Film_thumbnail_A_2.png"], thumbnails.Select(Path.GetFileName));
+        using var image = new Bitmap(thumbnails[0]);
+        Assert.Equal((1280, 720), (image.Width, image.Height));
+    }
+
+    [Fact]
+    public async Task Join_copies_matching_videos_with_their_subtitles_and_normalizes_mismatched_ones()
+    {
+        var dir = TestEnvironment.NewFolder();
+        var a = TestEnvironment.MakeClip(Path.Combine(dir, "a.mp4"), 1);
+        var b = TestEnvironment.MakeClip(Path.Combine(dir, "b.mp4"), 1.5);
+        var small = TestEnvironment.MakeClip(Path.Combine(dir, "small.mp4"), 1, 160, 120);
+        File.WriteAllText(Path.Combine(dir, "b.srt"), "1\n00:00:00,500 --> 00:00:01,000\nHello\n");
+        var join = new LosslessJoinService(Tools, _ => { });
+        var files = new[] { await join.InspectAsync(a, default), await join.InspectAsync(b, default) };
+
+        var output = await join.JoinAsync(files, Path.Combine(dir, "joined.mp4"), default);
+        Assert.InRange((await Probe(output)).DurationSeconds, 2.4, 2.6);
+        Assert.Contains("00:00:01,500 --> 00:00:02,000", File.ReadAllText(Path.Combine(dir, "joined.srt")));
+
+        var mixed = new[] { files[0], await join.InspectAsync(small, default) };
+        var check = LosslessJoinService.CheckCompatibility(mixed);
+        Assert.False(check.IsCompatible);
+        Assert.Contains(check.Issues, x => x.Contains("video width 160 differs from 320"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => join.JoinAsync(mixed, Path.Combine(dir, "bad.mp4"), default));
+        var normalized = await join.NormalizeAndJoinAsync(mixed, new JoinNormalizeTarget { Width = 320, Height = 240, FramesPerSecond = 25, AudioSampleRate = 48000, AudioChannels = 2 },
+            Path.Combine(dir, "normalized.mp4"), default);
+        var info = await Probe(normalized.OutputPath);
+        Assert.Equal((320, 240), (info.Width, info.Height));
+        Assert.InRange(info.DurationSeconds, 1.9, 2.1);
+    }
+
+    [Fact]
+    public async Task Review_candidate_clip_renders_the_source_range_in_the_project_frame_with_a_proof()
+    {
+        var (ws, project) = NewProject();
+        var clip = await ReviewClipRenderService.RenderCandidateClipAsync(ws, project, "a", 0.5, 1, Path.Combine(ws.Root, "cand.mp4"), default);
+        Assert.StartsWith("1280x720 25fps 1.0", ReviewClipRenderService.DescribeRenderProof(clip));
+        Assert.EndsWith("+ audio", ReviewClipRenderService.DescribeRenderProof(clip));
+        Assert.Equal("", ReviewClipRenderService.DescribeRenderProof(Path.Combine(ws.Root, "missing.mp4")));
+    }
+
     private sealed class SynchronousProgress<T>(Action<T> report) : IProgress<T>
     {
         public void Report(T value) => report(value);
