@@ -299,7 +299,8 @@ public sealed class DownloadService
                 shouldSkip,
                 canRetryLater,
                 false,
-                authenticated));
+                authenticated,
+                first.Output));
             problems++;
             Report(source, shouldSkip ? $"Unavailable — {failure.Kind}" : $"Check warning — {failure.Kind}", i + 1);
 
@@ -666,7 +667,7 @@ public sealed class DownloadService
                 // The web_safari retry runs at most once and only for YouTube URLs. Any failure
                 // that remains then goes through the normal classification and cookie path below.
                 if (result.ExitCode != 0 &&
-                    IsYouTubeSource(source.Url) &&
+                    source.IsYouTube &&
                     LooksLikeYouTubeDeliveryRestriction(result.Output))
                 {
                     _log($"Normal YouTube download could not obtain a usable media URL for '{source.Id}'. Retrying with yt-dlp's web_safari HLS compatibility client…");
@@ -940,14 +941,6 @@ public sealed class DownloadService
             "requested format not available",
             "no video formats found",
             "format selection failed");
-    }
-
-    private static bool IsYouTubeSource(string? url)
-    {
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
-            return false;
-        var host = uri.Host.TrimStart('.').ToLowerInvariant();
-        return host == "youtu.be" || host == "youtube.com" || host.EndsWith(".youtube.com", StringComparison.Ordinal);
     }
 
     private static YtDlpFailure ClassifyYtDlpFailure(string? output)

@@ -245,7 +245,7 @@ public sealed class ScreenCaptureRecorder : IAsyncDisposable
             var probe = await runner.RunWithResultAsync(ffmpeg, new[] {
                 "-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "color=c=black:s=64x64:r=1:d=0.1",
                 "-frames:v", "1", "-c:v", "h264_nvenc", "-f", "null", "-"
-            }, ct, showCommand: true, showOutput: true);
+            }, ct, showCommand: true, streamOutput: true);
             if (probe.ExitCode == 0) { _nvencUsable = true; return true; }
 
             // The two driver messages only choose a more specific warning; every failed probe

@@ -41,7 +41,8 @@ public sealed record SourceAvailabilityResult(
     bool ConfirmedUnavailable,
     bool ShouldSkipDownload,
     bool AlreadyLocal = false,
-    bool Authenticated = false);
+    bool Authenticated = false,
+    string? RawError = null);
 
 public sealed record SourceDownloadFailure(
     string SourceId,

@@ -262,6 +262,12 @@ public sealed class FcSource
     /// </summary>
     [JsonPropertyName("local_time_origin")]
     public double LocalTimeOrigin { get; set; }
+
+    [JsonIgnore]
+    public bool IsYouTube =>
+        Uri.TryCreate(Url, UriKind.Absolute, out var uri) &&
+        uri.Host.TrimStart('.').ToLowerInvariant() is var host &&
+        (host == "youtu.be" || host == "youtube.com" || host.EndsWith(".youtube.com", StringComparison.Ordinal));
 }
 
 public sealed class FcTimelineItem
