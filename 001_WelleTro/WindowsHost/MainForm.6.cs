@@ -170,7 +170,7 @@ public sealed partial class MainForm : ProfessionalForm
     private async Task SetupToolsAsync(CancellationToken ct)
     {
         var deps = new DependencyManager(Log);
-        await deps.InstallOrUpdateAsync(AppContext.BaseDirectory, ct);
+        await deps.InstallOrUpdateAsync(AppContext.BaseDirectory, new DependencyInstallSelection(YtDlp: true, Deno: true, FFmpeg: true, AITools: false), ct);
         RefreshToolStatus();
         _status.Text = "Tools are ready.";
     }

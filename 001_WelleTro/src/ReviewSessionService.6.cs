@@ -170,7 +170,7 @@ public static partial class ReviewSessionService
                     var downloadResult = await downloadService.DownloadAsync(
                         project,
                         ct,
-                        selectedTimelineIds: [candidate.SourceId],
+                        onlySourceIds: [candidate.SourceId],
                         qualityFallback: RequiredFootageQualityFallbackMode.None).ConfigureAwait(false);
                     // Success requires the downloader to have rewritten the temporary item's
                     // SourceId; an ID still equal to the candidate's counts as a failed
@@ -270,7 +270,7 @@ public static partial class ReviewSessionService
                 var downloadResult = await changedEditorDownloadService.DownloadAsync(
                     project,
                     ct,
-                    selectedTimelineIds: [candidate.SourceId],
+                    onlySourceIds: [candidate.SourceId],
                     qualityFallback: RequiredFootageQualityFallbackMode.None).ConfigureAwait(false);
                 // The item was pointed at the candidate source above, so an unchanged SourceId
                 // here means the downloader did not swap in a downloaded source; that is treated

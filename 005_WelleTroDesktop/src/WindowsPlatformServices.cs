@@ -634,14 +634,14 @@ internal sealed class WindowsPlatformServices : IPlatformServices
     {
         if (request.Arguments is null ||
             !request.Arguments.TryGetValue("qualityFallback", out var raw))
-            return RequiredFootageQualityFallbackMode.AutomaticSearch;
-        // Any missing or unknown value falls back to AutomaticSearch.
+            return RequiredFootageQualityFallbackMode.None;
+        // Any missing or unknown value falls back to None.
         return raw?.Trim().ToLowerInvariant() switch
         {
             "ai_upscale" => RequiredFootageQualityFallbackMode.AiUpscale,
             "review_later" => RequiredFootageQualityFallbackMode.ReviewLater,
             "allow_below_minimum" => RequiredFootageQualityFallbackMode.AllowBelowMinimum,
-            _ => RequiredFootageQualityFallbackMode.AutomaticSearch
+            _ => RequiredFootageQualityFallbackMode.None
         };
     }
 
