@@ -284,7 +284,7 @@ public static class PronunciationAudioAnalysisService
         var read = 0;
         while (read < interleaved.Length)
         {
-            var count = reader.Read(interleaved, read, interleaved.Length - read);
+            var count = reader.Read(interleaved.AsSpan(read, interleaved.Length - read));
             if (count <= 0) break;
             read += count;
         }

@@ -239,7 +239,7 @@ public sealed class QwenRuntimeService : IDisposable
             CurrentChunkTextUnits: 0,
             GeneratedFresh: false,
             Stage: stage,
-            Preparation: preparation));
+            IsPreparation: preparation));
     }
 
     private async Task<string> ResolveBestPythonPathAsync(CancellationToken ct)
@@ -369,7 +369,7 @@ public sealed class QwenRuntimeService : IDisposable
             progress?.Report(new ChatterboxRuntimeService.ChatterboxGenerationProgress(
                 0, Math.Max(1, providerBlocks.Count), 0, totalTextUnits, 0, false,
                 freshCount > 0 ? $"Checking {freshCount} cached Qwen sentence(s)…" : "Preparing Qwen synthesis…",
-                Preparation: true));
+                IsPreparation: true));
 
             var request = new
             {
@@ -418,7 +418,7 @@ public sealed class QwenRuntimeService : IDisposable
                     throw new InvalidOperationException("Qwen finished without creating the requested WAV file.");
                 progress?.Report(new ChatterboxRuntimeService.ChatterboxGenerationProgress(
                     Math.Max(1, providerBlocks.Count), Math.Max(1, providerBlocks.Count), totalTextUnits, totalTextUnits, 0, false,
-                    "Qwen synthesis complete.", Preparation: false));
+                    "Qwen synthesis complete.", IsPreparation: false));
                 _log("✓ Qwen narration created with sentence-level timing: " + destination);
                 // Floor of 0.01 s so the fallback cue never has zero length.
                 var duration = Math.Max(0.01, response.DurationSeconds);
