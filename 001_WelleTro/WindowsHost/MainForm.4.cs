@@ -583,7 +583,7 @@ public sealed partial class MainForm : ProfessionalForm
                     // The narration is rebuilt on every open, so the mixer hears current edits. A
                     // semantic project passes no narration or music to the mixer.
                     await new NarrationAssemblyService(ws, _tools, Log)
-                        .EnsureBuiltAsync(project, rebuildIfExists: true, CancellationToken.None);
+                        .EnsureBuiltAsync(project, saveProject: true, CancellationToken.None);
                     if (!string.IsNullOrWhiteSpace(project.Narration))
                     {
                         narration = await new NarrationEditService(ws, _tools, Log)

@@ -147,9 +147,9 @@ private static string BuildSourceAvailabilitySummary(IReadOnlyList<SourceAvailab
         }
 
         var project = document.RenderProject!;
-        // Narration is assembled with timecodes required before the renderer preflight, because
-        // the preflight checks the built narration.
-        await new NarrationAssemblyService(ws, _tools, Log).EnsureBuiltAsync(project, requireTimecodes: true, ct).ConfigureAwait(true);
+        // Narration is assembled before the renderer preflight, because the preflight checks the
+        // built narration.
+        await new NarrationAssemblyService(ws, _tools, Log).EnsureBuiltAsync(project, saveProject: true, ct).ConfigureAwait(true);
         var renderer = new RendererService(ws, _tools, Log);
         var problems = renderer.Preflight(project, state, exactQualityRequested: false);
 

@@ -346,7 +346,7 @@ public sealed partial class MainForm : ProfessionalForm
             var assembler = new WelleTro.NarrationAssemblyService(ws, _tools!, Log);
             // Narration is rebuilt before the check below, so a project that defines only
             // narration_parts still passes.
-            await assembler.EnsureBuiltAsync(project, forceRegenerate: true, CancellationToken.None);
+            await assembler.EnsureBuiltAsync(project, saveProject: true, CancellationToken.None);
             if (string.IsNullOrWhiteSpace(project.Narration))
                 throw new InvalidOperationException("The current render-ready project does not define narration or narration_parts.");
 

@@ -400,7 +400,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
             return;
         }
         // Generate-time normalization for Chatterbox is per generated chunk.
-        if (await loudness.NormalizeGeneratedChunksInPlaceAsync(path, segments, ct, includePerformanceShaping: true))
+        if (await loudness.NormalizeGeneratedChunksInPlaceAsync(path, segments, ct, anchorToReference: true))
             NarrationLoudnessService.WriteMarker(path);
     }
 

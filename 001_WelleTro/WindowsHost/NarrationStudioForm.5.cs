@@ -215,7 +215,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
             return await _chatterbox.GenerateAsync(providerText, model, language, reference, output,
                 expressiveness, cfgWeight, pacing, ct, replacementTakes, chunkCacheDir, chunkCacheNamespace,
                 sampling, pronunciationTakes, progress,
-                legacyChunkCacheNamespaces: string.IsNullOrWhiteSpace(chunkCacheDir)
+                chunkCacheFallbackNamespaces: string.IsNullOrWhiteSpace(chunkCacheDir)
                     ? null
                     : [legacyChatterboxNamespace]);
         }
@@ -284,7 +284,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
             qwenBase && _qwenXVectorOnly.Checked,
             output, qwenOptions, ct, pacing, progress,
             chunkCacheDir, resumableNamespace, model, speaker, instruction,
-            legacyChunkCacheNamespaces: string.IsNullOrWhiteSpace(chunkCacheDir)
+            sentenceCacheFallbackNamespaces: string.IsNullOrWhiteSpace(chunkCacheDir)
                 ? null
                 : [legacyQwenNamespace]);
     }

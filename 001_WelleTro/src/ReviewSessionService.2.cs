@@ -458,7 +458,7 @@ public static partial class ReviewSessionService
         // The edit is added before subtitles are materialized so the new take's timing is
         // included.
         project.NarrationEdits.Add(edit);
-        string effectiveSubtitle = new SubtitleEditService(workspace, McpBridgeRuntime.Log).Materialize(project, preserveExplicitTimes: true);
+        string effectiveSubtitle = new SubtitleEditService(workspace, McpBridgeRuntime.Log).Materialize(project);
         Directory.CreateDirectory(workspace.BackupsDir);
         Directory.CreateDirectory(workspace.WorkDir);
         string fileName = Path.GetFileNameWithoutExtension(workspace.ProjectFile);

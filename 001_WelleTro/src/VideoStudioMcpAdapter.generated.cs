@@ -610,9 +610,8 @@ public static partial class VideoStudioMcpTools
                     "Narration forced alignment requires a render-ready project.");
             var service = new NarrationForcedAlignmentService(
                 workspace, new ToolLocator(), McpBridgeRuntime.Log);
-            // refresh: true asks the service to build the alignment fresh instead of using
-            // whatever it may already hold.
-            var result = await service.BuildAsync(pd.RenderProject, refresh: true, ct)
+            // saveProject: true persists the word timings in the project file.
+            var result = await service.BuildAsync(pd.RenderProject, saveProject: true, ct)
                 .ConfigureAwait(false);
             McpActivityRelay.Publish(
                 $"[ChatGPT] True narration word alignment ready: {result.ForcedAlignedWords}/{result.TotalWords} word(s) " +

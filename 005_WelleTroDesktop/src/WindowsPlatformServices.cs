@@ -1561,7 +1561,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
         // Narration is rebuilt before the renderer preflight, so the checks look at the current
         // narration.
         await new NarrationAssemblyService(ws, _tools, EmitLog)
-            .EnsureBuiltAsync(project, rebuild: true, ct).ConfigureAwait(false);
+            .EnsureBuiltAsync(project, saveProject: true, ct).ConfigureAwait(false);
         var renderer = new RendererService(ws, _tools, EmitLog);
         issues.AddRange(renderer.Preflight(project, state, false));
         var errorCount = issues.Count(x => x.StartsWith("ERROR:", StringComparison.OrdinalIgnoreCase));
