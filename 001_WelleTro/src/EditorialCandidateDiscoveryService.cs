@@ -55,7 +55,7 @@ public sealed class EditorialCandidateDiscoveryService
             .GroupBy(x => x.SourceId, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.OrderBy(x => x.Rank).First(), StringComparer.OrdinalIgnoreCase);
         var namedChapters = new Dictionary<string, (double Start, double End, string Title)>(StringComparer.OrdinalIgnoreCase);
-        if (mode == EditorialCandidateSearchMode.Broad && !string.IsNullOrWhiteSpace(item.Notes))
+        if (mode == EditorialCandidateSearchMode.Alternatives && !string.IsNullOrWhiteSpace(item.Notes))
         {
             foreach (var source in project.Sources)
             {
@@ -94,7 +94,7 @@ public sealed class EditorialCandidateDiscoveryService
                         (cell.SourceTimeSeconds < chapter.Start || cell.SourceTimeSeconds >= chapter.End)) continue;
 
                     var original = ResolveOriginalPoint(project, window.SourceId, cell.SourceTimeSeconds);
-                    if (mode != EditorialCandidateSearchMode.Broad)
+                    if (mode != EditorialCandidateSearchMode.Alternatives)
                     {
                         if (!string.Equals(original.OriginalId, anchor.OriginalId, StringComparison.OrdinalIgnoreCase)) continue;
                         // The 0.25 s margin keeps frames at the anchor itself out of earlier and
@@ -133,7 +133,7 @@ public sealed class EditorialCandidateDiscoveryService
             }
         }
 
-        if (mode == EditorialCandidateSearchMode.Broad) return PickBroadAlternatives(candidates, item, maxCount);
+        if (mode == EditorialCandidateSearchMode.Alternatives) return PickBroadAlternatives(candidates, item, maxCount);
         // Earlier and later results are ordered by distance from the anchor, nearest first, with
         // score only breaking ties.
         var ordered = mode == EditorialCandidateSearchMode.Later
@@ -466,7 +466,7 @@ public sealed class EditorialCandidateDiscoveryService
             // below 1 count as 1.
             score += 45 - Math.Min(24, Math.Max(1, alt.Rank) * 4);
             if (alt.Score.HasValue) score += alt.Score.Value * 10;
-            if (mode == EditorialCandidateSearchMode.Broad)
+            if (mode == EditorialCandidateSearchMode.Alternatives)
             {
                 reasons.Add("project source alternative — broad timeline search");
             }
@@ -506,7 +506,7 @@ public sealed class EditorialCandidateDiscoveryService
         if (requestWords > 0) { score += requestWords * 7; reasons.Add($"{requestWords} contract metadata match{(requestWords == 1 ? "" : "es")}"); }
 
         if (source.QualityReviewPending) score -= 8;
-        if (mode != EditorialCandidateSearchMode.Broad)
+        if (mode != EditorialCandidateSearchMode.Alternatives)
         {
             var points = Math.Abs(original.OriginalTime - anchor.OriginalTime);
             // Distance to the anchor decays logarithmically: 0 s adds 25 points, 9 s adds 17, 99 s

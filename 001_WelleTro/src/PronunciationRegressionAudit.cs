@@ -7,6 +7,7 @@ public sealed class PronunciationRegressionAuditResult
 {
     public bool Pass { get; set; }
     public int TermCount { get; set; }
+    public int OccurrenceCount { get; set; }
     public int MissingGuideCount { get; set; }
     public List<string> MissingGuideTerms { get; set; } = new();
     public int ReviewCount { get; set; }

@@ -154,9 +154,30 @@ internal static class ReviewCandidateSearchCoordinator
     public static bool IsActive(string token, string markerId)
         => Active.ContainsKey(Key(token, markerId));
 
+    private static readonly ConcurrentDictionary<string, SearchOwnership> Owners = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Takes over the marker for a caller-driven search: any background search is stopped, and the
+    /// returned ownership stays current until a later Begin for the same marker replaces it.
+    /// </summary>
+    public static SearchOwnership Begin(string token, string markerId)
+    {
+        Stop(token, markerId);
+        var ownership = new SearchOwnership(Key(token, markerId));
+        Owners[ownership.Key] = ownership;
+        return ownership;
+    }
+
+    internal sealed class SearchOwnership(string key) : IDisposable
+    {
+        public string Key { get; } = key;
+        public bool IsCurrent => Owners.TryGetValue(Key, out var current) && ReferenceEquals(current, this);
+        public void Dispose() => Owners.TryRemove(new KeyValuePair<string, SearchOwnership>(Key, this));
+    }
+
     private static async Task RunAsync(string token, string markerId, int maxResults, CancellationToken ct)
     {
-        // The session is reloaded here rather than passed in. Each PrepareCandidatesAsync call
+        // The session is reloaded here rather than passed in. Each ProbePanelCandidatesForProjectAsync call
         // persists on its own, so later stages reload again before editing the marker.
         var session = ReviewSessionService.LoadByToken(token) ?? throw new InvalidOperationException("Review Session is missing or expired.");
         var marker = session.Markers.FirstOrDefault(x => string.Equals(x.MarkerId, markerId, StringComparison.OrdinalIgnoreCase))
@@ -197,9 +218,8 @@ internal static class ReviewCandidateSearchCoordinator
                 $"{(shiftSeconds < 0 ? "earlier" : "later")}…";
             marker.SearchUpdatedUtc = DateTime.UtcNow;
             ReviewSessionService.PersistByToken(session);
-            int exactShiftCount = await ReviewSessionService.PrepareCandidatesAsync(
+            int exactShiftCount = await ReviewSessionService.ProbePanelCandidatesForProjectAsync(
                 ws,
-                project,
                 markerId,
                 new[]
                 {
@@ -211,20 +231,20 @@ internal static class ReviewCandidateSearchCoordinator
                         Note = $"Exact reviewer instruction: same current source, {Math.Abs(shiftSeconds):0.###}s {(shiftSeconds < 0 ? "earlier" : "later")}."
                     }
                 },
-                targetDurationSeconds: 0,
-                maxResults: 0,
-                cancellation: ct,
-                appendToMarker: false,
-                requireProofUrl: true,
-                requiredVisualContract: searchItem.VisualContract,
-                allowExactSourceRange: false,
-                allowSameSourceVariants: false).ConfigureAwait(false);
-            // Any prepared shift ends the search. appendToMarker false means this exact clip
+                clipDuration: 0,
+                panelIndexOverride: 0,
+                project,
+                ct,
+                visualContractOverride: searchItem.VisualContract,
+                filterByVisualIntent: true,
+                append: false,
+                allowEmpty: true).ConfigureAwait(false);
+            // Any prepared shift ends the search. append false means this exact clip
             // replaces the marker's candidate list.
             if (exactShiftCount > 0)
                 return;
 
-            // PrepareCandidatesAsync persisted its own copy, so this stale session must be
+            // ProbePanelCandidatesForProjectAsync persisted its own copy, so this stale session must be
             // reloaded before writing the status message.
             session = ReviewSessionService.LoadByToken(token)
                 ?? throw new InvalidOperationException("Review Session expired after the same-source shift.");
@@ -252,19 +272,18 @@ internal static class ReviewCandidateSearchCoordinator
                 referencedTimelineItems, marker, maxResults);
             if (referencedInputs.Count > 0)
             {
-                int referencedPrepared = await ReviewSessionService.PrepareCandidatesAsync(
+                int referencedPrepared = await ReviewSessionService.ProbePanelCandidatesForProjectAsync(
                     ws,
-                    project,
                     markerId,
                     referencedInputs,
-                    targetDurationSeconds: 0,
-                    maxResults: 0,
-                    cancellation: ct,
-                    appendToMarker: true,
-                    requireProofUrl: true,
-                    requiredVisualContract: searchItem.VisualContract,
-                    allowExactSourceRange: false,
-                    allowSameSourceVariants: false).ConfigureAwait(false);
+                    clipDuration: 0,
+                    panelIndexOverride: 0,
+                    project,
+                    ct,
+                    visualContractOverride: searchItem.VisualContract,
+                    filterByVisualIntent: true,
+                    append: true,
+                    allowEmpty: true).ConfigureAwait(false);
                 if (referencedPrepared > 0)
                     return;
             }
@@ -290,19 +309,18 @@ internal static class ReviewCandidateSearchCoordinator
             project, item, searchItem, knownActionLimit);
         if (knownActionInputs.Count > 0)
         {
-            int knownPrepared = await ReviewSessionService.PrepareCandidatesAsync(
+            int knownPrepared = await ReviewSessionService.ProbePanelCandidatesForProjectAsync(
                 ws,
-                project,
                 markerId,
                 knownActionInputs,
-                targetDurationSeconds: 0,
-                maxResults: 0,
-                cancellation: ct,
-                appendToMarker: false,
-                requireProofUrl: true,
-                requiredVisualContract: searchItem.VisualContract,
-                allowExactSourceRange: false,
-                allowSameSourceVariants: false).ConfigureAwait(false);
+                clipDuration: 0,
+                panelIndexOverride: 0,
+                project,
+                ct,
+                visualContractOverride: searchItem.VisualContract,
+                filterByVisualIntent: true,
+                append: false,
+                allowEmpty: true).ConfigureAwait(false);
             if (knownPrepared > 0 && !researchGradeSearch)
                 return;
 
@@ -360,19 +378,18 @@ internal static class ReviewCandidateSearchCoordinator
                     .ToList();
                 if (strictInputs.Count > 0)
                 {
-                    await ReviewSessionService.PrepareCandidatesAsync(
+                    await ReviewSessionService.ProbePanelCandidatesForProjectAsync(
                         ws,
-                        project,
                         markerId,
                         strictInputs,
-                        targetDurationSeconds: 0,
-                        maxResults: 0,
-                        cancellation: ct,
-                        appendToMarker: true,
-                        requireProofUrl: true,
-                        requiredVisualContract: searchItem.VisualContract,
-                        allowExactSourceRange: currentResearchCount > 0,
-                        allowSameSourceVariants: true).ConfigureAwait(false);
+                        clipDuration: 0,
+                        panelIndexOverride: 0,
+                        project,
+                        ct,
+                        visualContractOverride: searchItem.VisualContract,
+                        filterByVisualIntent: true,
+                        append: true,
+                        allowEmpty: true).ConfigureAwait(false);
                 }
             }
 
@@ -474,19 +491,18 @@ internal static class ReviewCandidateSearchCoordinator
             Note = $"Scene match {candidate.Score:0.#} • {candidate.RankReason}"
         }).ToList();
 
-        int prepared = await ReviewSessionService.PrepareCandidatesAsync(
+        int prepared = await ReviewSessionService.ProbePanelCandidatesForProjectAsync(
             ws,
-            project,
             markerId,
             inputs,
-            targetDurationSeconds: 0,
-            maxResults: 0,
-            cancellation: ct,
-            appendToMarker: true,
-            requireProofUrl: true,
-            requiredVisualContract: searchItem.VisualContract,
-            allowExactSourceRange: false,
-            allowSameSourceVariants: false).ConfigureAwait(false);
+            clipDuration: 0,
+            panelIndexOverride: 0,
+            project,
+            ct,
+            visualContractOverride: searchItem.VisualContract,
+            filterByVisualIntent: true,
+            append: true,
+            allowEmpty: true).ConfigureAwait(false);
 
         if (prepared == 0)
         {

@@ -78,6 +78,76 @@ public sealed class ReviewCandidateInput
     public string Label { get; set; } = "";
 
     public string Note { get; set; } = "";
+
+    /// <summary>
+    /// The fields below are optional provenance from the tool or search that proposed the moment.
+    /// </summary>
+    public double Score { get; set; }
+
+    public double FinalScore { get; set; }
+
+    public string ReviewText { get; set; } = "";
+
+    public string Warning { get; set; } = "";
+
+    public string Reviewer { get; set; } = "";
+
+    public string RerankModel { get; set; } = "";
+
+    public string SearchScoreDetails { get; set; } = "";
+
+    public string BoundaryContext { get; set; } = "";
+
+    public string VoiceHitWord { get; set; } = "";
+
+    public string SelectionAction { get; set; } = "";
+
+    public string ResolvedActionText { get; set; } = "";
+
+    /// <summary>
+    /// Project-timeline window the moment was proposed for; 0 means none was given.
+    /// </summary>
+    public double ProjectStart { get; set; }
+
+    public double ProjectEnd { get; set; }
+
+    public double SourceAnchorSeconds { get; set; }
+
+    public double TriggerReadySeconds { get; set; }
+
+    public double PreRollFirstSeconds { get; set; }
+
+    public string PredictionId { get; set; } = "";
+
+    public string GeneratorProvider { get; set; } = "";
+
+    public string GeneratorModel { get; set; } = "";
+
+    public int GeneratorChunkLimit { get; set; }
+
+    public bool? FoundInFirstChunk { get; set; }
+
+    public bool? FoundInBestChunk { get; set; }
+
+    public string DecisionId { get; set; } = "";
+
+    public string EvidenceRunId { get; set; } = "";
+
+    public string EvidenceManifestHash { get; set; } = "";
+
+    public string AssetId { get; set; } = "";
+
+    public string EntityId { get; set; } = "";
+
+    public string EvidenceType { get; set; } = "";
+
+    public double EvidenceStartSeconds { get; set; }
+
+    public double EvidenceEndSeconds { get; set; }
+
+    public bool? SourceScopeVerified { get; set; }
+
+    public bool? EvidenceSourceUsable { get; set; }
 }
 
 public sealed class ReviewApplyResult
@@ -94,6 +164,11 @@ public sealed class ReviewApplyResult
     public string MarkerId { get; set; } = "";
 
     public string CandidateId { get; set; } = "";
+
+    /// <summary>
+    /// approved, matched_speed_updated or keep_current.
+    /// </summary>
+    public string Decision { get; set; } = "";
 
     public string SegmentId { get; set; } = "";
 
@@ -380,6 +455,13 @@ public sealed class ReviewMarkerDocument
 
     public string AppliedBackupFile { get; set; } = "";
 
+    /// <summary>
+    /// "needs_re_render" once an applied change made the reviewed video stale; empty otherwise.
+    /// </summary>
+    public string PlacementState { get; set; } = "";
+
+    public string PlacementMessage { get; set; } = "";
+
     public string SearchState { get; set; } = "";
 
     public string SearchMessage { get; set; } = "";
@@ -459,4 +541,58 @@ internal sealed class ReviewSessionIndexEntry
     public DateTime ExpiresUtc { get; set; }
 
     public string SessionFile { get; set; } = "";
+}
+
+public sealed class ReviewNarrationDeliveryRequestDocument
+{
+    public string RequestId { get; set; } = "delivery_" + Guid.NewGuid().ToString("N")[..12];
+
+    public string SelectionText { get; set; } = "";
+
+    public double StartSeconds { get; set; }
+
+    public double EndSeconds { get; set; }
+
+    public string PreviousText { get; set; } = "";
+
+    public string NextText { get; set; } = "";
+
+    public bool NearEnd { get; set; }
+
+    public int Round { get; set; }
+
+    public string Feedback { get; set; } = "";
+
+    public string Status { get; set; } = "";
+
+    public string Message { get; set; } = "";
+
+    public DateTime CreatedUtc { get; set; } = DateTime.UtcNow;
+
+    public DateTime UpdatedUtc { get; set; } = DateTime.UtcNow;
+
+    public List<ReviewNarrationDeliveryCandidateDocument> Candidates { get; set; } = new();
+}
+
+public sealed class ReviewNarrationDeliveryCandidateDocument
+{
+    public string TakeId { get; set; } = "";
+
+    public string Label { get; set; } = "";
+
+    public string Provider { get; set; } = "";
+
+    public string Model { get; set; } = "";
+
+    public string Tone { get; set; } = "";
+
+    public int Intensity { get; set; }
+
+    public string Direction { get; set; } = "";
+
+    public string Emphasis { get; set; } = "";
+
+    public string Decision { get; set; } = "";
+
+    public DateTime CreatedUtc { get; set; }
 }

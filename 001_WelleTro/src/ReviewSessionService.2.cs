@@ -285,8 +285,6 @@ public static partial class ReviewSessionService
         // back empty.
         if (decision != "keep_current")
         {
-            // Prefer explicit C#/ChatGPT segment-source updates over the legacy research_visuals backend path.
-            project.ResearchVisuals.Clear();
             string subtitleFile = new SubtitleEditService(workspace, McpBridgeRuntime.Log).Materialize(project, true);
             Directory.CreateDirectory(workspace.BackupsDir);
             string fileName = Path.GetFileNameWithoutExtension(workspace.ProjectFile);
@@ -297,7 +295,7 @@ public static partial class ReviewSessionService
             File.Copy(workspace.ProjectFile, backupFile, overwrite: true);
             Directory.CreateDirectory(workspace.WorkDir);
             string stagedProject = Path.Combine(workspace.WorkDir,
-                $"review_apply_{Guid.NewGuid():N}{ProjectFileTypes.WorkProject}");
+                $"review_apply_{Guid.NewGuid():N}{ProjectFileTypes.ProjectExtension}");
             try
             {
                 // The project is saved to a staging file and loaded back before it replaces the
@@ -537,7 +535,7 @@ public static partial class ReviewSessionService
     /// moves from 20 to 23. The segment's original end is returned for callers that ripple other
     /// data.
     /// </summary>
-    private static (FcTimelineItem Segment, double Pause, double OriginalSegmentEnd) ApplyNarrationBreakToProject(
+    private static (FcTimelineItem Segment, double BreakDurationSeconds, double OriginalSegmentEnd) ApplyNarrationBreakToProject(
         FcProject project,
         double pauseSeconds,
         double resumeSeconds,

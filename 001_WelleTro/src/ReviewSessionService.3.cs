@@ -102,7 +102,7 @@ public static partial class ReviewSessionService
         // stay on the same picture. The 0.0005 s slack also catches a marker sitting on the start
         // but stored slightly below it. Example: start 12.0, break 1.5 moves markers at 12.0 and
         // 11.9996 to 13.5 and 13.4996, while one at 11.99 stays.
-        foreach (var marker in doc.Markers.Where(x => x.TimelineSeconds >= mutation.TimelineStart - 0.0005))
+        foreach (var marker in doc.Markers.Where(x => x.TimelineSeconds >= pauseSeconds - 0.0005))
             marker.TimelineSeconds += mutation.BreakDurationSeconds;
         // The candidate trial and break preview were rendered from the timeline before the break,
         // so they are cleared rather than shown against the new one.
@@ -296,7 +296,7 @@ public static partial class ReviewSessionService
                 Ready = !string.IsNullOrWhiteSpace(doc.NarrationBreakTrialVideoFile) && File.Exists(doc.NarrationBreakTrialVideoFile),
                 DurationSeconds = doc.NarrationBreakPauseSeconds.HasValue && doc.NarrationBreakResumeSeconds.HasValue ? Math.Max(0, doc.NarrationBreakResumeSeconds.Value - doc.NarrationBreakPauseSeconds.Value) : 0.0
             },
-            EditorialRequests = ChatGptEditorialRequestService.List(doc.ProjectFile, includeAll: true)
+            EditorialRequests = ChatGptEditorialRequestService.List(doc.ProjectFile, includeCompleted: true)
                 .OrderByDescending(x => x.UpdatedUtc)
                 .Take(40)
                 .Select(x => new

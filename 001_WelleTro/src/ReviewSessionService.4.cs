@@ -360,7 +360,7 @@ public static partial class ReviewSessionService {
 
         var current = project.Sources.FirstOrDefault(s => string.Equals(s.Id, candidate.SourceId, StringComparison.OrdinalIgnoreCase));
         if (current is null) return false;
-        SourceCutPoint canonical;
+        SourceTimeService.SourcePoint canonical;
         // If provenance cannot be resolved, the candidate is left untouched.
         try { canonical = SourceTimeService.ResolveOriginalPoint(project, candidate.SourceId!, Math.Max(0, candidate.SourceStartSeconds)); }
         catch { return false; }

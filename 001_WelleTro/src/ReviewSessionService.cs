@@ -200,29 +200,24 @@ public static partial class ReviewSessionService
     private static List<ReviewTimelineRow> BuildReviewTimelineRows(Workspace ws, FcProject project) => project.Timeline
         .OrderBy(x => x.TimelineStart)
         .Select(x => {
-            var link = ResolveReviewSourceLink(ws, project, x.SourceId, x.SourceStart);
-            // The voice-cut window is copied only when start >= 0 and end > start. Otherwise both
-            // values become -1, e.g. (2.0, 1.5) becomes (-1, -1).
-            return new ReviewTimelineRow(
-                x.Id,
-                BoundaryContract.ApplyToLegacyTextTrack(project, x.NarrationText),
-                x.VisualText,
-                x.TimelineStart,
-                x.Duration,
-                x.SourceStart,
-                link.ResolvedSourceId,
-                link.SourceUrl,
-                link.SourceAvailable,
-                null,
-                link.OriginalSourceId,
-                link.OriginalSeconds,
-                // Current narration/audio belong to the dubbed timeline. Do not copy the editable
-                // profile unchanged: a selected original WordHALT profile would let review/Insert
-                // choose the wrong removal trigger. Profile-specific dubbed cuts are still accepted.
-                x.OriginalVoiceCutStartSeconds >= 0 && x.OriginalVoiceCutEndSeconds > x.OriginalVoiceCutStartSeconds
-                    ? x.OriginalVoiceCutStartSeconds : -1,
-                x.OriginalVoiceCutStartSeconds >= 0 && x.OriginalVoiceCutEndSeconds > x.OriginalVoiceCutStartSeconds
-                    ? x.OriginalVoiceCutEndSeconds : -1);
+            var link = ResolveReviewSourceLink(ws, project, x.SourceId ?? "", x.SourceStart);
+            return new ReviewTimelineRow {
+                SegmentId = x.Id, Name = x.Name, Type = x.Type, Start = x.TimelineStart, End = x.TimelineStart + x.Duration,
+                SourceId = x.SourceId ?? "", SourceStart = x.SourceStart, Speed = x.Speed, DoNotChange = x.DoNotChange,
+                SourceUrl = link.SourceUrl, OriginalSourceId = link.OriginalSourceId, OriginalSourceStart = link.OriginalSourceStart,
+                BrowseSourceId = link.BrowseSourceId, BrowseSourceStart = link.BrowseSourceStart, BrowseAvailable = link.BrowseAvailable,
+                // Panel indexes are 1-based, as the panel markers and requests use them.
+                Panels = (x.PanelLayout?.Panels ?? []).Select((p, i) => {
+                    var panelLink = ResolveReviewSourceLink(ws, project, p.SourceId, p.SourceStart);
+                    return new ReviewPanelRow {
+                        Index = i + 1, Label = p.Label ?? $"Panel {i + 1}", SourceId = p.SourceId, SourceStart = p.SourceStart,
+                        SourceDuration = p.SourceDuration, Speed = p.Speed, SourceUrl = panelLink.SourceUrl,
+                        OriginalSourceId = panelLink.OriginalSourceId, OriginalSourceStart = panelLink.OriginalSourceStart,
+                        BrowseSourceId = panelLink.BrowseSourceId, BrowseSourceStart = panelLink.BrowseSourceStart,
+                        BrowseAvailable = panelLink.BrowseAvailable, HighlightStart = p.HighlightStart, HighlightEnd = p.HighlightEnd
+                    };
+                }).ToList()
+            };
         }).ToList();
 
     private static string ResolveProjectSubtitle(Workspace ws, FcProject project)
@@ -483,25 +478,25 @@ public static partial class ReviewSessionService
         var existing = append
             ? new HashSet<string>(
                 (marker.Candidates ?? [])
-                    .Select(x => NormalizedCandidateFingerprint(x.SourceId, x.SourceSeconds)),
+                    .Select(x => NormalizedCandidateFingerprint(x.SourceId, x.SourceTimeSeconds)),
                 StringComparer.OrdinalIgnoreCase)
             : [];
         var seenTimes = new SortedSet<double>();
         var selected = new List<ReviewCandidateInput>();
         foreach (var input in inputs) {
             if (!CandidateMediaExists(ws, input.SourceId)) continue;
-            var key = NormalizedCandidateFingerprint(input.SourceId, input.Seconds);
+            var key = NormalizedCandidateFingerprint(input.SourceId, input.SourceTimeSeconds);
             if (existing.Contains(key)) continue; // only brand-new usable clips are appended
             // An input within 1.2 s of one already selected is dropped whatever its source. After
             // 10.0 s, an input at 11.1 s is skipped and one at 11.3 s is kept. Input order is the
             // priority order, and at most three inputs are selected.
-            if (seenTimes.Any(t => Math.Abs(t - input.Seconds) <= 1.2)) continue;
-            seenTimes.Add(input.Seconds);
+            if (seenTimes.Any(t => Math.Abs(t - input.SourceTimeSeconds) <= 1.2)) continue;
+            seenTimes.Add(input.SourceTimeSeconds);
             selected.Add(input);
             if (selected.Count >= 3) break;
         }
         var results = new List<ReviewCandidate>();
-        var candidateDir = Path.Combine(doc.SessionsDir, doc.Token, "candidates", marker.MarkerId);
+        var candidateDir = Path.Combine(Path.GetDirectoryName(FindSessionFile(doc.Token) ?? SessionFile(ws, doc.SessionId))!, "candidates", marker.MarkerId);
         Directory.CreateDirectory(candidateDir);
         var wantBoundary = ResolveWantBoundary(marker);
         var strictVisual = strictVisualProof || ReviewVisualMatchGate.ShouldRequire(marker, visualContractOverride);
@@ -515,11 +510,11 @@ public static partial class ReviewSessionService
         EditorialCandidateDedupeGateService? dedupeGate = null;
         if (!timelineOnlyDiscovery)
         {
-            dedupeGate = new EditorialCandidateDedupeGateService(marker.VisualText, clipDuration);
+            dedupeGate = new EditorialCandidateDedupeGateService(marker.Note, clipDuration);
             dedupeGate.RegisterOccupiedSource(
-                marker.SourceRange,
-                Math.Max(0d, marker.SourceStart),
-                Math.Max(0d, marker.SourceEnd));
+                marker.CurrentSourceId,
+                Math.Max(0d, marker.CurrentSourceStartSeconds),
+                Math.Max(0d, marker.CurrentSourceStartSeconds + marker.RequiredSourceDurationSeconds));
         }
         for (var i = 0; i < selected.Count; i++) {
             // Boundary slot weight is 3 with an explicit trigger, 1 without one, and 0 when the
@@ -534,7 +529,7 @@ public static partial class ReviewSessionService
             ct.ThrowIfCancellationRequested();
             string clipFile;
             try {
-                clipFile = await ReviewClipRenderService.RenderCandidateClipAsync(ws, project, selected[i].SourceId, selected[i].Seconds,
+                clipFile = await ReviewClipRenderService.RenderCandidateClipAsync(ws, project, selected[i].SourceId, selected[i].SourceTimeSeconds,
                     clipDuration, Path.Combine(candidateDir, marker.MarkerId + "_" + i.ToString("00", CultureInfo.InvariantCulture) + ".mp4"), ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { throw; }
@@ -557,28 +552,29 @@ public static partial class ReviewSessionService
                 continue;
             }
             // A source seek can land slightly past a shorter master/source timeline while still
-            // rendering a valid candidate ending at project.SourceDurationSeconds. This is not a
+            // rendering a valid candidate ending at the source duration. This is not a
             // changed master identity and not an invented frame; set it as the explicit canonical
             // fallback only after proving the rendered head abuts source EOF. Ordinary in-file seeks
             // keep source-only before/after navigation.
             var boundaryEvidence = new EditorialBoundaryEvidenceService(ws, new ToolLocator(), McpBridgeRuntime.Log);
             var actualEnd = boundaryEvidence.EvaluateSourceWindow(
-                project, selected[i].SourceId, selected[i].Seconds, clipDuration,
+                project, selected[i].SourceId, selected[i].SourceTimeSeconds, clipDuration,
                 BoundaryContract.EffectiveOut(project) + 0.006);
+            var sourceDurationSeconds = actualEnd?.SourceDurationSeconds ?? 0d;
             double eofHeadSeconds = 0;
             // Counts as conformed to source EOF only when the seek leaves less than a full clip of
             // source, a contiguous head was found, and the measured end is within one 60 fps frame
             // plus 10 ms of the source duration. Example: a 100 s source, a 97 s seek and a 5 s
             // clip give 3 < 5, and any measured end of at least 99.973 s qualifies.
-            bool abuttedSourceEof = project.SourceDurationSeconds > 0
-                && project.SourceDurationSeconds - selected[i].Seconds < clipDuration - 1e-9
+            bool abuttedSourceEof = sourceDurationSeconds > 0
+                && sourceDurationSeconds - selected[i].SourceTimeSeconds < clipDuration - 1e-9
                 && actualEnd is not null
                 && actualEnd.FoundContiguousHead
-                && actualEnd.ActualSourceEndSeconds >= project.SourceDurationSeconds - (1d / 60d) - 0.010;
+                && actualEnd.ActualSourceEndSeconds >= sourceDurationSeconds - (1d / 60d) - 0.010;
             if (abuttedSourceEof) {
                 // The seeded head is the part of the clip the source could not supply. For the
                 // example above it is 5 - (100 - 97) = 2.000 s.
-                eofHeadSeconds = Math.Round(clipDuration - (project.SourceDurationSeconds - selected[i].Seconds), 3);
+                eofHeadSeconds = Math.Round(clipDuration - (sourceDurationSeconds - selected[i].SourceTimeSeconds), 3);
                 proof = (string.IsNullOrWhiteSpace(proof) ? "" : proof + "; ")
                     + $"abuts source EOF with {eofHeadSeconds.ToString("0.###", CultureInfo.InvariantCulture)}s seeded head";
             }
@@ -612,20 +608,20 @@ public static partial class ReviewSessionService
                 var predictionInput = new ReviewCutPredictionInput {
                     MarkerId = marker.MarkerId,
                     SourceId = selected[i].SourceId,
-                    StartSeconds = selected[i].Seconds,
+                    StartSeconds = selected[i].SourceTimeSeconds,
                     CandidateStart = selected[i].ProjectStart > 0d ? selected[i].ProjectStart : candidateStart,
                     CandidateEnd = selected[i].ProjectEnd > 0d ? selected[i].ProjectEnd : candidateEnd,
                     Duration = clipDuration,
-                    PreviousClipSource = marker.SourceRange,
-                    PreviousClipStart = marker.SourceStart,
-                    PreviousClipEnd = marker.SourceEnd,
+                    PreviousClipSource = marker.CurrentSourceId,
+                    PreviousClipStart = marker.CurrentSourceStartSeconds,
+                    PreviousClipEnd = marker.CurrentSourceStartSeconds + marker.RequiredSourceDurationSeconds,
                     BackwardActualStart = actualEnd?.ActualSourceStartSeconds
                         ?? selected[i].PreRollFirstSeconds,
                     BackwardTargetStart = selected[i].SourceAnchorSeconds
                         - (QwenCandidateSweepService.PreRollSeconds + 0.12d),
                     TriggerReadyAtSeconds = selected[i].TriggerReadySeconds,
                     ForwardActualEnd = actualEnd?.ActualSourceEndSeconds ?? 0d,
-                    ForwardTargetEnd = project.SourceDurationSeconds,
+                    ForwardTargetEnd = sourceDurationSeconds,
                     Conformed = abuttedSourceEof,
                     BoundaryLabel = CandidateBoundaryLabel(
                         selected[i].ProjectStart,
@@ -661,17 +657,16 @@ public static partial class ReviewSessionService
             var candidateSourceId = actualEnd?.ActualSourceId is { Length: > 0 } actualSourceId
                 ? actualSourceId
                 : selected[i].SourceId;
-            var candidateSegment = new FcSegment {
-                Narration = marker.VisualText,
+            var candidateSegment = new FcTimelineItem {
+                Type = "video",
+                Name = marker.Note,
                 Duration = clipDuration,
                 SourceId = candidateSourceId,
-                SourceStart = selected[i].Seconds,
-                EditorialStatus = "preview_candidate",
-                NarrationRenderMode = "visual_only"
+                SourceStart = selected[i].SourceTimeSeconds
             };
             // A duplicate is deleted from disk and skipped. Only accepted cards are registered, so
             // later inputs are compared against survivors alone.
-            if (dedupeGate?.IsDuplicate(candidateSegment, $"{cardLabel} {selected[i].ReviewText}", candidateSourceId, selected[i].Seconds, clipDuration) == true)
+            if (dedupeGate?.IsDuplicate(candidateSegment, $"{cardLabel} {selected[i].ReviewText}", candidateSourceId, selected[i].SourceTimeSeconds, clipDuration) == true)
             {
                 try { File.Delete(clipFile); } catch { }
                 continue;
@@ -679,7 +674,7 @@ public static partial class ReviewSessionService
             dedupeGate?.RegisterAccepted(
                 candidateSegment,
                 candidateSourceId,
-                selected[i].Seconds,
+                selected[i].SourceTimeSeconds,
                 clipDuration,
                 $"{cardLabel} {selected[i].ReviewText} {candidateSourceId}");
             // CandidateId, the clip file name and ClipUrl all come from the loop index, which
@@ -690,7 +685,7 @@ public static partial class ReviewSessionService
                 CandidateId = "cand_" + i.ToString("00", CultureInfo.InvariantCulture),
                 Index = i,
                 SourceId = candidateSourceId,
-                SourceSeconds = Math.Round(selected[i].Seconds, 3, MidpointRounding.AwayFromZero),
+                SourceSeconds = Math.Round(selected[i].SourceTimeSeconds, 3, MidpointRounding.AwayFromZero),
                 Duration = clipDuration,
                 ProjectStart = candidateStart,
                 ProjectEnd = candidateEnd,
@@ -738,7 +733,7 @@ public static partial class ReviewSessionService
                 // No artificial lead-time cap: a visible trigger at 70s in a 10-minute clip
                 // has 7x more room before it than one at 10s. A ranking preference, not a gate.
                 .OrderByDescending(ReviewVisualMatchGate.TriggerProofPriority)
-                .ThenByDescending(candidate => ReviewVisualMatchGate.CandidateLeadSeconds(candidate, visualContractOverride.TargetStart))
+                .ThenByDescending(candidate => ReviewVisualMatchGate.CandidateLeadSeconds(candidate))
                 .ThenByDescending(candidate => candidate.Score)
                 .Take(clipCountCap)
                 .ToList();
@@ -759,7 +754,7 @@ public static partial class ReviewSessionService
         // Apply/ignore alternatives; unknown proof identities remain excluded fail-closed.
         foreach (var candidate in results.Where(ReviewVisualMatchGate.CandidateUsesSourceQaContext))
             ReviewVisualMatchGate.StripControlsForSourceQaPlayback(candidate);
-        doc.Markers[index].Candidates = results;
+        doc.Markers[index].Candidates = results.Select(ToCandidateDocument).ToList();
         // Only candidates with sound or motion proof are offered for best-candidate evaluation.
         if (visualContractOverride?.Active == true) {
             // Never compare and never persist a sourceOutOfScope clip in a filtered search. It
@@ -770,7 +765,7 @@ public static partial class ReviewSessionService
                 McpBridgeRuntime.Log($"Review visual proof for {markerId}: {visualContractOverride.LastCandidateQualityGateNotice}.");
         }
         // An empty run with allowEmpty set does not write the session file.
-        if (!allowEmpty || results.Count > 0) SaveSession(doc);
+        if (!allowEmpty || results.Count > 0) PersistByToken(doc);
         return results.Count;
     }
 }

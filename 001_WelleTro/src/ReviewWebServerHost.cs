@@ -217,8 +217,8 @@ internal sealed class ReviewWebServerHost
                 return Results.BadRequest();
             try
             {
-                var result = await ReviewSessionService.BuildCurrentSourceBrowseAsync(
-                    doc, body.SegmentId, body.PanelIndex, body.TimelineSeconds, context.RequestAborted).ConfigureAwait(false);
+                var result = await ReviewSessionService.CurrentSourcePreviewAsync(
+                    body.SegmentId, doc, body.PanelIndex, body.TimelineSeconds, context.RequestAborted).ConfigureAwait(false);
                 return Results.Json(result);
             }
             catch (Exception ex)

@@ -29,6 +29,24 @@ public sealed class Workspace
     public string OutputDir => Path.Combine(Root, "Output");
 
     /// <summary>
+    /// The source that the project's source policy names as its full original/backup master
+    /// (original_backup_source_id), or null.
+    /// </summary>
+    public string? OriginalBackupSourceId
+    {
+        get
+        {
+            try
+            {
+                if (!File.Exists(SourcePolicyFile)) return null;
+                using var policy = System.Text.Json.JsonDocument.Parse(File.ReadAllText(SourcePolicyFile));
+                return policy.RootElement.TryGetProperty("original_backup_source_id", out var id) ? id.GetString() : null;
+            }
+            catch (System.Text.Json.JsonException) { return null; }
+        }
+    }
+
+    /// <summary>
     /// A rooted path is returned as a full path; a relative one (either separator) is taken from
     /// the project folder.
     /// </summary>

@@ -1835,7 +1835,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
                 ? "Preparing current Timeline Review…" : detail, fraction);
         });
         var session = await ReviewSessionService
-            .OpenOrCreateLocalTimelineAsync(ws, document.RenderProject, segmentSeconds: 24, ct, review);
+            .OpenOrCreateLocalTimelineAsync(ws, document.RenderProject, expiryHours: 24, ct, review);
         if (String.IsNullOrWhiteSpace(session.LocalUrl))
             throw new InvalidOperationException("Browser Review was prepared, but no local review URL was available.");
 
