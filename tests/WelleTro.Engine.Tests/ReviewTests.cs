@@ -49,6 +49,9 @@ public class ReviewTests
     public async Task Review_server_serves_the_session_page_and_its_api_from_marker_to_applied_candidate()
     {
         var (ws, project) = NewProject();
+        project.Timeline[0].VisualContract = EditorialVerificationService.InferContract("The hero jumps over the wall.");
+        FcJson.Save(ws.ProjectFile, project);
+        await new SceneAnalysisService(ws, _ => { }).AnalyzeRenderReadyAsync(project);
         var summary = await ReviewSessionService.CreateAsync(ws, project, false, 24, CancellationToken.None);
         Assert.StartsWith("http://127.0.0.1:", summary.LocalUrl);
         using var http = new HttpClient();
@@ -59,33 +62,34 @@ public class ReviewTests
         Assert.Equal(["s1", "s2"], state.GetProperty("timeline").EnumerateArray().Select(x => x.GetProperty("segmentId").GetString()));
         Assert.True(state.GetProperty("timeline")[0].GetProperty("browseAvailable").GetBoolean());
 
-        var mark = await http.PostAsJsonAsync(summary.LocalUrl + "/mark", new { Time = 0.5, Note = "" });
+        // "Review now" starts the alternative search, which prepares cards from the local Scene Analysis.
+        var mark = await http.PostAsJsonAsync(summary.LocalUrl + "/mark", new { Time = 0.5, Note = "show another moment", ReviewNow = true });
         var markerId = (await mark.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("markerId").GetString()!;
-        var prepared = await ReviewSessionService.ProbePanelCandidatesForProjectAsync(ws, markerId,
-            [new ReviewCandidateInput { SourceId = "b", SourceTimeSeconds = 3, Label = "Beta middle" },
-             new ReviewCandidateInput { SourceId = "a", SourceTimeSeconds = 4.5, Label = "Alpha later" }],
-            0, 0, project, CancellationToken.None);
-        Assert.Equal(2, prepared);
+        JsonElement marker = default;
+        for (var i = 0; i < 120; i++)
+        {
+            await Task.Delay(500);
+            marker = (await http.GetFromJsonAsync<JsonElement>(summary.LocalUrl + "/state")).GetProperty("markers")[0];
+            if (marker.GetProperty("searchState").GetString() is "completed" or "failed") break;
+        }
+        Assert.Equal("completed", marker.GetProperty("searchState").GetString());
+        var candidates = marker.GetProperty("candidates").EnumerateArray().ToList();
+        Assert.True(candidates.Count >= 2, marker.ToString());
+        Assert.All(candidates, c => Assert.Equal(2, c.GetProperty("durationSeconds").GetDouble(), 1));
+        var (rejected, chosen) = (candidates[0].GetProperty("candidateId").GetString(), candidates[1]);
 
-        state = await http.GetFromJsonAsync<JsonElement>(summary.LocalUrl + "/state");
-        var candidates = state.GetProperty("markers")[0].GetProperty("candidates").EnumerateArray().ToList();
-        Assert.Equal(2, candidates.Count);
-        Assert.Equal(2, candidates[0].GetProperty("durationSeconds").GetDouble(), 1);
-        var (beta, alpha) = (candidates[0].GetProperty("candidateId").GetString(), candidates[1].GetProperty("candidateId").GetString());
-
-        var reject = await http.PostAsJsonAsync(summary.LocalUrl + "/decision", new { MarkerId = markerId, CandidateId = beta, Action = "reject" });
+        var reject = await http.PostAsJsonAsync(summary.LocalUrl + "/decision", new { MarkerId = markerId, CandidateId = rejected, Action = "reject" });
         Assert.Equal(HttpStatusCode.OK, reject.StatusCode);
-        var queue = ReviewSessionService.GetQueue(ws, false);
-        Assert.Equal("rejected", queue.Markers[0].Candidates.Single(x => x.CandidateId == beta).Decision);
+        Assert.Equal("rejected", ReviewSessionService.GetQueue(ws, false).Markers[0].Candidates.Single(x => x.CandidateId == rejected).Decision);
 
-        var apply = await http.PostAsJsonAsync(summary.LocalUrl + "/decision", new { MarkerId = markerId, CandidateId = alpha, Action = "approve" });
+        var apply = await http.PostAsJsonAsync(summary.LocalUrl + "/decision", new { MarkerId = markerId, CandidateId = chosen.GetProperty("candidateId").GetString(), Action = "approve" });
         var applied = await apply.Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(applied.GetProperty("applied").GetBoolean(), applied.ToString());
         var saved = ProjectDocument.Load(ws.ProjectFile).RenderProject!.Timeline[0];
-        Assert.Equal(("a", 3.5), (saved.SourceId, saved.SourceStart));
+        Assert.Equal((chosen.GetProperty("sourceId").GetString(), chosen.GetProperty("sourceStartSeconds").GetDouble()), (saved.SourceId, saved.SourceStart));
 
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(summary.LocalUrl[..summary.LocalUrl.LastIndexOf('/')] + "/no-such-session/state")).StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync(summary.LocalUrl + "/decision", new { MarkerId = markerId, CandidateId = alpha, Action = "shrug" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync(summary.LocalUrl + "/decision", new { MarkerId = markerId, CandidateId = rejected, Action = "shrug" })).StatusCode);
     }
 
     [Fact]
@@ -188,6 +192,44 @@ public class ReviewTests
         Assert.Equal((1, 8, 9), (start, count, total));
         using var sheet = new Bitmap(path);
         Assert.Equal((1800, 92 + 8 * 300 + 16), (sheet.Width, sheet.Height));
+    }
+
+    [Fact]
+    public void High_risk_queue_holds_literal_claims_until_their_encoded_pixels_are_verified()
+    {
+        var (ws, project) = NewProject("The hero kicks the crate open.", "Quiet valley.", "More valley.");
+        project.Timeline[0].VisualContract = EditorialVerificationService.InferContract("The hero kicks the crate open.");
+        project.Timeline[1].VisualContract = new FcVisualContract { NarrationText = "More valley." };
+        var review = new ProductionReviewService(ws, new ToolLocator(), _ => { });
+
+        var queue = review.BuildHighRiskQueue(project, includeVerified: false, includeTierB: true);
+        var row = Assert.Single(queue.Rows);
+        Assert.Equal(("s1", "A", "needs_preview", 0.5), (row.SegmentId, row.RiskTier, row.Status, row.ProbeTime));
+
+        Directory.CreateDirectory(ws.OutputDir);
+        TestEnvironment.MakeClip(Path.Combine(ws.OutputDir, "Film_preview.mp4"), 4);
+        new EditorialDirectorService(ws, new ToolLocator(), _ => { }).MarkRenderedVerified(project, project.Timeline[0], 0.5, "kick visible");
+        queue = review.BuildHighRiskQueue(project, includeVerified: false, includeTierB: true);
+        Assert.Equal((0, 0), (queue.Total, queue.PendingCount));
+        Assert.Contains("clear", queue.NextStep);
+    }
+
+    [Fact]
+    public async Task Strict_visual_qa_counts_claims_it_cannot_prove_as_unavailable_and_blocks_the_final_build()
+    {
+        var (ws, project) = NewProject("The hero kicks the crate open.", "Quiet valley.");
+        project.StrictVisualQa = true;
+        var qa = new StrictVisualQaService(ws, new ToolLocator(), _ => { });
+        Assert.Equal(1, qa.RefreshStrictContracts(project));
+        Directory.CreateDirectory(ws.OutputDir);
+        var preview = TestEnvironment.MakeClip(Path.Combine(ws.OutputDir, "Film_preview.mp4"), 4);
+
+        var result = await qa.VerifyRenderedAsync(project, preview, CancellationToken.None);
+
+        Assert.Equal((2, 0, 2), (result.Checked, result.Passed, result.Unavailable));
+        Assert.False(result.AllPassed);
+        Assert.Contains(result.Rows, x => x.SegmentId == "s1" && x.Reason.Contains("kick"));
+        Assert.Contains(await qa.GetFinalBlockersAsync(project, CancellationToken.None), x => x.Contains("whole-video"));
     }
 
     [Fact]
