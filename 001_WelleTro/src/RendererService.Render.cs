@@ -31,6 +31,9 @@ public sealed partial class RendererService
             throw new InvalidOperationException("FFmpeg/FFprobe were not found. Run Setup / Update Tools.");
         var slots = PlanSlots(project, settings.Fps);
         if (slots.Count == 0) throw new InvalidOperationException("The timeline has nothing to render.");
+        // Numbered narration parts are assembled into the project's narration for this render; the
+        // project file is left to its callers.
+        await new NarrationAssemblyService(_workspace, _tools, _log).EnsureBuiltAsync(project, saveProject: false, ct).ConfigureAwait(false);
         var cacheDir = Path.Combine(_workspace.CacheDir, settings.Name);
         var workDir = Path.Combine(_workspace.WorkDir, settings.Name);
         Directory.CreateDirectory(cacheDir);
@@ -153,7 +156,11 @@ public sealed partial class RendererService
         };
         if (slot.Item is { } item)
         {
-            parts.Add(RenderedVerificationIntegrity.SegmentFingerprint(item));
+            // The rendered-pixel fingerprint without the timeline position, so a segment that only
+            // moved (a ripple) keeps its cached render.
+            var placed = System.Text.Json.JsonSerializer.Deserialize<FcTimelineItem>(System.Text.Json.JsonSerializer.Serialize(item, FcJson.Options), FcJson.Options)!;
+            placed.TimelineStart = 0;
+            parts.Add(RenderedVerificationIntegrity.SegmentFingerprint(placed));
             foreach (var media in VisualMedia(project, state, item)) parts.Add(MediaIdentity(media));
         }
         return FcHash.Short(string.Join("|", parts), 24);
@@ -166,7 +173,7 @@ public sealed partial class RendererService
         {
             project.Narration, project.Music, project.MusicAssetStart, project.MusicSections, project.MusicVolume, project.MusicDuckVolume,
             project.MixProjectMusic, project.AutoDuckMusicUnderSourceAudio, project.SourceAudioVolume, project.SourceAudioSections,
-            project.MixSourceAudio, project.NarrationOverrides
+            project.MixSourceAudio, project.NarrationOverrides, project.NarrationEdits
         }, FcJson.Options));
         foreach (var slot in slots)
         {
@@ -384,9 +391,11 @@ public sealed partial class RendererService
                 labels.Add($"[{inputs++}:a]");
             }
 
-            if (!string.IsNullOrWhiteSpace(project.Narration))
+            // The narration with the project's narration edits applied.
+            var narration = await new NarrationEditService(_workspace, _tools, _log).MaterializeAsync(project, ct).ConfigureAwait(false);
+            if (narration is not null)
             {
-                args.AddRange(["-i", _workspace.Resolve(project.Narration)]);
+                args.AddRange(["-i", narration]);
                 var mute = project.NarrationOverrides.Where(x => x.Duration > 0)
                     .Select(x => $"between(t,{Num(x.TimelineStart)},{Num(x.TimelineStart + x.Duration)})").ToList();
                 var gate = mute.Count == 0 ? "" : $",volume='if({string.Join("+", mute)},0,1)':eval=frame";

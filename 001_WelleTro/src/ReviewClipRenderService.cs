@@ -18,6 +18,7 @@ public static class ReviewClipRenderService
             Sources = project.Sources,
             MixSourceAudio = true,
             MixProjectMusic = false,
+            AutoBuildNarration = false,
             SourceAudioVolume = project.SourceAudioVolume,
             Timeline = [new FcTimelineItem { Id = "candidate", SourceId = sourceId, SourceStart = Math.Max(0, seconds), Duration = clipDuration }]
         };

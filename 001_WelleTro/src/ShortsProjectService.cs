@@ -141,10 +141,13 @@ public sealed class ShortsProjectService
         Directory.CreateDirectory(child.AssetsDir);
         project.Narration = null;
         project.Subtitles = null;
-        if (!string.IsNullOrWhiteSpace(parent.Narration) && File.Exists(_workspace.Resolve(parent.Narration)))
+        var effectiveNarration = !string.IsNullOrWhiteSpace(parent.Narration) && File.Exists(_workspace.Resolve(parent.Narration))
+            ? await new NarrationEditService(_workspace, _tools, _log).MaterializeAsync(parent, ct).ConfigureAwait(false)
+            : null;
+        if (effectiveNarration is not null)
         {
             var narration = Path.Combine(child.AssetsDir, "narration.wav");
-            var narrationArgs = new List<string> { "-y", "-hide_banner", "-loglevel", "error", "-nostdin", "-i", _workspace.Resolve(parent.Narration) };
+            var narrationArgs = new List<string> { "-y", "-hide_banner", "-loglevel", "error", "-nostdin", "-i", effectiveNarration };
             var overrides = parent.NarrationOverrides.Where(x => x.Duration > 0 && x.TimelineStart < stop && x.TimelineStart + x.Duration > start).ToList();
             var mute = overrides.Select(o => $"between(t,{Num(Math.Max(start, o.TimelineStart) - start)},{Num(Math.Min(stop, o.TimelineStart + o.Duration) - start)})").ToList();
             var filters = new List<string> { $"[0:a]atrim={Num(start)}:{Num(stop)},asetpts=PTS-STARTPTS{(mute.Count == 0 ? "" : $",volume='if({string.Join("+", mute)},0,1)':eval=frame")}[n0]" };

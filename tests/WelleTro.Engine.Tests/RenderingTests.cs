@@ -38,10 +38,11 @@ public class RenderingTests
 
     private static Task<ProbeInfo> Probe(string file) => new MediaProbeService(Tools, null).ProbeAsync(file);
 
-    private static double MeanVolume(string file)
+    private static double MeanVolume(string file, double start = 0, double seconds = 1000)
     {
         var info = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true, UseShellExecute = false };
-        foreach (var a in new[] { "-hide_banner", "-i", file, "-map", "0:a", "-af", "volumedetect", "-f", "null", "-" }) info.ArgumentList.Add(a);
+        foreach (var a in new[] { "-hide_banner", "-ss", start.ToString(System.Globalization.CultureInfo.InvariantCulture), "-t", seconds.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                     "-i", file, "-map", "0:a", "-af", "volumedetect", "-f", "null", "-" }) info.ArgumentList.Add(a);
         using var p = Process.Start(info)!;
         var err = p.StandardError.ReadToEnd();
         p.WaitForExit();
@@ -120,6 +121,22 @@ public class RenderingTests
     }
 
     [Fact]
+    public async Task Music_is_ducked_under_items_whose_source_audio_is_on_and_plays_normally_elsewhere()
+    {
+        var (ws, project) = NewProject();
+        Directory.CreateDirectory(ws.AssetsDir);
+        TestEnvironment.MakeClip(Path.Combine(ws.AssetsDir, "music.mp4"), 3);
+        (project.Music, project.MusicVolume, project.MusicDuckVolume) = ("Assets/music.mp4", 0.5, 0.05);
+        project.Timeline[0].SourceId = "b";
+        project.Timeline[0].SourceAudioMode = "on";
+
+        var output = await Renderer(ws).BuildAsync(project, ws.LoadState(), BuildQuality.Preview, CancellationToken.None);
+        var ducked = MeanVolume(output, 0.2, 0.6);
+        var normal = MeanVolume(output, 1.3, 1);
+        Assert.InRange(normal - ducked, 17, 23);
+    }
+
+    [Fact]
     public async Task Timeline_review_reuses_an_unchanged_render_and_rerenders_a_changed_timeline()
     {
         var (ws, project) = NewProject();
@@ -137,6 +154,13 @@ public class RenderingTests
         var changed = await renderer.BuildTimelineReviewAsync(project, ws.LoadState(), CancellationToken.None);
         Assert.False(changed.ReusedAssembledReview);
         Assert.InRange((await Probe(changed.OutputFile)).DurationSeconds, 1.95, 2.1);
+
+        // A segment that only moves keeps its cached render; the new gap is rendered.
+        project.Timeline[1].TimelineStart = 1.5;
+        var stages = new List<string>();
+        var moved = await renderer.BuildTimelineReviewAsync(project, ws.LoadState(), CancellationToken.None, new SynchronousProgress<RenderBuildProgress>(p => stages.Add(p.Stage)));
+        Assert.Equal(3, moved.SegmentCount);
+        Assert.Equal(2, stages.Count(x => x == "Reusing cached segment"));
     }
 
     [Fact]
