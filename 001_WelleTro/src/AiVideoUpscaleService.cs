@@ -187,7 +187,7 @@ public sealed class AiVideoUpscaleService
 /// </summary>
 public static class AiUpscaleOutputRecipeStore
 {
-    public const int CurrentRecipeVersion = 2;
+    private const int CurrentRecipeVersion = 2;
 
     private sealed class Marker
     {
@@ -201,7 +201,7 @@ public static class AiUpscaleOutputRecipeStore
         [JsonPropertyName("created_utc")] public DateTime CreatedUtc { get; set; }
     }
 
-    public static string MarkerPath(string output) => Path.GetFullPath(output) + ".ai-recipe.json";
+    private static string MarkerPath(string output) => Path.GetFullPath(output) + ".ai-recipe.json";
 
     public static void Write(string output, AiUpscaleProfile profile, AiVideoUpscaleTarget target, string model, int scale)
     {

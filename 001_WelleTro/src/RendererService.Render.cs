@@ -40,7 +40,7 @@ public sealed partial class RendererService
         Directory.CreateDirectory(workDir);
         var totalFrames = slots[^1].FirstFrame + slots[^1].Frames;
         var total = totalFrames / (double)settings.Fps;
-        var useNvenc = await FfmpegH264Encoder.CanUseNvencAsync(_tools.FfmpegPath, _runner, ct).ConfigureAwait(false);
+        var useNvenc = await FfmpegH264Encoder.CanUseNvencAsync(_tools.FfmpegPath, new ProcessRunner(null), ct).ConfigureAwait(false);
 
         var keys = slots.Select(slot => SegmentKey(project, state, slot, settings)).ToList();
         var audioKey = AudioKey(project, state, slots);

@@ -95,6 +95,7 @@ public sealed class ShortsProjectService
                 overlay.StartSeconds = Math.Max(0, overlay.StartSeconds - cut);
                 if (overlay.DurationSeconds.HasValue) overlay.DurationSeconds = Math.Max(0.001, overlayEnd - cut - overlay.StartSeconds);
             }
+            if (!string.IsNullOrWhiteSpace(copy.Asset)) copy.Asset = Relative(child, _workspace.Resolve(copy.Asset));
             copy.RenderedVerification = null;
             project.Timeline.Add(copy);
         }
@@ -107,7 +108,8 @@ public sealed class ShortsProjectService
         {
             var original = parent.Sources.First(x => string.Equals(x.Id, source.Id, StringComparison.OrdinalIgnoreCase));
             var media = SourceLocalMediaResolver.FindExistingMedia(_workspace, original)
-                ?? (state.Sources.TryGetValue(source.Id, out var known) && !string.IsNullOrWhiteSpace(known.LocalFile) ? _workspace.Resolve(known.LocalFile) : null);
+                ?? (state.Sources.TryGetValue(source.Id, out var known) && !string.IsNullOrWhiteSpace(known.LocalFile) ? _workspace.Resolve(known.LocalFile) : null)
+                ?? (string.IsNullOrWhiteSpace(original.LocalFile) ? null : _workspace.Resolve(original.LocalFile));
             if (media is not null) source.LocalFile = Relative(child, media);
             if (state.Sources.TryGetValue(source.Id, out var sourceState))
                 childState.Sources[source.Id] = new FcSourceState

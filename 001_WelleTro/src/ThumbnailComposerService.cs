@@ -10,8 +10,8 @@ namespace WelleTro;
 /// </summary>
 public static class ThumbnailComposerService
 {
-    public const int Width = 1280;
-    public const int Height = 720;
+    private const int Width = 1280;
+    private const int Height = 720;
 
     /// <summary>"contain" shows the whole picture on black; anything else fills the frame ("cover").</summary>
     public static string NormalizeImageFitMode(string? mode)

@@ -184,7 +184,7 @@ public class RenderingTests
         File.AppendAllText(output, "changed");
         Assert.False(AiUpscaleOutputRecipeStore.IsVerifiedCurrent(output));
         AiUpscaleOutputRecipeStore.DeleteMarker(output);
-        Assert.False(File.Exists(AiUpscaleOutputRecipeStore.MarkerPath(output)));
+        Assert.Empty(Directory.GetFiles(dir, "*.ai-recipe.json"));
     }
 
     [Fact]
