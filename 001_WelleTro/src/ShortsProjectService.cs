@@ -95,6 +95,7 @@ public sealed class ShortsProjectService
                 overlay.StartSeconds = Math.Max(0, overlay.StartSeconds - cut);
                 if (overlay.DurationSeconds.HasValue) overlay.DurationSeconds = Math.Max(0.001, overlayEnd - cut - overlay.StartSeconds);
             }
+            if (!string.IsNullOrWhiteSpace(copy.Asset)) copy.Asset = Relative(child, _workspace.Resolve(copy.Asset));
             copy.RenderedVerification = null;
             project.Timeline.Add(copy);
         }
@@ -107,7 +108,8 @@ public sealed class ShortsProjectService
         {
             var original = parent.Sources.First(x => string.Equals(x.Id, source.Id, StringComparison.OrdinalIgnoreCase));
             var media = SourceLocalMediaResolver.FindExistingMedia(_workspace, original)
-                ?? (state.Sources.TryGetValue(source.Id, out var known) && !string.IsNullOrWhiteSpace(known.LocalFile) ? _workspace.Resolve(known.LocalFile) : null);
+                ?? (state.Sources.TryGetValue(source.Id, out var known) && !string.IsNullOrWhiteSpace(known.LocalFile) ? _workspace.Resolve(known.LocalFile) : null)
+                ?? (string.IsNullOrWhiteSpace(original.LocalFile) ? null : _workspace.Resolve(original.LocalFile));
             if (media is not null) source.LocalFile = Relative(child, media);
             if (state.Sources.TryGetValue(source.Id, out var sourceState))
                 childState.Sources[source.Id] = new FcSourceState
@@ -141,10 +143,13 @@ public sealed class ShortsProjectService
         Directory.CreateDirectory(child.AssetsDir);
         project.Narration = null;
         project.Subtitles = null;
-        if (!string.IsNullOrWhiteSpace(parent.Narration) && File.Exists(_workspace.Resolve(parent.Narration)))
+        var effectiveNarration = !string.IsNullOrWhiteSpace(parent.Narration) && File.Exists(_workspace.Resolve(parent.Narration))
+            ? await new NarrationEditService(_workspace, _tools, _log).MaterializeAsync(parent, ct).ConfigureAwait(false)
+            : null;
+        if (effectiveNarration is not null)
         {
             var narration = Path.Combine(child.AssetsDir, "narration.wav");
-            var narrationArgs = new List<string> { "-y", "-hide_banner", "-loglevel", "error", "-nostdin", "-i", _workspace.Resolve(parent.Narration) };
+            var narrationArgs = new List<string> { "-y", "-hide_banner", "-loglevel", "error", "-nostdin", "-i", effectiveNarration };
             var overrides = parent.NarrationOverrides.Where(x => x.Duration > 0 && x.TimelineStart < stop && x.TimelineStart + x.Duration > start).ToList();
             var mute = overrides.Select(o => $"between(t,{Num(Math.Max(start, o.TimelineStart) - start)},{Num(Math.Min(stop, o.TimelineStart + o.Duration) - start)})").ToList();
             var filters = new List<string> { $"[0:a]atrim={Num(start)}:{Num(stop)},asetpts=PTS-STARTPTS{(mute.Count == 0 ? "" : $",volume='if({string.Join("+", mute)},0,1)':eval=frame")}[n0]" };
