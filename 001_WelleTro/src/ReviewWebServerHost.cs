@@ -856,7 +856,8 @@ internal sealed class ReviewWebServerHost
             using var socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
             // Connecting a UDP socket only sets the route. The remote address is never contacted,
             // and it is used only to make the OS choose an outbound local address.
-            socket.Connect("8.8.8.8", 65530);
+            // WELTETEC_LAN_PROBE_ADDRESS points the route lookup elsewhere, e.g. at this machine.
+            socket.Connect(Environment.GetEnvironmentVariable("WELTETEC_LAN_PROBE_ADDRESS") is { Length: > 0 } probe ? probe : "8.8.8.8", 65530);
             // A public or VPN-assigned address that is not in a private range is ignored here, and
             // the search falls through to the DNS lookup.
             if (socket.LocalEndPoint is System.Net.IPEndPoint endpoint && IsPrivateIpv4(endpoint.Address))

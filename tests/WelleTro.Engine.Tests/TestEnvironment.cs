@@ -15,6 +15,7 @@ internal static class TestEnvironment
         var home = Path.Combine(Path.GetTempPath(), "welletro-tests-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        Environment.SetEnvironmentVariable("WELTETEC_LAN_PROBE_ADDRESS", "127.0.0.1");
     }
 
     public static string NewFolder()
