@@ -129,6 +129,28 @@ public class NarrationTests
     }
 
     [Fact]
+    public async Task Forced_alignment_times_every_word_of_the_narration_within_the_audio()
+    {
+        var ws = NewProject();
+        Directory.CreateDirectory(ws.AssetsDir);
+        using var chatterbox = new ChatterboxRuntimeService(_log.Add);
+        var generated = await chatterbox.GenerateAsync("The tide came in slowly. Nobody on the pier noticed.", "turbo", "en", null,
+            Path.Combine(ws.AssetsDir, "narration.wav"), 0.4, 0.5, NarrationPacingProfile.Natural, CancellationToken.None);
+        NarrationSubtitleService.WriteForGeneration(generated.AudioPath, generated.Segments, []);
+        var project = new FcProject { Narration = "Assets/narration.wav", Subtitles = "Assets/narration.srt" };
+        FcJson.Save(ws.ProjectFile, project);
+
+        var result = await new NarrationForcedAlignmentService(ws, new ToolLocator(), _log.Add).BuildAsync(project, true, CancellationToken.None);
+
+        Assert.Equal((10, 10, 0, 2), (result.TotalWords, result.ForcedAlignedWords, result.FallbackWords, result.CueCount));
+        var timings = ProjectDocument.Load(ws.ProjectFile).RenderProject.NarrationWordTimings;
+        Assert.Equal("The tide came in slowly Nobody on the pier noticed", string.Join(" ", timings.Select(x => x.Word)));
+        var length = await Duration(generated.AudioPath);
+        Assert.All(timings, x => Assert.True(x.StartSeconds >= 0 && x.StartSeconds < x.EndSeconds && x.EndSeconds <= length, $"{x.Word} {x.StartSeconds}-{x.EndSeconds}"));
+        Assert.All(timings.Zip(timings.Skip(1)), p => Assert.True(p.First.EndSeconds <= p.Second.StartSeconds + 0.001));
+    }
+
+    [Fact]
     public async Task A_runtime_that_is_not_installed_is_reported_before_any_work()
     {
         Assert.False(QwenRuntimeService.IsInstalled);
