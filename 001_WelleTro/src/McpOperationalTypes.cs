@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace WelleTro;
 
@@ -77,4 +78,51 @@ public sealed class McpTimelineRow
     public int AlternativeCount { get; set; }
     public int? SourceChoiceRank { get; set; }
     public bool DoNotChange { get; set; }
+}
+
+/// <summary>
+/// The fast production sanity check (get_production_capability_check): which production paths are
+/// available before editing starts. Only blockers stop production; warnings never do.
+/// </summary>
+public sealed class ProductionCapabilityCheckResult
+{
+    public bool ReadyToStartProduction { get; set; }
+    public bool RenderReadyProject { get; set; }
+    public bool FfmpegAvailable { get; set; }
+    public bool ChatterboxInstalled { get; set; }
+    public bool NarrationAttached { get; set; }
+    public bool ProjectVoiceConfigured { get; set; }
+    public bool ProjectVoiceReferenceExists { get; set; }
+    public bool ForcedAlignmentReady { get; set; }
+    public bool EncodedPixelReviewReady { get; set; }
+    public bool PreviewExists { get; set; }
+    public string? PreviewFile { get; set; }
+    public List<string> Blockers { get; set; } = new();
+    public List<string> Warnings { get; set; } = new();
+    public List<string> StopOnlyFor { get; set; } = new();
+}
+
+/// <summary>
+/// One checkpoint of the production state machine (get_production_run_state). Every phase but an
+/// unusable project continues automatically.
+/// </summary>
+public sealed class ProductionRunStateResult
+{
+    public string Phase { get; set; } = "";
+    public int ApproximateProgressPercent { get; set; }
+    public bool RequiresUserInput { get; set; }
+    public bool ShouldContinueAutomatically { get; set; } = true;
+    public string NextAction { get; set; } = "";
+    public List<string> Blockers { get; set; } = new();
+    public bool ReadyForUserPreview { get; set; }
+    public bool ReadyForUpload { get; set; }
+}
+
+/// <summary>The project-linked files that MCP may read, as full paths.</summary>
+internal sealed class McpReadArtifactSet
+{
+    public McpReadArtifactSet(Workspace workspace) => Workspace = workspace;
+
+    public Workspace Workspace { get; }
+    public HashSet<string> Allowed { get; } = new(StringComparer.OrdinalIgnoreCase);
 }

@@ -1,0 +1,187 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using ModelContextProtocol.Client;
+using ModelContextProtocol.Protocol;
+
+namespace WelleTro.Engine.Tests;
+
+/// <summary>
+/// The MCP bridge as ChatGPT reaches it: McpBridgeHost on 127.0.0.1 and the MCP SDK's client.
+/// Tests that touch the bridge's shared state (windows, the loaded project) run one at a time.
+/// </summary>
+[Collection("mcp bridge")]
+public class McpTests
+{
+    [Fact]
+    public async Task Bridge_serves_the_engine_tools_and_the_probe_tells_mcp_from_plain_http()
+    {
+        await using var bridge = await McpBridge.StartAsync();
+        var tools = await bridge.Client.ListToolsAsync();
+        var names = tools.Select(x => x.Name).ToHashSet();
+        Assert.Contains("bind_weltetec_instance", names);
+        Assert.Contains("run_weltetec_tool", names);
+
+        var healthy = await McpBridgeHost.ProbeProtocolAsync(bridge.Port, CancellationToken.None);
+        Assert.True(healthy.Healthy, healthy.Detail);
+        Assert.True(BridgeSharedState.IsRecordedBridgeAlive(out var pid, out var port));
+        Assert.Equal((Environment.ProcessId, bridge.Port), (pid, port));
+
+        // A plain HTTP server that answers everything with 200 text is not an MCP server.
+        var plainPort = McpBridge.FreePort();
+        using var plain = new HttpListener();
+        plain.Prefixes.Add($"http://127.0.0.1:{plainPort}/");
+        plain.Start();
+        using var stop = new CancellationTokenSource();
+        var serving = Task.Run(async () =>
+        {
+            while (!stop.IsCancellationRequested)
+            {
+                var context = await plain.GetContextAsync();
+                var body = System.Text.Encoding.UTF8.GetBytes("hello");
+                context.Response.ContentType = "text/plain";
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var notMcp = await McpBridgeHost.ProbeProtocolAsync(plainPort, timeout.Token);
+        Assert.False(notMcp.Healthy);
+        stop.Cancel();
+        plain.Stop();
+
+        await bridge.Host.StopAsync();
+        Assert.False(bridge.Host.IsRunning);
+        Assert.False(BridgeSharedState.IsRecordedBridgeAlive(out _, out _));
+        Assert.False((await McpBridgeHost.ProbeProtocolAsync(bridge.Port, CancellationToken.None)).Healthy);
+    }
+
+    [Fact]
+    public async Task Routing_leases_bind_one_of_two_registered_windows_and_release_it()
+    {
+        var dir = TestEnvironment.NewFolder();
+        var projectA = Path.Combine(dir, "a.ftproject");
+        var projectB = Path.Combine(dir, "b.ftproject");
+        File.WriteAllText(projectA, "{}");
+        File.WriteAllText(projectB, "{}");
+        BridgeSharedState.RegisterUiInstance(Environment.ProcessId, "window-a", projectA);
+        BridgeSharedState.RegisterUiInstance(Environment.ProcessId, "window-b", projectB);
+        try
+        {
+            await using var bridge = await McpBridge.StartAsync();
+            var bound = await bridge.CallAsync("bind_weltetec_instance", new() { ["instance_id"] = "window-b" });
+            var leaseId = bound.GetProperty("leaseId").GetString()!;
+            Assert.Equal(projectB, bound.GetProperty("projectFile").GetString());
+
+            var resolved = await bridge.CallAsync("get_weltetec_binding", new() { ["lease_id"] = leaseId });
+            Assert.Equal("window-b", resolved.GetProperty("instanceId").GetString());
+
+            var released = await bridge.CallAsync("release_weltetec_binding", new() { ["lease_id"] = leaseId });
+            Assert.True(released.GetProperty("released").GetBoolean());
+            var gone = await bridge.Client.CallToolAsync("get_weltetec_binding", new Dictionary<string, object?> { ["lease_id"] = leaseId });
+            Assert.True(gone.IsError);
+            Assert.Contains("absent", McpBridge.Text(gone));
+
+            var unknown = await bridge.Client.CallToolAsync("bind_weltetec_instance", new Dictionary<string, object?> { ["instance_id"] = "window-c" });
+            Assert.True(unknown.IsError);
+        }
+        finally
+        {
+            BridgeSharedState.UnregisterUiInstance(Environment.ProcessId, "window-a");
+            BridgeSharedState.UnregisterUiInstance(Environment.ProcessId, "window-b");
+        }
+    }
+
+    [Fact]
+    public async Task Tunnel_client_is_set_up_started_until_ready_and_stopped_through_the_stand_in()
+    {
+        Environment.SetEnvironmentVariable("TUNNEL_CLIENT_HOME", TestEnvironment.NewFolder());
+        await using var bridge = await McpBridge.StartAsync();
+        var settings = new ChatGptIntegrationSettings
+        {
+            BridgePort = bridge.Port,
+            TunnelClientPath = McpBridge.RepoFile("stubs", "tunnel-client", "tunnel-client"),
+            TunnelId = "tunnel_0123456789abcdef0123456789abcdef"
+        };
+        var log = new List<string>();
+        using var tunnel = new TunnelClientService();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => tunnel.StartAsync(settings, "", log.Add));
+        await tunnel.InitializeAndDoctorAsync(settings, "sk-test", log.Add, CancellationToken.None);
+        Assert.Contains(log, x => x.Contains("answered initialize"));
+        await tunnel.StartAsync(settings, "sk-test", log.Add);
+        Assert.True(tunnel.IsReady);
+
+        tunnel.Stop(log.Add);
+        Assert.False(tunnel.IsRunning);
+        Assert.False(tunnel.IsReady);
+    }
+
+    [Fact]
+    public void Secret_store_keeps_a_secret_readable_by_the_owner_only()
+    {
+        WindowsSecretStore.Save("test-key", "sk-secret");
+        Assert.Equal("sk-secret", WindowsSecretStore.Load("test-key"));
+        var file = Directory.GetFiles(ChatGptIntegrationSettings.SettingsDirectory, "test-key.bin", SearchOption.AllDirectories).Single();
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(file));
+        WindowsSecretStore.Delete("test-key");
+        Assert.Null(WindowsSecretStore.Load("test-key"));
+    }
+}
+
+[CollectionDefinition("mcp bridge", DisableParallelization = true)]
+public class McpBridgeCollection;
+
+/// <summary>A started bridge on a free loopback port with a connected MCP client.</summary>
+internal sealed class McpBridge : IAsyncDisposable
+{
+    public McpBridgeHost Host { get; } = new();
+    public McpClient Client { get; private set; } = null!;
+    public int Port { get; private set; }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public static async Task<McpBridge> StartAsync()
+    {
+        var bridge = new McpBridge { Port = FreePort() };
+        await bridge.Host.StartAsync(bridge.Port);
+        bridge.Client = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions
+        {
+            Endpoint = new Uri(bridge.Host.Endpoint),
+            TransportMode = HttpTransportMode.StreamableHttp
+        }));
+        return bridge;
+    }
+
+    /// <summary>Calls a tool that must succeed and returns its structured result.</summary>
+    public async Task<JsonElement> CallAsync(string tool, Dictionary<string, object?>? arguments = null)
+    {
+        var result = await Client.CallToolAsync(tool, arguments ?? new Dictionary<string, object?>());
+        Assert.False(result.IsError == true, tool + ": " + Text(result));
+        return result.StructuredContent ?? JsonDocument.Parse(Text(result)).RootElement;
+    }
+
+    public static string RepoFile(params string[] parts)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs")))
+            dir = dir.Parent ?? throw new DirectoryNotFoundException("repository root");
+        return Path.Combine([dir.FullName, .. parts]);
+    }
+
+    public static string Text(CallToolResult result) =>
+        string.Join("\n", result.Content.OfType<TextContentBlock>().Select(x => x.Text));
+
+    public async ValueTask DisposeAsync()
+    {
+        if (Client is not null) await Client.DisposeAsync();
+        await Host.StopAsync();
+    }
+}
