@@ -359,10 +359,9 @@ internal static class McpFastProjectService
             }
 
             ValidateFastProject(project, ws);
-            // Subtitles are rebuilt after validation, and this also sorts the timeline. That only
-            // happens when a subtitle track is set.
+            // Subtitles are rebuilt after validation, only when a subtitle track is set.
             if (!string.IsNullOrWhiteSpace(project.Subtitles))
-                new SubtitleEditService(ws).Materialize(project, sortTimeline: true);
+                new SubtitleEditService(ws).Materialize(project);
             var backup = SaveInPlace(ws, project, "mcp_narration");
             var contentVersion = BridgeSharedState.NotifyProjectContentChanged(ws.ProjectFile);
             McpBridgeRuntime.Log("Fast MCP narration edit applied: " + action + ".");

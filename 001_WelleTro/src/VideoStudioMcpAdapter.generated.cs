@@ -548,9 +548,9 @@ public static partial class VideoStudioMcpTools
         if (pd.Kind != ProjectRecipeKind.RenderReady || pd.RenderProject is null)
             throw new InvalidOperationException("Word timing requires a render-ready project.");
         var service = new EditorialDirectorService(workspace, new ToolLocator(), McpBridgeRuntime.Log);
-        // Expose the current timings without synthesising a fallback when
-        // callers are merely inspecting them.
-        var timings = service.EnsureWordTimings(pd.RenderProject, synthesiseFallback: false);
+        // The stored timings are reused while the narration files still match them; otherwise
+        // interpolated timings stand in.
+        var timings = service.EnsureWordTimings(pd.RenderProject);
         var query = timings.AsEnumerable();
         if (!string.IsNullOrWhiteSpace(word))
         {
@@ -610,9 +610,8 @@ public static partial class VideoStudioMcpTools
                     "Narration forced alignment requires a render-ready project.");
             var service = new NarrationForcedAlignmentService(
                 workspace, new ToolLocator(), McpBridgeRuntime.Log);
-            // refresh: true asks the service to build the alignment fresh instead of using
-            // whatever it may already hold.
-            var result = await service.BuildAsync(pd.RenderProject, refresh: true, ct)
+            // saveProject: true writes the new alignment into the project file.
+            var result = await service.BuildAsync(pd.RenderProject, saveProject: true, ct)
                 .ConfigureAwait(false);
             McpActivityRelay.Publish(
                 $"[ChatGPT] True narration word alignment ready: {result.ForcedAlignedWords}/{result.TotalWords} word(s) " +

@@ -440,10 +440,9 @@ public static partial class VideoStudioMcpTools
                     p.Stage,
                     segment,
                     Math.Clamp(p.OverallPercent / 100d, 0, 1),
-                    segmentName: p.SegmentName ?? "",
-                    segmentIndex: p.SegmentCount <= 0 ? null : Math.Max(0, p.SegmentIndex - 1),
-                    segmentCount: p.SegmentCount <= 0 ? null : p.SegmentCount,
-                    segmentFraction: null);
+                    currentItem: p.SegmentName ?? "",
+                    completedItems: p.SegmentCount <= 0 ? null : Math.Max(0, p.SegmentIndex - 1),
+                    totalItems: p.SegmentCount <= 0 ? null : p.SegmentCount);
             });
             var output = await renderer.BuildAsync(project, ws.LoadState(), quality, ct, aiProfile, progress).ConfigureAwait(false);
             // Rendered-pixel verification runs only for preview qualities and only when strict QA

@@ -123,7 +123,7 @@ public static partial class VideoStudioMcpTools
         int max_results = 6)
     {
         var workspace = McpBridgeRuntime.RequireWorkspace();
-        var target = RequireEditorialSegment(workspace, segment_id).Segment;
+        var target = RequireEditorialSegment(workspace, segment_id).Item;
         var effectiveQuery = query;
         if (string.IsNullOrWhiteSpace(effectiveQuery))
         {

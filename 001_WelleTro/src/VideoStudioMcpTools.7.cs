@@ -200,7 +200,7 @@ public static partial class VideoStudioMcpTools
             var service = new McpQualityAiRescueService(new Workspace(projectPath), new ToolLocator(), McpBridgeRuntime.Log);
             // The fraction is clamped to 0..1 and the step index is shifted from 1-based to
             // 0-based. For example, item 1 of 3 reports step 0 of 3.
-            var result = await service.RunAsync(ids, aiProfile, ct, (index, total, detail, fraction) => BridgeJobManager.ReportProgress("AI quality rescue", $"[{index}/{total}] {detail}", Math.Clamp(fraction, 0, 1), detail: detail, stepIndex: Math.Max(0, index - 1), stepTotal: total)).ConfigureAwait(false);
+            var result = await service.RunAsync(ids, aiProfile, ct, (index, total, detail, fraction) => BridgeJobManager.ReportProgress("AI quality rescue", $"[{index}/{total}] {detail}", Math.Clamp(fraction, 0, 1), currentItem: detail, completedItems: Math.Max(0, index - 1), totalItems: total)).ConfigureAwait(false);
             BridgeSharedState.NotifyProjectContentChanged(projectPath);
             McpActivityRelay.Publish("[ChatGPT] " + result, "mcp.activity", projectPath);
             McpActivityRelay.Publish("[ChatGPT] Project saved: " + projectPath, "mcp.activity", projectPath);
@@ -223,11 +223,14 @@ public static partial class VideoStudioMcpTools
             // RenderProject, which the quality decision tool checks explicitly.
             var project = document.RenderProject!;
             var source = project.Sources.FirstOrDefault(s => string.Equals(s.Id, source_id, StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidOperationException("Source not found: " + source_id);
-            var prefs = UserPreferences.Load();
-            // With automatic cookie browser selection turned on, null is passed and the download
-            // service picks the browser itself.
-            var cookieBrowser = prefs.AutomaticCookieBrowser ? null : prefs.PreferredCookieBrowser;
-            var file = await new DownloadService(new ToolLocator(), McpBridgeRuntime.Log).DownloadAsync(Path.Combine(workspace.Root, "sources"), source.Id, source, workspace.SourcePolicyFile, ct, cookieBrowser, project.ExtractorArgs).ConfigureAwait(false);
+            // Signed-in browser cookies come from Settings → Download Authentication inside the
+            // download service.
+            var service = new DownloadService(workspace, new ToolLocator(), McpBridgeRuntime.Log);
+            await service.DownloadOneAsync(project, source.Id, ct).ConfigureAwait(false);
+            if (service.FailedSources.FirstOrDefault() is { } failure)
+                throw new InvalidOperationException($"Download of '{source.Id}' failed: {failure.Kind}. {failure.Detail}");
+            var file = service.FindDownloadedSource(DownloadService.ResolveFullSourceId(project, source.Id))
+                       ?? throw new InvalidOperationException($"Download of '{source.Id}' left no local media file.");
             return "Downloaded '" + source.Id + "' to " + file;
         });
     }

@@ -84,12 +84,12 @@ public static partial class VideoStudioMcpTools
             var workspace = new Workspace(projectPath);
             var project = ProjectDocument.Load(projectPath).ToDownloadProject();
             var locator = new ToolLocator();
-            var status = FcTool.CheckAvailability(locator);
-            if (status.FfmpegMissing || status.YtDlpMissing)
+            if (locator.FfmpegPath is null || locator.YtDlpPath is null)
                 throw new InvalidOperationException("Scout sources requires WELTETEC/yt-dlp and WELTETEC/FFmpeg. Download component packs from Settings first.");
-            var service = new DownloadService(workspace, locator, message => McpBridgeRuntime.Log(message));
-            var result = await service.ScoutSourcesAsync(project, ct: ct).ConfigureAwait(false);
-            return $"Scout finished for {result.SourceCount} source(s): {result.UsableSourceCount} usable, {result.PrivateOrUnavailableSourceCount} unavailable/private. Derived sources: {result.DerivedSourceCount}. Project was updated with verified derived scout paths. Use get_job_status, then start_scene_analysis.";
+            var service = new SourceScoutService(workspace, locator, message => McpBridgeRuntime.Log(message));
+            var manifests = await service.ScoutAsync(project, ct).ConfigureAwait(false);
+            var storyboards = manifests.Count(x => x.Kind.Equals("storyboard", StringComparison.OrdinalIgnoreCase));
+            return $"Scout finished for {project.Sources.Count} source(s): {manifests.Count} usable ({storyboards} storyboard, {manifests.Count - storyboards} low-resolution proxy), {project.Sources.Count - manifests.Count} unavailable/private. Use get_job_status, then start_scene_analysis.";
         });
     }
 
@@ -146,7 +146,7 @@ public static partial class VideoStudioMcpTools
                     var localProgress = $"[{value.CurrentIndex}/{value.TotalCount}] {value.SourceId}: {value.Status}";
                     // CurrentIndex is taken to be 1-based, so the number of completed items is one
                     // less than it and never below 0.
-                    BridgeJobManager.ReportProgress("Downloading required footage", localProgress, Math.Clamp(value.Fraction, 0, 1), sourceId: value.SourceId, completedItems: Math.Max(0, value.CurrentIndex - 1), totalItems: value.TotalCount);
+                    BridgeJobManager.ReportProgress("Downloading required footage", localProgress, Math.Clamp(value.Fraction, 0, 1), currentItem: value.SourceId, completedItems: Math.Max(0, value.CurrentIndex - 1), totalItems: value.TotalCount);
                 },
                 null,
                 fallback,
@@ -178,10 +178,9 @@ public static partial class VideoStudioMcpTools
             var workspace = new Workspace(projectPath);
             var project = ProjectDocument.Load(projectPath).ToDownloadProject();
             var locator = new ToolLocator();
-            var status = FcTool.CheckAvailability(locator);
-            if (status.FfmpegMissing || status.YtDlpMissing)
+            if (locator.FfmpegPath is null || locator.YtDlpPath is null)
                 throw new InvalidOperationException("Download Sources requires WELTETEC/yt-dlp and WELTETEC/FFmpeg. Download component packs from Settings first.");
-            var remoteSources = project.Sources.Where(x => x.IsYouTube).ToList();
+            var remoteSources = project.Sources.Where(x => !string.IsNullOrWhiteSpace(x.Url)).ToList();
             if (remoteSources.Count == 0)
                 return "Project has no YouTube sources; no downloads needed.";
 
@@ -194,46 +193,44 @@ public static partial class VideoStudioMcpTools
                 "Checking source availability",
                 $"{availability.Count(x => x.Available)}/{availability.Count} available; {unavailable.Count} unavailable; {warnings.Count} warning(s).",
                 0.20);
-            // Sources confirmed unavailable are skipped. So are warning sources that hit a
-            // password prompt with no terminal, a network or yt-dlp error, or that reported no
-            // error text. Other warning sources are still tried.
-            var skipIds = unavailable
+            // Sources the pre-scan marks to skip are skipped; warning sources are still tried.
+            var skipIds = availability
+                .Where(x => x.ShouldSkipDownload)
                 .Select(x => x.SourceId)
-                .Concat(warnings.Where(x => x.Kind is DownloadAvailabilityKind.NoTtyForPassword or DownloadAvailabilityKind.NetworkOrYtDlpError || string.IsNullOrWhiteSpace(x.RawError)).Select(x => x.SourceId))
                 .ToList();
             if (skipIds.Count > 0)
                 McpBridgeRuntime.Log("Bridge job: skipping sources scanned inconclusive/unavailable: " + string.Join(", ", skipIds));
             if (unavailable.Count > 0)
                 McpBridgeRuntime.Log("Bridge job: confirmed unavailable: " + string.Join("; ", unavailable.Take(20).Select(x => x.SourceId + " [" + x.Kind + "]")));
             if (warnings.Count > 0)
-                McpBridgeRuntime.Log("Bridge job: warning/inconclusive sources will be skipped instead of downloaded: " + string.Join("; ", warnings.Take(20).Select(x => x.SourceId + " [" + x.Kind + "]")));
+                McpBridgeRuntime.Log("Bridge job: warning/inconclusive sources will still be attempted: " + string.Join("; ", warnings.Take(20).Select(x => x.SourceId + " [" + x.Kind + "]")));
 
             // The job returns early when every remote source is either skipped or already has
             // local video, so no download is started.
             if (!remoteSources.Any(source => !skipIds.Contains(source.Id, StringComparer.OrdinalIgnoreCase)
-                && !FcTool.HasSourceVideo(workspace, source)))
+                && SourceLocalMediaResolver.FindExistingMedia(workspace, source) is null))
             {
                 return skipIds.Count == 0
                     ? "No missing downloadable sources found."
                     : $"Checked {remoteSources.Count} source(s); no downloadable media remained. Skipped/unavailable: {skipIds.Count}.";
             }
 
-            var result = await service.DownloadMissingOnlyAsync(
+            await service.DownloadAllAsync(
                 project,
-                ct: ct,
-                log: message => McpBridgeRuntime.Log(message),
-                skipSourceIds: skipIds,
+                ct,
                 progress: value =>
                 {
-                    var local = value.TotalItems is > 0
-                        ? $"[{value.CurrentIndex}/{value.TotalItems}] {value.Stage}{(value.Percent is { } p ? $" — {p:0.0}%" : "")}"
-                        : value.Stage;
+                    var local = value.TotalCount > 0
+                        ? $"[{value.CurrentIndex}/{value.TotalCount}] {value.Status}{(value.TransferPercent is { } p ? $" — {p:0.0}%" : "")}"
+                        : value.Status;
                     // A non-finite percent is passed on as null, not as a number the progress
                     // display cannot use.
-                    double? percent = value.Percent is { } q && double.IsFinite(q) ? q : null;
-                    BridgeJobManager.ReportProgress("Downloading project sources", local, percent, value.RawOutput, value.SourceId, value.TotalItems is > 0 ? Math.Max(0, value.CurrentIndex - 1) : null, value.TotalItems, value.Speed, value.Eta);
-                }).ConfigureAwait(false);
-            return $"{result.Message} Pre-scan summary: {availability.Count(x => x.Available)} available, {unavailable.Count} unavailable, {warnings.Count} warning/inconclusive. Source videos were saved locally and were not uploaded.";
+                    double? percent = value.TransferPercent is { } q && double.IsFinite(q) ? q / 100 : null;
+                    BridgeJobManager.ReportProgress("Downloading project sources", local, percent, currentItem: value.SourceId, completedItems: value.TotalCount > 0 ? Math.Max(0, value.CurrentIndex - 1) : null, totalItems: value.TotalCount > 0 ? value.TotalCount : null);
+                },
+                preScanResults: availability.ToDictionary(x => x.SourceId, StringComparer.OrdinalIgnoreCase)).ConfigureAwait(false);
+            var failed = service.FailedSources.Count + service.UnsupportedWebpages.Count;
+            return $"{(failed == 0 ? "Source download complete." : $"Download complete with {failed} failed source(s).")} Pre-scan summary: {availability.Count(x => x.Available)} available, {unavailable.Count} unavailable, {warnings.Count} warning/inconclusive. Source videos were saved locally and were not uploaded.";
         });
     }
 

@@ -102,7 +102,7 @@ public static partial class VideoStudioMcpTools
             var document = ProjectDocument.Load(projectPath);
             if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject is null)
                 throw new InvalidOperationException("Create Shorts requires a render-ready project.");
-            BridgeJobManager.ReportProgress("Create Shorts", $"Deriving {ranges.Count} portrait child project(s)", 0.02, total: ranges.Count);
+            BridgeJobManager.ReportProgress("Create Shorts", $"Deriving {ranges.Count} portrait child project(s)", 0.02, totalItems: ranges.Count);
             var created = await new ShortsProjectService(ws, new ToolLocator(), McpBridgeRuntime.Log)
                 .CreateAsync(document.RenderProject, ranges, ct).ConfigureAwait(false);
             var outputs = new List<object>();
@@ -132,14 +132,14 @@ public static partial class VideoStudioMcpTools
                         // gives 0.08 + 0.90 * (1.5 / 4) = 0.4175. Max(1, ...) keeps an empty list
                         // from dividing by zero.
                         var fraction = 0.08 + 0.90 * ((i + Math.Clamp(p.OverallPercent / 100.0, 0, 1)) / Math.Max(1, created.Count));
-                        BridgeJobManager.ReportProgress("Create Shorts", $"Short {i + 1}/{created.Count}: {item.Title} • {p.Stage}", fraction, item: i, total: created.Count);
+                        BridgeJobManager.ReportProgress("Create Shorts", $"Short {i + 1}/{created.Count}: {item.Title} • {p.Stage}", fraction, completedItems: i, totalItems: created.Count);
                     });
                     output = await new RendererService(childWorkspace, new ToolLocator(), McpBridgeRuntime.Log)
                         .BuildAsync(child.RenderProject, childWorkspace.LoadState(), BuildQuality.ShortsFullHD, ct, progress: childProgress).ConfigureAwait(false);
                 }
                 outputs.Add(new { item.Title, item.ProjectFile, item.StartSeconds, item.EndSeconds, duration_seconds = item.EndSeconds - item.StartSeconds, build = output });
             }
-            BridgeJobManager.ReportProgress("Create Shorts", $"Created {created.Count} Short project(s){(build_after_create ? " and built all at 1080x1920" : "")}", 1, item: created.Count, total: created.Count);
+            BridgeJobManager.ReportProgress("Create Shorts", $"Created {created.Count} Short project(s){(build_after_create ? " and built all at 1080x1920" : "")}", 1, completedItems: created.Count, totalItems: created.Count);
             McpActivityRelay.Publish($"[ChatGPT] Created {created.Count} Short project(s){(build_after_create ? " and rendered them at 1080x1920." : ".")}", progressFile: projectPath);
             return JsonSerializer.Serialize(outputs, FcJson.Options);
         });
@@ -198,9 +198,9 @@ public static partial class VideoStudioMcpTools
                 var detail = p.SegmentCount > 0 && p.SegmentIndex > 0
                     ? p.Stage + " • segment " + p.SegmentIndex + "/" + p.SegmentCount + (string.IsNullOrWhiteSpace(p.SegmentName) ? "" : ": " + p.SegmentName)
                     : p.Stage;
-                // SegmentIndex is 1-based in progress events but item is 0-based, hence the -1. A
+                // SegmentIndex is 1-based in progress events but completedItems is 0-based, hence the -1. A
                 // value of 0 means no segment is active, so null is sent.
-                BridgeJobManager.ReportProgress("Timeline Review", detail, fraction, item: p.SegmentIndex > 0 ? p.SegmentIndex - 1 : null, total: p.SegmentCount > 0 ? p.SegmentCount : null);
+                BridgeJobManager.ReportProgress("Timeline Review", detail, fraction, completedItems: p.SegmentIndex > 0 ? p.SegmentIndex - 1 : null, totalItems: p.SegmentCount > 0 ? p.SegmentCount : null);
             });
             // Segment progress is wired only in timeline mode. Final mode reviews an existing
             // encode and reports no render progress.
