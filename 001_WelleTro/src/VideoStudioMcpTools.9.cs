@@ -180,7 +180,7 @@ public static partial class VideoStudioMcpTools
             var locator = new ToolLocator();
             if (locator.FfmpegPath is null || locator.YtDlpPath is null)
                 throw new InvalidOperationException("Download Sources requires WELTETEC/yt-dlp and WELTETEC/FFmpeg. Download component packs from Settings first.");
-            var remoteSources = project.Sources.Where(x => !string.IsNullOrWhiteSpace(x.Url)).ToList();
+            var remoteSources = project.Sources.Where(x => x.IsYouTube).ToList();
             if (remoteSources.Count == 0)
                 return "Project has no YouTube sources; no downloads needed.";
 

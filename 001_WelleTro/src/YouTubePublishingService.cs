@@ -173,7 +173,7 @@ public sealed class YouTubePublishingService
     }
 
     /// <summary>Scales the image to fill the cell and crops around the focus point (0..1 each way).</summary>
-    internal static void DrawCover(Graphics g, Image image, RectangleF cell, double focusX, double focusY)
+    private static void DrawCover(Graphics g, Image image, RectangleF cell, double focusX, double focusY)
     {
         var scale = Math.Max(cell.Width / image.Width, cell.Height / image.Height);
         var cropWidth = cell.Width / scale;
@@ -183,7 +183,7 @@ public sealed class YouTubePublishingService
         g.DrawImage(image, cell, new RectangleF(x, y, cropWidth, cropHeight), GraphicsUnit.Pixel);
     }
 
-    internal static string SafeName(string? name)
+    private static string SafeName(string? name)
     {
         var invalid = Path.GetInvalidFileNameChars();
         var cleaned = new string((name ?? "").Trim().Select(c => invalid.Contains(c) || char.IsWhiteSpace(c) ? '_' : c).ToArray());
