@@ -149,9 +149,7 @@ public static partial class VideoStudioMcpTools
                     BridgeJobManager.ReportProgress("Downloading required footage", localProgress, Math.Clamp(value.Fraction, 0, 1), currentItem: value.SourceId, completedItems: Math.Max(0, value.CurrentIndex - 1), totalItems: value.TotalCount);
                 },
                 null,
-                fallback,
-                AiUpscaleProfile.None,
-                true).ConfigureAwait(false);
+                fallback).ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(result.BackupProject))
                 McpActivityRelay.Publish($"[ChatGPT] Required-footage safety backup: {result.BackupProject}", "mcp.activity", projectPath);
             McpActivityRelay.Publish($"[ChatGPT] Required footage project: {projectPath}", "mcp.activity", projectPath);

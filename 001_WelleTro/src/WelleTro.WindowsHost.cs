@@ -34,7 +34,7 @@ public static partial class VideoStudioMcpTools
         // The output path becomes the loaded project, so later tools act on whatever file Apply
         // returned.
         McpBridgeRuntime.SetCurrentProject(output);
-        McpActivityRelay.Publish("[ChatGPT] Revision applied in place: " + output, progressFile: output);
+        McpActivityRelay.Publish("[ChatGPT] Revision applied in place: " + output, projectPath: output);
         // Looking up the backup is only for the activity log. Any failure is swallowed, so the
         // revision that was already applied still returns success.
         try
@@ -43,7 +43,7 @@ public static partial class VideoStudioMcpTools
             // Takes the newest backup for this base name by last write time, because earlier
             // applies leave older backups matching the same pattern.
             var backup = Directory.Exists(ws.BackupsDir) ? Directory.EnumerateFiles(ws.BackupsDir, baseName + "_BEFORE_REVISION_*" + Path.GetExtension(output)).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault() : null;
-            if (!string.IsNullOrWhiteSpace(backup)) McpActivityRelay.Publish("[ChatGPT] Safety backup: " + backup, progressFile: output);
+            if (!string.IsNullOrWhiteSpace(backup)) McpActivityRelay.Publish("[ChatGPT] Safety backup: " + backup, projectPath: output);
         }
         catch { }
         return new ProjectWriteResult { File = output, Kind = "render-ready-format-2", Loaded = true };
@@ -140,7 +140,7 @@ public static partial class VideoStudioMcpTools
                 outputs.Add(new { item.Title, item.ProjectFile, item.StartSeconds, item.EndSeconds, duration_seconds = item.EndSeconds - item.StartSeconds, build = output });
             }
             BridgeJobManager.ReportProgress("Create Shorts", $"Created {created.Count} Short project(s){(build_after_create ? " and built all at 1080x1920" : "")}", 1, completedItems: created.Count, totalItems: created.Count);
-            McpActivityRelay.Publish($"[ChatGPT] Created {created.Count} Short project(s){(build_after_create ? " and rendered them at 1080x1920." : ".")}", progressFile: projectPath);
+            McpActivityRelay.Publish($"[ChatGPT] Created {created.Count} Short project(s){(build_after_create ? " and rendered them at 1080x1920." : ".")}", projectPath: projectPath);
             return JsonSerializer.Serialize(outputs, FcJson.Options);
         });
     }
@@ -207,7 +207,7 @@ public static partial class VideoStudioMcpTools
             var summary = await ReviewSessionService.CreateAsync(ws, document.RenderProject, publicShare: public_share, expiryHours: expiry_hours, cancellationToken: ct, reviewMode: normalizedMode, progress: normalizedMode == "timeline" ? progress : null).ConfigureAwait(false);
             BridgeJobManager.ReportProgress("Review Session", string.IsNullOrWhiteSpace(summary.PublicUrl) ? "Local/LAN review ready" : "Phone/browser review ready", 1);
             // The link shown prefers the public URL, then the LAN URL, then the local URL.
-            McpActivityRelay.Publish("[ChatGPT] " + summary.ReviewMode + " Review Session ready: " + (string.IsNullOrWhiteSpace(summary.PublicUrl) ? (string.IsNullOrWhiteSpace(summary.LanUrl) ? summary.LocalUrl : summary.LanUrl) : summary.PublicUrl), progressFile: projectPath);
+            McpActivityRelay.Publish("[ChatGPT] " + summary.ReviewMode + " Review Session ready: " + (string.IsNullOrWhiteSpace(summary.PublicUrl) ? (string.IsNullOrWhiteSpace(summary.LanUrl) ? summary.LocalUrl : summary.LanUrl) : summary.PublicUrl), projectPath: projectPath);
             return JsonSerializer.Serialize(summary, FcJson.Options);
         });
     }
