@@ -610,7 +610,7 @@ public static partial class VideoStudioMcpTools
                     "Narration forced alignment requires a render-ready project.");
             var service = new NarrationForcedAlignmentService(
                 workspace, new ToolLocator(), McpBridgeRuntime.Log);
-            // saveProject: true writes the new alignment into the project file.
+            // saveProject: true persists the word timings in the project file.
             var result = await service.BuildAsync(pd.RenderProject, saveProject: true, ct)
                 .ConfigureAwait(false);
             McpActivityRelay.Publish(
