@@ -34,7 +34,7 @@ public static partial class VideoStudioMcpTools
         // The output path becomes the loaded project, so later tools act on whatever file Apply
         // returned.
         McpBridgeRuntime.SetCurrentProject(output);
-        McpActivityRelay.Publish("[ChatGPT] Revision applied in place: " + output, progressFile: output);
+        McpActivityRelay.Publish("[ChatGPT] Revision applied in place: " + output, projectPath: output);
         // Looking up the backup is only for the activity log. Any failure is swallowed, so the
         // revision that was already applied still returns success.
         try
@@ -43,7 +43,7 @@ public static partial class VideoStudioMcpTools
             // Takes the newest backup for this base name by last write time, because earlier
             // applies leave older backups matching the same pattern.
             var backup = Directory.Exists(ws.BackupsDir) ? Directory.EnumerateFiles(ws.BackupsDir, baseName + "_BEFORE_REVISION_*" + Path.GetExtension(output)).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault() : null;
-            if (!string.IsNullOrWhiteSpace(backup)) McpActivityRelay.Publish("[ChatGPT] Safety backup: " + backup, progressFile: output);
+            if (!string.IsNullOrWhiteSpace(backup)) McpActivityRelay.Publish("[ChatGPT] Safety backup: " + backup, projectPath: output);
         }
         catch { }
         return new ProjectWriteResult { File = output, Kind = "render-ready-format-2", Loaded = true };
@@ -102,7 +102,7 @@ public static partial class VideoStudioMcpTools
             var document = ProjectDocument.Load(projectPath);
             if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject is null)
                 throw new InvalidOperationException("Create Shorts requires a render-ready project.");
-            BridgeJobManager.ReportProgress("Create Shorts", $"Deriving {ranges.Count} portrait child project(s)", 0.02, total: ranges.Count);
+            BridgeJobManager.ReportProgress("Create Shorts", $"Deriving {ranges.Count} portrait child project(s)", 0.02, totalItems: ranges.Count);
             var created = await new ShortsProjectService(ws, new ToolLocator(), McpBridgeRuntime.Log)
                 .CreateAsync(document.RenderProject, ranges, ct).ConfigureAwait(false);
             var outputs = new List<object>();
@@ -132,15 +132,15 @@ public static partial class VideoStudioMcpTools
                         // gives 0.08 + 0.90 * (1.5 / 4) = 0.4175. Max(1, ...) keeps an empty list
                         // from dividing by zero.
                         var fraction = 0.08 + 0.90 * ((i + Math.Clamp(p.OverallPercent / 100.0, 0, 1)) / Math.Max(1, created.Count));
-                        BridgeJobManager.ReportProgress("Create Shorts", $"Short {i + 1}/{created.Count}: {item.Title} • {p.Stage}", fraction, item: i, total: created.Count);
+                        BridgeJobManager.ReportProgress("Create Shorts", $"Short {i + 1}/{created.Count}: {item.Title} • {p.Stage}", fraction, completedItems: i, totalItems: created.Count);
                     });
                     output = await new RendererService(childWorkspace, new ToolLocator(), McpBridgeRuntime.Log)
                         .BuildAsync(child.RenderProject, childWorkspace.LoadState(), BuildQuality.ShortsFullHD, ct, progress: childProgress).ConfigureAwait(false);
                 }
                 outputs.Add(new { item.Title, item.ProjectFile, item.StartSeconds, item.EndSeconds, duration_seconds = item.EndSeconds - item.StartSeconds, build = output });
             }
-            BridgeJobManager.ReportProgress("Create Shorts", $"Created {created.Count} Short project(s){(build_after_create ? " and built all at 1080x1920" : "")}", 1, item: created.Count, total: created.Count);
-            McpActivityRelay.Publish($"[ChatGPT] Created {created.Count} Short project(s){(build_after_create ? " and rendered them at 1080x1920." : ".")}", progressFile: projectPath);
+            BridgeJobManager.ReportProgress("Create Shorts", $"Created {created.Count} Short project(s){(build_after_create ? " and built all at 1080x1920" : "")}", 1, completedItems: created.Count, totalItems: created.Count);
+            McpActivityRelay.Publish($"[ChatGPT] Created {created.Count} Short project(s){(build_after_create ? " and rendered them at 1080x1920." : ".")}", projectPath: projectPath);
             return JsonSerializer.Serialize(outputs, FcJson.Options);
         });
     }
@@ -198,16 +198,16 @@ public static partial class VideoStudioMcpTools
                 var detail = p.SegmentCount > 0 && p.SegmentIndex > 0
                     ? p.Stage + " • segment " + p.SegmentIndex + "/" + p.SegmentCount + (string.IsNullOrWhiteSpace(p.SegmentName) ? "" : ": " + p.SegmentName)
                     : p.Stage;
-                // SegmentIndex is 1-based in progress events but item is 0-based, hence the -1. A
+                // SegmentIndex is 1-based in progress events but completedItems is 0-based, hence the -1. A
                 // value of 0 means no segment is active, so null is sent.
-                BridgeJobManager.ReportProgress("Timeline Review", detail, fraction, item: p.SegmentIndex > 0 ? p.SegmentIndex - 1 : null, total: p.SegmentCount > 0 ? p.SegmentCount : null);
+                BridgeJobManager.ReportProgress("Timeline Review", detail, fraction, completedItems: p.SegmentIndex > 0 ? p.SegmentIndex - 1 : null, totalItems: p.SegmentCount > 0 ? p.SegmentCount : null);
             });
             // Segment progress is wired only in timeline mode. Final mode reviews an existing
             // encode and reports no render progress.
             var summary = await ReviewSessionService.CreateAsync(ws, document.RenderProject, publicShare: public_share, expiryHours: expiry_hours, cancellationToken: ct, reviewMode: normalizedMode, progress: normalizedMode == "timeline" ? progress : null).ConfigureAwait(false);
             BridgeJobManager.ReportProgress("Review Session", string.IsNullOrWhiteSpace(summary.PublicUrl) ? "Local/LAN review ready" : "Phone/browser review ready", 1);
             // The link shown prefers the public URL, then the LAN URL, then the local URL.
-            McpActivityRelay.Publish("[ChatGPT] " + summary.ReviewMode + " Review Session ready: " + (string.IsNullOrWhiteSpace(summary.PublicUrl) ? (string.IsNullOrWhiteSpace(summary.LanUrl) ? summary.LocalUrl : summary.LanUrl) : summary.PublicUrl), progressFile: projectPath);
+            McpActivityRelay.Publish("[ChatGPT] " + summary.ReviewMode + " Review Session ready: " + (string.IsNullOrWhiteSpace(summary.PublicUrl) ? (string.IsNullOrWhiteSpace(summary.LanUrl) ? summary.LocalUrl : summary.LanUrl) : summary.PublicUrl), projectPath: projectPath);
             return JsonSerializer.Serialize(summary, FcJson.Options);
         });
     }
