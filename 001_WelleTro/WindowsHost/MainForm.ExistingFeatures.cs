@@ -77,7 +77,7 @@ public sealed partial class MainForm
             // for commands missing from the current menus are skipped silently. A repeated id
             // overwrites the earlier descriptor.
             if (_hotkeyActions.TryGetValue(id, out var item))
-                actions[id] = new HotkeyActionDescriptor { Id = id, Category = category, DisplayName = name, Path = GetMenuDisplayPath(item), Item = item };
+                actions[id] = new HotkeyActionDescriptor(id, category, name) { Path = GetMenuDisplayPath(item), Item = item };
         }
 
         // Explicit curated list first. The menu pass below guarantees that new
@@ -312,7 +312,7 @@ public sealed partial class MainForm
         // binding get an empty display string, which clears any earlier label.
         var effective = HotkeySettings.BuildEffectiveBindings(_hotkeySettings);
         foreach (var kvp in _hotkeyActions)
-            kvp.Value.ShortcutKeyDisplayString = effective.TryGetValue(kvp.Key, out var key) ? HotkeySettings.Format((Keys)key) : string.Empty;
+            kvp.Value.ShortcutKeyDisplayString = effective.TryGetValue(kvp.Key, out var key) ? HotkeySettings.Format((HotkeyKeys)key) : string.Empty;
     }
 
     /// <summary>
@@ -322,7 +322,7 @@ public sealed partial class MainForm
     /// </summary>
     private bool TryInvokeAssignedHotkey(Keys keyData)
     {
-        var normalized = HotkeySettings.Normalize(keyData);
+        var normalized = HotkeySettings.Normalize((HotkeyKeys)keyData);
         foreach (var binding in HotkeySettings.BuildEffectiveBindings(_hotkeySettings))
         {
             // Bindings store key codes as int, so the incoming keys are normalized and cast before

@@ -33,6 +33,8 @@ public static class UiDesignSystem
     public static readonly Color DangerSoft = Color.FromArgb(254, 242, 242);
     public static readonly Color Warning = Color.FromArgb(180, 83, 9);
     public static readonly Color WarningSoft = Color.FromArgb(255, 251, 235);
+    public static readonly Color WarningText = Color.FromArgb(146, 64, 14);
+    public static readonly Color NeutralDark = Color.FromArgb(55, 65, 81);
     public static readonly Color Success = Color.FromArgb(21, 128, 61);
     public static readonly Color DisabledBack = Color.FromArgb(243, 244, 246);
     public static readonly Color DisabledText = Color.FromArgb(156, 163, 175);
