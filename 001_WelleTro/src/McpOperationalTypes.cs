@@ -81,28 +81,6 @@ public sealed class McpTimelineRow
 }
 
 /// <summary>
-/// The fast production sanity check (get_production_capability_check): which production paths are
-/// available before editing starts. Only blockers stop production; warnings never do.
-/// </summary>
-public sealed class ProductionCapabilityCheckResult
-{
-    public bool ReadyToStartProduction { get; set; }
-    public bool RenderReadyProject { get; set; }
-    public bool FfmpegAvailable { get; set; }
-    public bool ChatterboxInstalled { get; set; }
-    public bool NarrationAttached { get; set; }
-    public bool ProjectVoiceConfigured { get; set; }
-    public bool ProjectVoiceReferenceExists { get; set; }
-    public bool ForcedAlignmentReady { get; set; }
-    public bool EncodedPixelReviewReady { get; set; }
-    public bool PreviewExists { get; set; }
-    public string? PreviewFile { get; set; }
-    public List<string> Blockers { get; set; } = new();
-    public List<string> Warnings { get; set; } = new();
-    public List<string> StopOnlyFor { get; set; } = new();
-}
-
-/// <summary>
 /// One checkpoint of the production state machine (get_production_run_state). Every phase but an
 /// unusable project continues automatically.
 /// </summary>
