@@ -156,8 +156,8 @@ public sealed partial class NarrationStudioForm : ProfessionalForm {
                     previewSrt,
                     false,
                     ct);
-                completeVolumeFixed = completeVolume.Changed;
-                if (completeVolume.Changed) assembledAudio = completeVolume.AudioPath;
+                completeVolumeFixed = completeVolume.FixedCompletePreview;
+                if (completeVolume.FixedCompletePreview) assembledAudio = completeVolume.PreviewAudio;
             }
             string volumeStatus = !_normalizeNarration.Checked
                 ? "Consistent narration volume was disabled."

@@ -38,7 +38,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
             FixedPanel = FixedPanel.Panel1,
             BackColor = AppColors.Background,
             BorderStyle = BorderStyle.None,
-            SplitterWidth = 0
+            SplitterWidth = 6
         };
         Controls.Add(_split);
 
@@ -78,6 +78,9 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
             ForeColor = AppColors.SubduedText
         };
         titlePanel.Controls.Add(titleSubtitle);
+        // Top-docked controls stack from the back of the z-order, so each later row is brought to
+        // the front to sit below the rows added before it.
+        titleSubtitle.BringToFront();
 
         var sessionToolbar = new Panel
         {
@@ -87,6 +90,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
             BackColor = AppColors.Panel
         };
         topPanel.Controls.Add(sessionToolbar);
+        sessionToolbar.BringToFront();
 
         var generateNarration = CreatePrimaryButton("Generate");
         generateNarration.Width = 130;
@@ -165,6 +169,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
             BackColor = AppColors.Panel
         };
         topPanel.Controls.Add(chapterToolbar);
+        chapterToolbar.BringToFront();
 
         var addChapterButton = CreateToolbarButton("Add Chapter");
         addChapterButton.Click += (_, _) => AddChapterAtCursor();
@@ -189,6 +194,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
             BackColor = AppColors.Panel
         };
         topPanel.Controls.Add(_chapterHeader);
+        _chapterHeader.BringToFront();
 
         _chapterTitle = new Label
         {
@@ -200,23 +206,18 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         };
         _chapterHeader.Controls.Add(_chapterTitle);
 
-        _chapterList = new ListView
+        _chapterList = new ListBox
         {
             Dock = DockStyle.Fill,
-            View = View.Details,
-            FullRowSelect = true,
-            HeaderStyle = ColumnHeaderStyle.Nonclickable,
-            HideSelection = false,
-            MultiSelect = true,
+            SelectionMode = SelectionMode.MultiExtended,
+            DrawMode = DrawMode.OwnerDrawFixed,
+            IntegralHeight = false,
+            AllowDrop = true,
             Font = new Font("Segoe UI", 11.2F),
             BackColor = AppColors.Background,
             ForeColor = AppColors.Text,
             BorderStyle = BorderStyle.None
         };
-        _chapterList.Columns.Add("Start", AppLayout.ScaleLogicalX(108), HorizontalAlignment.Left);
-        _chapterList.Columns.Add("End", AppLayout.ScaleLogicalX(108), HorizontalAlignment.Left);
-        _chapterList.Columns.Add("Title", AppLayout.ScaleLogicalX(500), HorizontalAlignment.Left);
-        _chapterList.Columns.Add("Status", AppLayout.ScaleLogicalX(280), HorizontalAlignment.Left);
         _chapterList.SelectedIndexChanged += (_, _) =>
         {
             UpdateChapterToolbar();
@@ -228,9 +229,8 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
                 OnChapterSelectionChanged();
             }
         };
-        // Activation (for example Enter or a double-click) re-runs selection handling even when
-        // the selection itself did not change.
-        _chapterList.ItemActivate += (_, _) => OnChapterSelectionChanged();
+        // A double-click re-runs selection handling even when the selection itself did not change.
+        _chapterList.DoubleClick += (_, _) => OnChapterSelectionChanged();
         topPanel.Controls.Add(_chapterList);
         // A Fill-docked control must be frontmost in z-order so it is laid out last and takes only
         // the space left by the Top-docked title, toolbars and header; without this it can sit
@@ -308,14 +308,13 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         _scriptFilter.Visible = false;
         _scriptFilter.TextChanged += (_, _) => UpdateScriptView();
 
-        _scriptText.Dock = DockStyle.Fill;
-        _scriptText.AcceptsReturn = true;
-        _scriptText.AcceptsTab = false;
-        _scriptText.BorderStyle = BorderStyle.None;
-        _scriptText.BackColor = AppColors.Background;
-        _scriptText.ForeColor = AppColors.Text;
-        _scriptText.Font = new Font("Segoe UI", 14.2F);
-        _scriptText.TextChanged += (_, _) =>
+        _chatterText.Dock = DockStyle.Fill;
+        _chatterText.AcceptsTab = false;
+        _chatterText.BorderStyle = BorderStyle.None;
+        _chatterText.BackColor = AppColors.Background;
+        _chatterText.ForeColor = AppColors.Text;
+        _chatterText.Font = new Font("Segoe UI", 14.2F);
+        _chatterText.TextChanged += (_, _) =>
         {
             // Text set while a script is loading must not count as a user edit, or a freshly
             // loaded script would look unsaved and trigger an autosave.
@@ -388,7 +387,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
             }
         };
 
-        UpdateChatterboxControlEnabledState();
+        UpdateChatterboxControlState();
         _split.Panel2.Controls.Add(_chatterText);
 
         var sentenceTableHost = new Panel
@@ -416,10 +415,10 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         _sentenceTable.Columns.Add("Length", AppLayout.ScaleLogicalX(68));
         _sentenceTable.Columns.Add("Status", AppLayout.ScaleLogicalX(118));
         sentenceTableHost.Controls.Add(_sentenceTable);
-        _scriptText.Visible = true;
+        _chatterText.Visible = true;
         // The script editor is Fill-docked in this panel, so it is brought to the front to be laid
         // out after the header and the right-docked table and fill what remains.
-        _scriptText.BringToFront();
+        _chatterText.BringToFront();
         _productionProbeLabel.Visible = false;
 
         var playbackControls = new FlowLayoutPanel
@@ -440,24 +439,24 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         _playbackSelectionLabel.Width = 150;
         _playbackSelectionLabel.Height = AppLayout.ToolbarHeight;
         _playbackSelectionLabel.Margin = new Padding(12, 5, 8, 5);
-        var previousSentenceButton = CreateSymbolButton("P");
+        var previousSentenceButton = _previousSentencePreview = CreateSymbolButton("P");
         previousSentenceButton.Height = AppLayout.ToolbarHeight;
         previousSentenceButton.Click += (_, _) => NavigatePlaybackSentence(-1);
-        var replayButton = CreateSymbolButton("↻");
+        var replayButton = _rewindPreview = CreateSymbolButton("↻");
         replayButton.Height = AppLayout.ToolbarHeight;
         // The seek buttons jump 5 seconds back or forward relative to the current preview
         // position.
         replayButton.Click += (_, _) => SeekNarrationPreviewRelative(-5d);
-        var pauseResumeButton = CreateSymbolButton("II");
+        var pauseResumeButton = _pauseResumePreview = CreateSymbolButton("II");
         pauseResumeButton.Height = AppLayout.ToolbarHeight;
         pauseResumeButton.Click += (_, _) => TogglePauseResumePreview();
-        var stopButton = CreateSymbolButton("◼");
+        var stopButton = _stopPreview = CreateSymbolButton("◼");
         stopButton.Height = AppLayout.ToolbarHeight;
         stopButton.Click += (_, _) => StopNarrationPreview();
-        var fastForwardButton = CreateSymbolButton("↷");
+        var fastForwardButton = _forwardPreview = CreateSymbolButton("↷");
         fastForwardButton.Height = AppLayout.ToolbarHeight;
         fastForwardButton.Click += (_, _) => SeekNarrationPreviewRelative(5d);
-        var nextSentenceButton = CreateSymbolButton("N");
+        var nextSentenceButton = _nextSentencePreview = CreateSymbolButton("N");
         nextSentenceButton.Height = AppLayout.ToolbarHeight;
         nextSentenceButton.Click += (_, _) => NavigatePlaybackSentence(1);
         var fixVolumeButton = CreateToolbarButton("Fix volume");
@@ -483,7 +482,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         speedLabel.TextAlign = ContentAlignment.MiddleCenter;
         speedLabel.Margin = new Padding(8, 5, 4, 5);
         _speedCombo.Items.AddRange(new object[] { "0.75x", "1.0x", "1.25x", "1.5x" });
-        _speedCombo.SelectedItem = _previewSpeed.ToString("0.##") + "x";
+        _speedCombo.SelectedItem = _previewSpeed.ToString("0.0#") + "x";
         _speedCombo.Width = AppLayout.ScaleLogicalX(96);
         _speedCombo.Height = AppLayout.ToolbarHeight;
         _speedCombo.Margin = new Padding(4, 5, 12, 5);

@@ -13,7 +13,7 @@ public sealed partial class NarrationStudioForm
     /// directives and routed to a tone model; neutral takes use the selected model unchanged.
     /// Throws before any audio is written when the selection cannot be mapped or produces no text.
     /// </summary>
-    private async Task SelectionTakeAsync(string performance, CancellationToken ct)
+    private async Task SelectionTakeAsync(NarrationChapterSpan? chapterSpan, string displaySelection, string? performance, int performanceIntensity, string? performanceDirection, string? performanceEmphasis, CancellationToken ct)
     {
         // Both saves run first, so the settings read below reflect what is on screen.
         SaveChatterboxSettings();

@@ -54,7 +54,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         UpdateModelTooltip();
         // Loads the saved script at startup, filling the editor even when it is blank.
         ReloadScriptFromDiskIfAppropriate(forceWhenBlank: true);
-        RefreshChapterList(initial: true);
+        RefreshChapterList();
     }
 
     private bool IsQwenSelected => string.Equals((_provider.SelectedItem as ProviderChoice)?.Value, "qwen", StringComparison.OrdinalIgnoreCase);
@@ -197,7 +197,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
                 _sessionOnlyNarration = false;
             }
             finally { _loadingScript = false; }
-            RefreshChapterList(initial: true);
+            RefreshChapterList();
             _chatterAction.Text = "Loaded narration script: " + Path.GetFileName(result.LoadedFromPath ?? result.CanonicalPath);
         }
         catch (Exception ex) { _log("WARNING: Could not load saved narration script: " + ex.Message); }

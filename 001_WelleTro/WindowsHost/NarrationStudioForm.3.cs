@@ -317,7 +317,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
                 status = $"Loaded for this session: {dialog.FileName}";
                 _log($"Narration Studio loaded session-only narration script: {dialog.FileName}");
             }
-            RefreshChapterList(select: true);
+            RefreshChapterList();
             var count = NarrationChapterService.Parse(content).Count;
             _chapterStatus.Text = count == 1 ? "Loaded 1 chapter." : $"Loaded {count} chapters.";
             _chatterAction.Text = status;
@@ -421,8 +421,8 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         // This programmatic edit suppressed change handlers through _loadingScript, so the dirty
         // flag is set by hand to let the save go through.
         _scriptDirty = true;
-        SaveScriptIfPossible(logSuccess: false);
-        RefreshChapterList(select: true);
+        SaveScriptIfPossible(false);
+        RefreshChapterList();
 
         // Select the chapters just created, then put the caret at the start of the first one's body
         // and focus the editor.

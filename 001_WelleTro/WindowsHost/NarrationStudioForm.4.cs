@@ -21,7 +21,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         _loadingScript = true; try { _chatterText.Text = NarrationChapterService.RenameChapter(_chatterText.Text, index, newTitle); } finally { _loadingScript = false; }
         // The same index is reselected after the list refresh, so the renamed chapter stays
         // highlighted.
-        _scriptDirty = true; SaveScriptIfPossible(false); RefreshChapterList(markSelectionAsRegenerated: true); if (_chapterList.Items.Count > index) { _chapterList.ClearSelected(); _chapterList.SetSelected(index, true); }
+        _scriptDirty = true; SaveScriptIfPossible(false); RefreshChapterList(); if (_chapterList.Items.Count > index) { _chapterList.ClearSelected(); _chapterList.SetSelected(index, true); }
         _chatterAction.Text = "Chapter renamed. Regenerate Narration when you want the numbered WAV/SRT set updated.";
     }
     private void DeleteSelectedChapters()
@@ -42,7 +42,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         // chapters after the first one.
         foreach (var index in selected.OrderByDescending(i => i)) updated = NarrationChapterService.DeleteChapter(updated, index);
         _loadingScript = true; try { _chatterText.Text = updated; } finally { _loadingScript = false; }
-        _scriptDirty = true; SaveScriptIfPossible(false); RefreshChapterList(markSelectionAsRegenerated: true);
+        _scriptDirty = true; SaveScriptIfPossible(false); RefreshChapterList();
         // The lowest deleted index is reselected, clamped to the new last item. For example,
         // deleting chapters 3 and 4 of 5 selects the new index 2, which is the former chapter 5.
         if (_chapterList.Items.Count > 0) { var next = Math.Clamp(selected[0], 0, _chapterList.Items.Count - 1); _chapterList.ClearSelected(); _chapterList.SetSelected(next, true); }
@@ -320,7 +320,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
 
         _scriptDirty = true;
         SaveScriptIfPossible(false);
-        RefreshChapterList(markSelectionAsRegenerated: true);
+        RefreshChapterList();
 
         // The moved chapter is reselected at its target position after the list is rebuilt.
         if (targetIndex >= 0 && targetIndex < _chapterList.Items.Count)
@@ -463,21 +463,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
 
     private async Task GenerateTakeForTextAsync(string cleanText, NarrationChapterSpan? chapterSpan, string displaySelection, string? performance = null, int performanceIntensity = 40, string? performanceDirection = null, string? performanceEmphasis = null)
     {
-        await RunBusyAsync(async ct =>
-        {
-            var speakerOverride = !string.IsNullOrWhiteSpace(TakeVariantTextBox.Text) ? TakeVariantTextBox.Text.Trim() : null;
-            SaveChatterboxSettings();
-            SaveProjectNarrationVoice();
-            var automation = new NarrationAutomationService(_workspace, _tools, _log, _chatterbox, _qwen);
-            var result = await automation.GenerateSelectionVariantAsync(cleanText, RefInstructionsTextBox.Text.Trim(), "qwen3_asr_local", ClampInt((int)EmotionSlider.Value, 0, 250, 100), ClampInt((int)ExaggerationSlider.Value, 25, 300, 140), ClampInt((int)CfgSlider.Value, 0, 100, 35), ClampInt((int)TemperatureSlider.Value, 50, 150, 80), ClampInt((int)RepetitionSlider.Value, 10, 150, 20), ClampInt((int)TopPSlider.Value, 50, 100, 95), GetSelectedSeed(), GetSelectedChatterboxModelKey(), GetSelectedFasterChatterboxExecutionMode(), ClampInt((int)FasterChatterGpuMemorySlider.Value, 0, 100, 0), TtsEngineTabs.SelectedIndex == 0 ? GetSelectedChatterboxMode() : "custom_voice", QwenModelComboBox.SelectedItem?.ToString(), QwenVoiceComboBox.SelectedItem?.ToString(), QwenInstructionTextBox.Text.Trim(), ClampInt((int)QwenSpeedSlider.Value, 50, 150, 100), GetSelectedTtsLanguage(), CmuDictionaryOverridesTextBox.Text.Trim(), ct, speakerOverride, performance, performanceIntensity, performanceDirection, performanceEmphasis);
-            _lastGeneratedTakeText = displaySelection;
-            // A result without a take id keeps the previous id.
-            _lastGeneratedTakeId = result.TakeId ?? _lastGeneratedTakeId;
-            _lastGeneratedChapterFile = result.ChapterFileName;
-            if (!string.IsNullOrWhiteSpace(result.AudioPath)) SetLastAudio(result.AudioPath!);
-            RefreshChapterList();
-            _chatterAction.Text = $"Created new assigned narration take: {result.Message}. Select another passage to continue. Playback/delete controls are in Takes.";
-        }, _chatterAction);
+        await RunBusyAsync(ct => SelectionTakeAsync(chapterSpan, displaySelection, performance, performanceIntensity, performanceDirection, performanceEmphasis, ct), _chatterAction);
     }
 
     private async Task ComparePerformancesForSelectionAsync()

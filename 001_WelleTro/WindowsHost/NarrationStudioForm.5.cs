@@ -141,7 +141,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
                 // Subtitles are written from the segments before normalization, so normalizing in
                 // place must keep the segment timings valid.
                 if (_normalizeNarration.Checked)
-                    await NormalizeGeneratedAudioInPlaceAsync(output, result.Segments, ct, quiet: true);
+                    await NormalizeGeneratedAudioInPlaceAsync(output, result.Segments, ct, preserveStandalonePerformance: true);
                 // A whole-chapter take stores TargetText and a null ChunkText, and a chunk take
                 // stores the reverse. New takes always start unapproved.
                 NarrationTakeService.Add(_workspace, new NarrationTakeEntry

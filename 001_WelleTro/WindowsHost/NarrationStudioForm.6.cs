@@ -275,7 +275,7 @@ namespace WelleTro
                     // keeps a zero-length match from giving an empty sentence.
                     var local = Math.Clamp(match.Index - span.BodyStart, 0, span.Text.Length);
                     var sentenceBounds = FindSentenceBounds(span.Text, local, Math.Max(1, match.Length));
-                    sentence = span.Text.Substring(sentenceBounds.start, sentenceBounds.length).Trim();
+                    sentence = span.Text.Substring(sentenceBounds.Start, sentenceBounds.Length).Trim();
                 }
             }
             return await EditPronunciationTermAsync(term, span, sentence);
@@ -325,7 +325,7 @@ namespace WelleTro
             var generation = await GenerateTakeAudioWithShortLineGuardAsync(
                 rateText, speakAs, model, language, reference, output,
                 _settings.ChatterboxExpressiveness, _settings.ChatterboxCfgWeight,
-                CancellationToken.None, label: "Pronunciation test");
+                CancellationToken.None, progressPrefix: "Pronunciation test");
             if (generation.Segments.Count == 0 || !File.Exists(output))
                 throw new InvalidOperationException("Chatterbox did not create pronunciation test audio.");
             _chatterAction.Text = "Pronunciation test ready.";
@@ -369,7 +369,7 @@ namespace WelleTro
             }
 
             var prepared = NarrationTextProcessor.PrepareForChatterbox(
-                sentence, model, stagedRules, forcedPerformance: "Neutral");
+                sentence, model, stagedRules, defaultPerformance: "Neutral");
             if (string.IsNullOrWhiteSpace(prepared)) throw new InvalidOperationException("The sentence is empty after pronunciation processing.");
 
             var dir = Path.Combine(Path.GetTempPath(), "WELTETEC_Pronunciation_Tests");
@@ -379,7 +379,7 @@ namespace WelleTro
             var generation = await GenerateTakeAudioWithShortLineGuardAsync(
                 prepared, sentence, model, language, reference, output,
                 _settings.ChatterboxExpressiveness, _settings.ChatterboxCfgWeight,
-                CancellationToken.None, label: "Pronunciation sentence test");
+                CancellationToken.None, progressPrefix: "Pronunciation sentence test");
             // Subtitles are written from the raw segments before normalization. Normalization
             // rewrites the audio in place and is passed the same segments.
             var srt = NarrationSubtitleService.WriteForGeneration(output, generation.Segments, stagedRules);
@@ -403,7 +403,7 @@ namespace WelleTro
                               ?? throw new InvalidOperationException("WELTETEC could not map the tested sentence back to the narration chapter.");
             var rendered = NarrationTextProcessor.PrepareForChatterbox(chapterNeutral, model, _settings.Pronunciations);
             var renderedChunk = NarrationTakeService.MapNeutralChunkToCurrent(chapterNeutral, rendered, neutralChunk);
-            var storedSentence = NarrationTextProcessor.PrepareForChatterbox(neutralSentence, model, _settings.Pronunciations, forcedPerformance: "Neutral");
+            var storedSentence = NarrationTextProcessor.PrepareForChatterbox(neutralSentence, model, _settings.Pronunciations, defaultPerformance: "Neutral");
             var takesFolder = NarrationScriptService.TakesFolder(_workspace);
             var slug = string.Join("_", sentence.Split(new[] { ' ', '\r', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries).Take(5));
             // The timestamp to the millisecond, plus UniquePath, keeps two commits of the same
@@ -491,7 +491,7 @@ namespace WelleTro
         /// are kept. Example: in "Hi. Go now! Ok" with start 5 it returns (4, 7), which is "Go
         /// now!".
         /// </summary>
-        private static (int start, int length) FindSentenceBounds(string text, int start, int selectionLength = 0)
+        private static (int Start, int Length) FindSentenceBounds(string text, int start, int selectionLength = 0)
         {
             if (string.IsNullOrEmpty(text)) return (0, 0);
             start = Math.Clamp(start, 0, text.Length);

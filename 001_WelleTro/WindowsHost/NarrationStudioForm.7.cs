@@ -95,7 +95,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
                 hintStem = hintedSpan.Chapter.SafeStem;
             }
 
-            if (TryFindGeneratedRange(selected, out var audio, out var rangeStart, out var rangeEnd, hintStem, requireActiveChapter: false))
+            if (TryFindGeneratedRange(selected, out var audio, out var rangeStart, out var rangeEnd, hintStem, preferAssembled: false))
             {
                 StartNarrationPreviewWithRetry(audio, () => _audioPreview.PlayRange(audio, TimeSpan.FromSeconds(rangeStart), TimeSpan.FromSeconds(rangeEnd)), FindChapterIndexForAudioOrContext(audio));
                 _lastAudio.Text = "Playing selected narration: " + Path.GetFileName(audio);
@@ -141,9 +141,9 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
                 hintStem = hintedSpan.Chapter.SafeStem;
             }
 
-            // In full-script view the selection must map within the active chapter. Chapter-only
-            // view relaxes this.
-            if (TryFindGeneratedStart(selected, out var audio, out var rangeStart, hintStem, requireActiveChapter: !IsChapterOnlyView))
+            // In full-script view playback starts in the assembled narration, so it runs on across
+            // chapters. Chapter-only view prefers the chapter's own file.
+            if (TryFindGeneratedStart(selected, out var audio, out var rangeStart, hintStem, preferAssembled: !IsChapterOnlyView))
             {
                 StartNarrationPreviewWithRetry(audio, () => _audioPreview.PlayFrom(audio, TimeSpan.FromSeconds(rangeStart)), FindChapterIndexForAudioOrContext(audio));
                 _lastAudio.Text = "Playing from selection: " + Path.GetFileName(audio);

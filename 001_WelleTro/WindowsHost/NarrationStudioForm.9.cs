@@ -143,8 +143,8 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
 
         try
         {
-            var document = WelleTro.Core.ProjectDocument.Load(_workspace.ProjectFile);
-            if (document.Kind != WelleTro.Core.ProjectRecipeKind.RenderReady || document.RenderProject is null)
+            var document = ProjectDocument.Load(_workspace.ProjectFile);
+            if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject is null)
                 return null;
 
             var v = document.RenderProject.NarrationVoice;
@@ -218,8 +218,8 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
 
         try
         {
-            var document = WelleTro.Core.ProjectDocument.Load(_workspace.ProjectFile);
-            if (document.Kind != WelleTro.Core.ProjectRecipeKind.RenderReady || document.RenderProject is null)
+            var document = ProjectDocument.Load(_workspace.ProjectFile);
+            if (document.Kind != ProjectRecipeKind.RenderReady || document.RenderProject is null)
                 return;
 
             // Reference audio is left out for Qwen expressive, and the transcript is kept only for
@@ -270,7 +270,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
             }
 
             document.RenderProject.NarrationVoice = voice;
-            WelleTro.Core.FcJson.Save(_workspace.ProjectFile, document.RenderProject);
+            FcJson.Save(_workspace.ProjectFile, document.RenderProject);
             ProjectChanged?.Invoke();
             _log("✓ Project narration voice remembered: " + voice.Model + (string.IsNullOrWhiteSpace(voice.ReferenceAudio) ? "" : " • " + System.IO.Path.GetFileName(voice.ReferenceAudio)));
         }
