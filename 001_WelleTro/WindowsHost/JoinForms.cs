@@ -62,8 +62,8 @@ public sealed class LosslessJoinForm : ProfessionalForm
             Refill();
         };
         remove.Click += (_, _) => { if (_list.SelectedIndex >= 0) { _files.RemoveAt(_list.SelectedIndex); Refill(); } };
-        up.Click += (_, _) => Move(-1);
-        down.Click += (_, _) => Move(1);
+        up.Click += (_, _) => MoveRow(-1);
+        down.Click += (_, _) => MoveRow(1);
         browse.Click += (_, _) =>
         {
             using var dialog = new SaveFileDialog { Filter = "MP4 video (*.mp4)|*.mp4|All files (*.*)|*.*", FileName = _output.Text, OverwritePrompt = true };
@@ -74,7 +74,7 @@ public sealed class LosslessJoinForm : ProfessionalForm
         FormClosing += (_, _) => _cts?.Cancel();
     }
 
-    private void Move(int delta)
+    private void MoveRow(int delta)
     {
         var index = _list.SelectedIndex;
         if (index < 0 || index + delta < 0 || index + delta >= _files.Count) return;
@@ -199,8 +199,8 @@ public sealed class StandaloneSubtitleJoinForm : ProfessionalForm
             row.Cells["mode"].Value = FromMedia;
         };
         remove.Click += (_, _) => { if (_grid.CurrentRow is { } row) _grid.Rows.Remove(row); };
-        up.Click += (_, _) => Move(-1);
-        down.Click += (_, _) => Move(1);
+        up.Click += (_, _) => MoveRow(-1);
+        down.Click += (_, _) => MoveRow(1);
         browse.Click += (_, _) =>
         {
             using var dialog = new SaveFileDialog { Filter = "Subtitles (*.srt)|*.srt", FileName = _output.Text, OverwritePrompt = true };
@@ -215,7 +215,7 @@ public sealed class StandaloneSubtitleJoinForm : ProfessionalForm
         };
     }
 
-    private void Move(int delta)
+    private void MoveRow(int delta)
     {
         if (_grid.CurrentRow is not { } row) return;
         var index = row.Index;

@@ -221,8 +221,8 @@ public sealed partial class MainForm : ProfessionalForm
         // menu can stay open while a task starts and disables that button.
         _downloadSelectedSourceMenuItem.Click += async (_, _) => { if (_download.Enabled) await RunSourceDownloadTaskAsync(ct => DownloadSelectedSourceAsync(ct, false), "Downloading selected source…"); };
         _openSourceLocationMenuItem.Click += (_, _) => OpenSelectedSourceLocation();
-        _removeSelectedSourceKeepMenuItem.Click += (_, _) => RemoveSelectedSourcesFromProject(deleteProjectFile: false);
-        _removeSelectedSourceDeleteMenuItem.Click += (_, _) => RemoveSelectedSourcesFromProject(deleteProjectFile: true);
+        _removeSelectedSourceKeepMenuItem.Click += (_, _) => RemoveSelectedSourcesFromProject(deleteProjectFiles: false);
+        _removeSelectedSourceDeleteMenuItem.Click += (_, _) => RemoveSelectedSourcesFromProject(deleteProjectFiles: true);
         _checkSourceAvailabilityMenuItem.Click += async (_, _) => { if (_checkSourceAvailability.Enabled) await RunSourceDownloadTaskAsync(CheckSourceAvailabilityAsync, "Checking source availability…", true); };
         _downloadAllSourcesMenuItem.Click += async (_, _) => { if (_download.Enabled) await RunSourceDownloadTaskAsync(DownloadAsync, "Checking sources before download…"); };
         _sourcesPreflightMenuItem.Click += async (_, _) => { if (_preflight.Enabled) await RunTaskAsync(PreflightAsync, "Running preflight…"); };
@@ -257,10 +257,10 @@ public sealed partial class MainForm : ProfessionalForm
             var singleSelection = selectedCount == 1;
             var selectedSource = singleSelection ? GetSelectedTimelineSourceInfo() : null;
             var selectedSegment = singleSelection ? GetSelectedTimelineSegmentInfo() : null;
-            _watchTimelineSourceMenuItem.Enabled = selectedSource is not null && File.Exists(selectedSource.Value.File);
+            _watchTimelineSourceMenuItem.Enabled = selectedSource is not null && File.Exists(selectedSource.Value.SourceFile);
             _sourceAlternativesMenuItem.Enabled = selectedSegment is not null && selectedSegment.Value.Segment.Type.Equals("video", StringComparison.OrdinalIgnoreCase) && selectedSegment.Value.Segment.SourceAlternatives.Count > 0;
             _changeTimelineSourceMenuItem.Enabled = selectedSource is not null;
-            _openTimelineSourceLocationMenuItem.Enabled = selectedSource is not null && File.Exists(selectedSource.Value.File);
+            _openTimelineSourceLocationMenuItem.Enabled = selectedSource is not null && File.Exists(selectedSource.Value.SourceFile);
             _editTimelineTimingMenuItem.Enabled = selectedSource is not null;
             _editTimelineOverlayMenuItem.Enabled = selectedSegment is not null;
             // Portrait framing applies to video and image clips, so it is enabled when at least

@@ -45,7 +45,7 @@ public sealed partial class MainForm : ProfessionalForm
                 // The montage tool is posted to run after this handler returns rather than opened
                 // inline. The handle and disposal checks stop BeginInvoke from throwing if the
                 // form closed while the message box was up.
-                BeginInvoke(new Action(async () => await OpenWebpageImageMontageAsync(replaceExisting: true)));
+                BeginInvoke(new Action(async () => await OpenWebpageImageMontageAsync(replaceSelected: true)));
             }
             return;
         }
@@ -526,7 +526,7 @@ public sealed partial class MainForm : ProfessionalForm
                 BeginInvoke(new Action(() =>
                 {
                     LoadProjectUi();
-                    RefreshLiveTimelinePreviewAfterEdit(refreshTimeline: true);
+                    RefreshLiveTimelinePreviewAfterEdit();
                 }));
             };
             ShowModelessTool(form);
@@ -625,7 +625,7 @@ public sealed partial class MainForm : ProfessionalForm
                 BeginInvoke(new Action(() =>
                 {
                     LoadProjectUi();
-                    RefreshLiveTimelinePreviewAfterEdit(refreshTimeline: false);
+                    RefreshLiveTimelinePreviewAfterEdit();
                 }));
             };
             ShowModelessTool(form);
@@ -650,7 +650,7 @@ public sealed partial class MainForm : ProfessionalForm
             {
                 _status.Text = $"Added a BGM section for {start:0.###}-{end:0.###}s.";
                 LoadProjectUi();
-                RefreshLiveTimelinePreviewAfterEdit(refreshTimeline: false);
+                RefreshLiveTimelinePreviewAfterEdit();
             }
         }
         catch (Exception ex)
@@ -673,7 +673,7 @@ public sealed partial class MainForm : ProfessionalForm
                 BeginInvoke(new Action(() =>
                 {
                     LoadProjectUi();
-                    RefreshLiveTimelinePreviewAfterEdit(refreshTimeline: true);
+                    RefreshLiveTimelinePreviewAfterEdit();
                 }));
             };
             ShowModelessTool(form);

@@ -70,7 +70,7 @@ public sealed partial class MainForm : ProfessionalForm
                 if (sameOpenProject)
                 {
                     LoadProjectUi();
-                    RefreshLiveTimelinePreviewAfterEdit(advanceToEditedTime: false);
+                    RefreshLiveTimelinePreviewAfterEdit();
                     Log("Project refreshed after a targeted ChatGPT edit.");
                 }
             }

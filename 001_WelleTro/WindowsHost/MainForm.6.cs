@@ -139,13 +139,13 @@ public sealed partial class MainForm : ProfessionalForm
                     _sources.Rows.Add(source.Id, source.Title, res, exists ? (local ? "Local media ✓" : "Downloaded ✓") : "Not downloaded", "");
                 }
                 if (stateChanged) ws.SaveState(state);
-                foreach (var seg in semantic.Timeline.OrderBy(x => x.TimelineIn))
+                foreach (var seg in semantic.Timeline.OrderBy(x => SemanticSeconds(x.TimelineIn)))
                 {
                     // A segment whose out-point is before its in-point is shown with a duration of
                     // 0 rather than a negative one.
-                    var duration = Math.Max(0, seg.TimelineOut - seg.TimelineIn);
+                    var duration = Math.Max(0, SemanticSeconds(seg.TimelineOut) - SemanticSeconds(seg.TimelineIn));
                     var eventLabel = seg.Selector?.SearchWindowId is { Length: > 0 } eventId ? "semantic: " + eventId : "semantic";
-                    var row = _timeline.Rows.Add(FormatTime(seg.TimelineIn), seg.Id, seg.Selector?.Description ?? "Semantic shot", $"video (semantic)", seg.Source, "—", eventLabel, $"{duration:0.###}s", "—", "—", "—", "—");
+                    var row = _timeline.Rows.Add(FormatTime(SemanticSeconds(seg.TimelineIn)), seg.Id, seg.Selector?.Description ?? "Semantic shot", $"video (semantic)", seg.Source, "—", eventLabel, $"{duration:0.###}s", "—", "—", "—", "—");
                     // Semantic shots have no resolved timestamps, so none of the timing cells can
                     // be edited here.
                     _timeline.Rows[row].Cells["sourceTime"].ReadOnly = true;

@@ -359,7 +359,7 @@ public sealed partial class MainForm : ProfessionalForm
                 BeginInvoke(new Action(() =>
                 {
                     LoadProjectUi();
-                    RefreshLiveTimelinePreviewAfterEdit(updateActiveSegmentOnly: true);
+                    RefreshLiveTimelinePreviewAfterEdit();
                 }));
             };
             ShowModelessTool(form);
@@ -432,11 +432,11 @@ public sealed partial class MainForm : ProfessionalForm
                 return;
 
             case "sources.webpage_montage":
-                await OpenWebpageImageMontageAsync(selectedOnly: false);
+                await OpenWebpageImageMontageAsync(replaceSelected: false);
                 return;
 
             case "sources.webpage_montage_selected":
-                await OpenWebpageImageMontageAsync(selectedOnly: true);
+                await OpenWebpageImageMontageAsync(replaceSelected: true);
                 return;
 
             case "sources.capture":
@@ -608,11 +608,11 @@ public sealed partial class MainForm : ProfessionalForm
                 return;
 
             case "help.third_party":
-                Windows.LegalDocumentService.OpenThirdPartyNotices(this);
+                LegalDocumentService.OpenThirdPartyNotices(this);
                 return;
 
             case "help.eula":
-                Windows.LegalDocumentService.OpenEula(this);
+                LegalDocumentService.OpenEula(this);
                 return;
 
             default:
