@@ -100,7 +100,8 @@ public static partial class VideoStudioMcpTools
             McpBridgeRuntime.RequireWorkspace(),
             marker_id.Trim(),
             candidate_id.Trim(),
-            start_seconds).ConfigureAwait(false);
+            start_seconds,
+            CancellationToken.None).ConfigureAwait(false);
     }
 
     [McpServerTool(
@@ -168,13 +169,16 @@ public static partial class VideoStudioMcpTools
         return BridgeJobManager.Start("review_candidates", async ct =>
         {
             var ws = new Workspace(projectPath);
+            var project = ProjectDocument.Load(projectPath).RenderProject
+                ?? throw new InvalidOperationException("Review candidates require a render-ready project.");
             var result = await ReviewSessionService.PrepareCandidatesAsync(
                 ws,
+                project,
                 marker_id.Trim(),
                 inputs,
                 clip_duration,
-                ct,
-                panelOverrideIndex: panel_index_override > 0 ? panel_index_override : 0).ConfigureAwait(false);
+                panel_index_override > 0 ? panel_index_override : 0,
+                ct).ConfigureAwait(false);
             return JsonSerializer.Serialize(result, FcJson.Options);
         });
     }

@@ -260,15 +260,13 @@ public static partial class VideoStudioMcpTools
                     ct: ct,
                     progress: value => BridgeJobManager.ReportProgress(
                         value.Stage,
-                        value.CompletedSheets is >= 0 && value.TotalSheets is > 0
-                            ? $"{value.Label} — sheet {Math.Min(value.CompletedSheets.Value + 1, value.TotalSheets.Value)} of {value.TotalSheets.Value}"
-                            : value.Label,
-                        value.Fraction is { } fraction && !double.IsNaN(fraction) && !double.IsInfinity(fraction) ? Math.Clamp(fraction, 0, 1) : null,
-                        value.Stage == "Extracting analysis frames" ? value.Label : null,
-                        value.SourceId,
-                        value.CurrentWindow - 1,
-                        value.TotalWindows,
-                        eta: ProgressFormat.FormatEta(value.Eta))).ConfigureAwait(false);
+                        value.TotalUnits > 0
+                            ? $"{value.SourceLabel} — sheet {Math.Min(value.CompletedUnits + 1, value.TotalUnits)} of {value.TotalUnits}"
+                            : value.SourceLabel,
+                        value.PlanCount > 0 ? Math.Clamp((value.PlanNumber - 1 + value.Percent / 100d) / value.PlanCount, 0, 1) : null,
+                        currentItem: value.SourceId,
+                        completedItems: Math.Max(0, value.PlanNumber - 1),
+                        totalItems: value.PlanCount)).ConfigureAwait(false);
             }
             else
             {
@@ -278,15 +276,13 @@ public static partial class VideoStudioMcpTools
                     ct: ct,
                     progress: value => BridgeJobManager.ReportProgress(
                         value.Stage,
-                        value.CompletedSheets is >= 0 && value.TotalSheets is > 0
-                            ? $"{value.Label} — sheet {Math.Min(value.CompletedSheets.Value + 1, value.TotalSheets.Value)} of {value.TotalSheets.Value}"
-                            : value.Label,
-                        value.Fraction is { } fraction && !double.IsNaN(fraction) && !double.IsInfinity(fraction) ? Math.Clamp(fraction, 0, 1) : null,
-                        value.Stage == "Collecting source frames" ? value.Label : null,
-                        value.SourceId,
-                        value.CurrentWindow - 1,
-                        value.TotalWindows,
-                        eta: ProgressFormat.FormatEta(value.Eta))).ConfigureAwait(false);
+                        value.TotalUnits > 0
+                            ? $"{value.SourceLabel} — sheet {Math.Min(value.CompletedUnits + 1, value.TotalUnits)} of {value.TotalUnits}"
+                            : value.SourceLabel,
+                        value.PlanCount > 0 ? Math.Clamp((value.PlanNumber - 1 + value.Percent / 100d) / value.PlanCount, 0, 1) : null,
+                        currentItem: value.SourceId,
+                        completedItems: Math.Max(0, value.PlanNumber - 1),
+                        totalItems: value.PlanCount)).ConfigureAwait(false);
             }
             return $"Scene Analysis generated for {result.ProjectKind} project. Directory: {result.Directory}. Use get_scene_analysis_index, then attach the contact sheets needed for timeline or source review.";
         });

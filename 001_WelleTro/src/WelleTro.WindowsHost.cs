@@ -204,7 +204,7 @@ public static partial class VideoStudioMcpTools
             });
             // Segment progress is wired only in timeline mode. Final mode reviews an existing
             // encode and reports no render progress.
-            var summary = await ReviewSessionService.CreateAsync(ws, document.RenderProject, publicShare: public_share, expiryHours: expiry_hours, cancellationToken: ct, reviewMode: normalizedMode, progress: normalizedMode == "timeline" ? progress : null).ConfigureAwait(false);
+            var summary = await ReviewSessionService.CreateAsync(ws, document.RenderProject, publicShare: public_share, expiryHours: expiry_hours, ct: ct, reviewMode: normalizedMode, progress: normalizedMode == "timeline" ? progress : null).ConfigureAwait(false);
             BridgeJobManager.ReportProgress("Review Session", string.IsNullOrWhiteSpace(summary.PublicUrl) ? "Local/LAN review ready" : "Phone/browser review ready", 1);
             // The link shown prefers the public URL, then the LAN URL, then the local URL.
             McpActivityRelay.Publish("[ChatGPT] " + summary.ReviewMode + " Review Session ready: " + (string.IsNullOrWhiteSpace(summary.PublicUrl) ? (string.IsNullOrWhiteSpace(summary.LanUrl) ? summary.LocalUrl : summary.LanUrl) : summary.PublicUrl), projectPath: projectPath);
@@ -379,9 +379,7 @@ public static partial class VideoStudioMcpTools
         [Description("Optional note/instruction attached to the marker.")] string note = "")
     {
         if (string.IsNullOrWhiteSpace(segment_id)) throw new ArgumentException("segment_id is required.");
-        // Skips the detected-action requirement because the segment is named directly rather than
-        // marked by a viewer.
-        var marker = ReviewSessionService.AddMarkerForSegment(McpBridgeRuntime.RequireWorkspace(), segment_id.Trim(), note, requireDetectedAction: false);
+        var marker = ReviewSessionService.AddMarkerForSegment(McpBridgeRuntime.RequireWorkspace(), segment_id.Trim(), note);
         return new
         {
             marker.MarkerId,

@@ -57,6 +57,50 @@ public class McpTests
     }
 
     [Fact]
+    public async Task Tools_load_edit_revise_check_and_build_the_project_on_disk()
+    {
+        McpBridgeRuntime.SetCurrentProject(null);
+        var file = McpBridge.NewProject();
+        await using var bridge = await McpBridge.StartAsync();
+
+        var unloaded = await bridge.Client.CallToolAsync("get_sources", new Dictionary<string, object?>());
+        Assert.True(unloaded.IsError);
+        Assert.Equal("No .ftproject or legacy .fcproject is loaded in the selected WelleTro instance.", McpBridge.Text(unloaded));
+
+        var loaded = await bridge.CallAsync("load_project", new() { ["file_name"] = file });
+        Assert.True(loaded.GetProperty("loaded").GetBoolean());
+        var sources = await bridge.CallAsync("get_sources");
+        Assert.Equal(["a", "b"], sources.GetProperty("sources").EnumerateArray().Select(x => x.GetProperty("id").GetString()));
+        var segments = await bridge.CallAsync("get_segments", new() { ["segment_ids_json"] = "[\"s2\"]" });
+        Assert.Equal("b", segments.GetProperty("segments")[0].GetProperty("segment").GetProperty("source_id").GetString());
+
+        // Lengthening s1 ripples s2 later, in the project file itself.
+        await bridge.CallAsync("edit_timeline", new() { ["edits_json"] = """[{"action":"patch","segment_id":"s1","patch":{"duration":1.5},"ripple":true}]""" });
+        var edited = FcJson.Load<FcProject>(file);
+        Assert.Equal(1.5, edited.Timeline.Single(x => x.Id == "s1").Duration);
+        Assert.Equal(1.5, edited.Timeline.Single(x => x.Id == "s2").TimelineStart);
+
+        var revised = await bridge.CallAsync("apply_revision", new() { ["revision_json"] = """{"format_version":1,"operations":[{"segment_id":"s2","action":"update","patch":{"source_start":0.5,"duration":1}}]}""" });
+        Assert.Equal(file, revised.GetProperty("file").GetString());
+        Assert.Equal(0.5, FcJson.Load<FcProject>(file).Timeline.Single(x => x.Id == "s2").SourceStart);
+
+        var preflight = await bridge.CallAsync("preflight");
+        Assert.DoesNotContain(preflight.GetProperty("issues").EnumerateArray(), x => x.GetString()!.StartsWith("ERROR:"));
+
+        var job = await bridge.CallAsync("start_build_preview");
+        var jobId = job.GetProperty("jobId").GetString();
+        JsonElement status;
+        var deadline = DateTime.UtcNow.AddMinutes(3);
+        do
+        {
+            await Task.Delay(250);
+            status = await bridge.CallAsync("get_job_status", new() { ["job_id"] = jobId });
+        } while (status.GetProperty("status").GetString() is "queued" or "running" && DateTime.UtcNow < deadline);
+        Assert.Equal("completed", status.GetProperty("status").GetString());
+        Assert.True(File.Exists(status.GetProperty("result").GetString()));
+    }
+
+    [Fact]
     public async Task Routing_leases_bind_one_of_two_registered_windows_and_release_it()
     {
         var dir = TestEnvironment.NewFolder();
@@ -166,6 +210,32 @@ internal sealed class McpBridge : IAsyncDisposable
         var result = await Client.CallToolAsync(tool, arguments ?? new Dictionary<string, object?>());
         Assert.False(result.IsError == true, tool + ": " + Text(result));
         return result.StructuredContent ?? JsonDocument.Parse(Text(result)).RootElement;
+    }
+
+    /// <summary>A render-ready project with two 2 s clips and a 1 s + 1 s timeline.</summary>
+    public static string NewProject()
+    {
+        var dir = TestEnvironment.NewFolder();
+        Directory.CreateDirectory(Path.Combine(dir, "Sources"));
+        TestEnvironment.MakeClip(Path.Combine(dir, "Sources", "a.mp4"), 2);
+        TestEnvironment.MakeClip(Path.Combine(dir, "Sources", "b.mp4"), 2);
+        var file = Path.Combine(dir, "Film.ftproject");
+        FcJson.Save(file, new FcProject
+        {
+            ProjectName = "Film",
+            Fps = 25,
+            Sources =
+            {
+                new FcSource { Id = "a", Title = "A", LocalFile = "Sources/a.mp4", MinHeight = 0 },
+                new FcSource { Id = "b", Title = "B", LocalFile = "Sources/b.mp4", MinHeight = 0 },
+            },
+            Timeline =
+            {
+                new FcTimelineItem { Id = "s1", SourceId = "a", Duration = 1 },
+                new FcTimelineItem { Id = "s2", SourceId = "b", TimelineStart = 1, Duration = 1 },
+            }
+        });
+        return file;
     }
 
     public static string RepoFile(params string[] parts)
