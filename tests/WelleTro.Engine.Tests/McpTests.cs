@@ -101,28 +101,33 @@ public class McpTests
     }
 
     [Fact]
-    public async Task Routing_leases_bind_one_of_two_registered_windows_and_release_it()
+    public async Task Routing_leases_send_tool_calls_to_one_of_two_registered_windows()
     {
         var dir = TestEnvironment.NewFolder();
         var projectA = Path.Combine(dir, "a.ftproject");
         var projectB = Path.Combine(dir, "b.ftproject");
-        File.WriteAllText(projectA, "{}");
-        File.WriteAllText(projectB, "{}");
+        FcJson.Save(projectA, new FcProject { ProjectName = "A" });
+        FcJson.Save(projectB, new FcProject { ProjectName = "B" });
         BridgeSharedState.RegisterUiInstance(Environment.ProcessId, "window-a", projectA);
         BridgeSharedState.RegisterUiInstance(Environment.ProcessId, "window-b", projectB);
         try
         {
             await using var bridge = await McpBridge.StartAsync();
+            // With two project windows live, an unrouted project call is refused as ambiguous.
+            var unrouted = await bridge.Client.CallToolAsync("get_current_project", new Dictionary<string, object?>());
+            Assert.True(unrouted.IsError);
+            Assert.Contains("bind_weltetec_instance", McpBridge.Text(unrouted));
+
             var bound = await bridge.CallAsync("bind_weltetec_instance", new() { ["instance_id"] = "window-b" });
             var leaseId = bound.GetProperty("leaseId").GetString()!;
             Assert.Equal(projectB, bound.GetProperty("projectFile").GetString());
-
-            var resolved = await bridge.CallAsync("get_weltetec_binding", new() { ["lease_id"] = leaseId });
-            Assert.Equal("window-b", resolved.GetProperty("instanceId").GetString());
+            var routed = await bridge.Client.CallToolAsync("run_weltetec_tool", new Dictionary<string, object?> { ["lease_id"] = leaseId, ["tool_name"] = "get_current_project" });
+            Assert.False(routed.IsError == true, McpBridge.Text(routed));
+            Assert.Equal(projectB, routed.StructuredContent!.Value.GetProperty("File").GetString());
 
             var released = await bridge.CallAsync("release_weltetec_binding", new() { ["lease_id"] = leaseId });
             Assert.True(released.GetProperty("released").GetBoolean());
-            var gone = await bridge.Client.CallToolAsync("get_weltetec_binding", new Dictionary<string, object?> { ["lease_id"] = leaseId });
+            var gone = await bridge.Client.CallToolAsync("run_weltetec_tool", new Dictionary<string, object?> { ["lease_id"] = leaseId, ["tool_name"] = "get_current_project" });
             Assert.True(gone.IsError);
             Assert.Contains("absent", McpBridge.Text(gone));
 
