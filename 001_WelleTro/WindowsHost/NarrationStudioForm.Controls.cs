@@ -178,6 +178,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         BuildNarrationContextMenus();
         LoadSettings();
         SetupScriptWatcher();
+        RefreshSentenceTable();
     }
 
     private void BuildStudioLayout()
@@ -236,8 +237,6 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         statusRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         _chatterAction.AutoEllipsis = true;
         _lastAudio.AutoEllipsis = true;
-        _coordinatorStatusLabel.Visible = false;
-        _productionProbeLabel.Visible = false;
         statusRow.Controls.Add(_chatterAction, 0, 0);
         statusRow.Controls.Add(_generationProgress, 1, 0);
         statusRow.Controls.Add(_lastAudio, 2, 0);
@@ -250,9 +249,10 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         scriptArea.Add(statusRow);
         scriptArea.Add(_chapterText);
         scriptArea.Add(_scriptFilter);
-        // Docking runs from the back of the z-order: the header rows and the status row are sent
-        // back in the order they stack from the edges, and both editors come to the front to fill
-        // the space that is left beside the sentence table.
+        // Docking starts from the back of the z-order. Sent back in this order, the voice header
+        // docks first at the top, then the script bar and the find bar, and the status row sits
+        // below the playback bar; both editors come to the front to fill what is left beside the
+        // sentence table.
         statusRow.SendToBack();
         _findReplaceBar.SendToBack();
         scriptBar.SendToBack();
@@ -260,10 +260,6 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         _chapterText.BringToFront();
         _chatterText.BringToFront();
 
-        _chapterText.BorderStyle = BorderStyle.None;
-        _chapterText.BackColor = AppColors.Background;
-        _chapterText.ForeColor = AppColors.Text;
-        _chapterText.Font = new Font("Segoe UI", 14.2F);
         _cancelButton.Enabled = false;
         _playheadButton.AutoSize = true;
         _playheadButton.Margin = new Padding(8, 5, 4, 5);
