@@ -63,14 +63,14 @@ internal sealed class AlignmentReviewWindow : Window
             // Both buttons are disabled while a page loads so overlapping clicks cannot start a
             // second concurrent render.
             _next.IsEnabled = false; _previous.IsEnabled = false; _status.Text = $"Loading cues {_startCue}…";
-            var page = await _review.CreateRenderedSheetAsync(_project, _startCue, PageSize); _total = page.Total;
+            var page = await _review.CreateRenderedSheetAsync(_project, _startCue, PageSize, CancellationToken.None); _total = page.TotalCues;
             // The old bitmap is disposed only after the new one is assigned, so the Image never
             // holds a disposed source; if the new bitmap throws, the previous page stays shown.
-            var old = _image.Source as Avalonia.Media.Imaging.Bitmap; _image.Source = new Avalonia.Media.Imaging.Bitmap(page.ImagePath); old?.Dispose();
-            Title = $"WELTETEC Rendered Alignment Review — cues {page.StartCue}–{page.StartCue + page.CueCount - 1} of {page.Total}";
+            var old = _image.Source as Avalonia.Media.Imaging.Bitmap; _image.Source = new Avalonia.Media.Imaging.Bitmap(page.Path); old?.Dispose();
+            Title = $"WELTETEC Rendered Alignment Review — cues {page.StartCue}–{page.StartCue + page.CueCount - 1} of {page.TotalCues}";
             // The last cue shown is StartCue + CueCount - 1, so with StartCue 9, CueCount 8 and
             // Total 20 the range reads 9–16 and Next stays enabled because 17 <= 20.
-            _status.Text = $"Cues {page.StartCue}–{page.StartCue + page.CueCount - 1} of {page.Total} • ACTUAL encoded preview"; _previous.IsEnabled = page.StartCue > 1; _next.IsEnabled = page.StartCue + page.CueCount <= page.Total;
+            _status.Text = $"Cues {page.StartCue}–{page.StartCue + page.CueCount - 1} of {page.TotalCues} • ACTUAL encoded preview"; _previous.IsEnabled = page.StartCue > 1; _next.IsEnabled = page.StartCue + page.CueCount <= page.TotalCues;
         }
         catch (Exception exception) { _status.Text = "Alignment review failed: " + exception.Message; _next.IsEnabled = false; }
     }

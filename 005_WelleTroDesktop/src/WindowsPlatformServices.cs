@@ -1789,11 +1789,11 @@ internal sealed class WindowsPlatformServices : IPlatformServices
                 return PlatformCommandResult.Ok(qaResult.AllPassed
                         ? $"Build complete: {Path.GetFileName(output)}\nStrict Visual QA passed {qaResult.Passed}/{qaResult.Checked} checks, including the whole-video real-person/facecam scan."
                         : $"Build complete: {Path.GetFileName(output)}\nStrict Visual QA found {qaResult.Failed} failed and {qaResult.Unavailable} unavailable rendered check(s) after automatic repair attempts. Final-quality builds stay blocked until these are resolved.\nReport: {qaResult.ReportFile}",
-                    file: output,
-                    commitFileManifest: true);
+                    outputPath: output,
+                    projectMayHaveChanged: true);
             }
         }
-        return PlatformCommandResult.Ok("Build complete: " + Path.GetFileName(output), file: output);
+        return PlatformCommandResult.Ok("Build complete: " + Path.GetFileName(output), outputPath: output);
     }
 
     private PlatformCommandResult WatchLatestBuild(string? projectPath)
@@ -2237,7 +2237,7 @@ internal sealed class WindowsPlatformServices : IPlatformServices
         }
 
         if (process.ExitCode != 0) return PlatformCommandResult.Fail($"The Windows tool exited with code {process.ExitCode}.");
-        return PlatformCommandResult.Ok("Tool completed.", commitFileManifest: true);
+        return PlatformCommandResult.Ok("Tool completed.", projectMayHaveChanged: true);
     }
 
     private async Task PumpToolHostOutputAsync(
