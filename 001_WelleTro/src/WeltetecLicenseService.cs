@@ -5,8 +5,8 @@ using System.Text.Json.Serialization;
 namespace WelleTro;
 
 /// <summary>
-/// The licence check: reads the installed config and the per-user state from the settings folder
-/// and answers licensed only for a licence that the licence server (Lemon Squeezy's licence API)
+/// The licence check: reads the config from the installed build's folder and the per-user state
+/// from the settings folder, and answers licensed only for a licence that the licence server (Lemon Squeezy's licence API)
 /// validated, within the validation interval or the offline grace that the config allows. A key is
 /// sent to the server for activation; its answer is recorded in the state file.
 /// </summary>
@@ -15,13 +15,15 @@ internal sealed class WeltetecLicenseService
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
     private static readonly JsonSerializerOptions WriteOptions = new() { WriteIndented = true };
     private readonly Uri _server;
+    private readonly string _buildDirectory;
 
-    public WeltetecLicenseService(Uri? serverAddress = null)
+    public WeltetecLicenseService(Uri? serverAddress = null, string? buildDirectory = null)
     {
         _server = serverAddress ?? new Uri("https://api.lemonsqueezy.com/v1/licenses/");
+        _buildDirectory = buildDirectory ?? AppContext.BaseDirectory;
     }
 
-    public static string ConfigPath => Path.Combine(ChatGptIntegrationSettings.SettingsDirectory, "weltetec-license-config.json");
+    public string ConfigPath => Path.Combine(_buildDirectory, "weltetec-license-config.json");
 
     public static string StatePath => Path.Combine(ChatGptIntegrationSettings.SettingsDirectory, "weltetec-license-state.json");
 
@@ -31,13 +33,14 @@ internal sealed class WeltetecLicenseService
         if (!config.IsConfigured)
             return new(false, false, false, "unconfigured", "This build carries no licence configuration, so no licence can be validated.", null, null, config.CheckoutUrl, config.DeviceLimit);
         var state = Read<WeltetecLicenseState>(StatePath) ?? new WeltetecLicenseState();
-        if (state.LastValidatedUtc is not { } validated || state.LicenseStatus != "active"
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        if (state.LastValidatedUtc is not { } validated || validated > now || state.LicenseStatus != "active"
             || state.ProductId != config.ProductId || !VariantAllowed(config, state.VariantId))
         {
             string detail = state.LastError.Length > 0 ? state.LastError : "No licence has been validated on this device.";
             return new(true, false, false, state.LicenseStatus.Length > 0 ? state.LicenseStatus : "not_activated", detail, null, null, config.CheckoutUrl, config.DeviceLimit);
         }
-        DateTimeOffset now = DateTimeOffset.UtcNow, graceUntil = validated.AddDays(config.OfflineGraceDays);
+        var graceUntil = validated.AddDays(config.OfflineGraceDays);
         if (now - validated <= TimeSpan.FromHours(config.ValidationIntervalHours))
             return new(true, true, false, "active", $"Licence validated {validated.ToLocalTime():g}.", validated, graceUntil, config.CheckoutUrl, config.DeviceLimit);
         if (now <= graceUntil)

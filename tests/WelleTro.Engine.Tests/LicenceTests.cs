@@ -4,12 +4,13 @@ using System.Text.Json;
 namespace WelleTro.Engine.Tests;
 
 /// <summary>
-/// The licence check (WeltetecLicenseService) over the config and state files in the settings
-/// folder, and activation against the licence-server stand-in (stubs/licence-server), which refuses.
+/// The licence check (WeltetecLicenseService) over the config in the build's folder and the state
+/// file in the settings folder, and activation against the licence-server stand-in (stubs/licence-server), which refuses.
 /// </summary>
 public sealed class LicenceTests
 {
     private static readonly WeltetecLicenseConfig Configured = new() { StoreId = 11, ProductId = 22, VariantIds = [33] };
+    private static readonly string BuildDirectory = Directory.CreateTempSubdirectory("licence-build").FullName;
 
     private static void Write(string path, object value)
     {
@@ -20,14 +21,16 @@ public sealed class LicenceTests
     [Fact]
     public void CheckAnswersNotLicensedWithoutACurrentServerValidation()
     {
-        File.Delete(WeltetecLicenseService.ConfigPath);
+        var service = new WeltetecLicenseService(buildDirectory: BuildDirectory);
+        File.Delete(service.ConfigPath);
+        Write(Path.Combine(ChatGptIntegrationSettings.SettingsDirectory, Path.GetFileName(service.ConfigPath)), Configured);
         File.Delete(WeltetecLicenseService.StatePath);
-        var unconfigured = new WeltetecLicenseService().GetStatus();
+        var unconfigured = service.GetStatus();
         Assert.False(unconfigured.IsLicensed);
         Assert.Equal("unconfigured", unconfigured.State);
 
-        Write(WeltetecLicenseService.ConfigPath, Configured);
-        var never = new WeltetecLicenseService().GetStatus();
+        Write(service.ConfigPath, Configured);
+        var never = service.GetStatus();
         Assert.True(never.Configured);
         Assert.False(never.IsLicensed);
         Assert.Null(never.LastValidatedUtc);
@@ -38,16 +41,25 @@ public sealed class LicenceTests
             InstanceId = "i-1", LicenseStatus = "active", ProductId = 22, VariantId = 33,
             LastValidatedUtc = validated, OfflineGraceUntilUtc = validated.AddDays(Configured.OfflineGraceDays),
         });
-        var expired = new WeltetecLicenseService().GetStatus();
+        var expired = service.GetStatus();
         Assert.False(expired.IsLicensed);
         Assert.False(expired.IsWithinOfflineGrace);
         Assert.Equal("expired", expired.State);
+
+        var tomorrow = DateTimeOffset.UtcNow.AddDays(1);
+        Write(WeltetecLicenseService.StatePath, new WeltetecLicenseState
+        {
+            InstanceId = "i-1", LicenseStatus = "active", ProductId = 22, VariantId = 33,
+            LastValidatedUtc = tomorrow, OfflineGraceUntilUtc = tomorrow.AddDays(Configured.OfflineGraceDays),
+        });
+        Assert.False(service.GetStatus().IsLicensed);
     }
 
     [Fact]
     public async Task KeyRefusedByTheLicenceServerIsNotLicensedAndTheStateRecordsTheRefusal()
     {
-        Write(WeltetecLicenseService.ConfigPath, Configured);
+        Write(Path.Combine(BuildDirectory, "weltetec-license-config.json"), Configured);
+        Directory.CreateDirectory(ChatGptIntegrationSettings.SettingsDirectory);
         File.Delete(WeltetecLicenseService.StatePath);
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs", "licence-server", "licence-server"))) root = Path.GetDirectoryName(root)!;
@@ -57,7 +69,7 @@ public sealed class LicenceTests
         try
         {
             var address = new Uri((await server.StandardOutput.ReadLineAsync())!);
-            var status = await new WeltetecLicenseService(address).ActivateAsync("WELTETEC-KEY-1234", default);
+            var status = await new WeltetecLicenseService(address, BuildDirectory).ActivateAsync("WELTETEC-KEY-1234", default);
             Assert.False(status.IsLicensed);
             Assert.Equal("refused", status.State);
 
