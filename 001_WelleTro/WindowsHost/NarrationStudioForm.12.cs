@@ -486,6 +486,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
         _speedCombo.Width = AppLayout.ScaleLogicalX(96);
         _speedCombo.Height = AppLayout.ToolbarHeight;
         _speedCombo.Margin = new Padding(4, 5, 12, 5);
+        _speedCombo.SelectedIndexChanged += (_, _) => _audioPreview.Speed = _previewSpeed = double.Parse(((string)_speedCombo.SelectedItem!).TrimEnd('x'), System.Globalization.CultureInfo.InvariantCulture);
         playbackControls.Controls.Add(speedLabel);
         playbackControls.Controls.Add(_speedCombo);
 

@@ -64,7 +64,7 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
     private readonly Label _playbackSelectionLabel = new() { Text = "Narration preview", TextAlign = ContentAlignment.MiddleLeft };
     private readonly Button _playheadButton = CreateButton("0:00");
     private readonly ComboBox _speedCombo = new() { DropDownStyle = ComboBoxStyle.DropDownList };
-    private readonly double _previewSpeed = 1.0;
+    private double _previewSpeed = 1.0;
 
     // Find / replace bar.
     private readonly FlowLayoutPanel _findReplaceBar = new() { Dock = DockStyle.Top, AutoSize = true, WrapContents = false, Visible = false, Padding = new Padding(8, 4, 8, 4) };

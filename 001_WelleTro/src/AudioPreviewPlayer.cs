@@ -22,6 +22,11 @@ public sealed class AudioPreviewPlayer : IDisposable
     public bool HasActivePlayback => _output is not null && _reader is not null;
     public TimeSpan CurrentTime => _reader?.CurrentTime ?? TimeSpan.Zero;
 
+    /// <summary>
+    /// The rate at which the next Play call plays (1.0 is as recorded); another rate shifts the pitch too.
+    /// </summary>
+    public double Speed { get; set; } = 1.0;
+
     public void Play(string path) => Start(path, TimeSpan.Zero, null);
 
     public void PlayFrom(string path, TimeSpan start) => Start(path, start, null);
@@ -72,7 +77,7 @@ public sealed class AudioPreviewPlayer : IDisposable
                 ? new OffsetSampleProvider(reader) { Take = until - start }
                 : reader;
             output = new WaveOut();
-            output.Init(source);
+            output.Init(AtSpeed(source, Speed));
             _reader = reader;
             _output = output;
             output.Play();
@@ -85,5 +90,19 @@ public sealed class AudioPreviewPlayer : IDisposable
             reader.Dispose();
             throw;
         }
+    }
+
+    /// <summary>
+    /// Plays the samples faster or slower by labelling them with a scaled sample rate and resampling
+    /// that back to the file's rate.
+    /// </summary>
+    internal static ISampleProvider AtSpeed(ISampleProvider source, double speed) => speed == 1.0 ? source
+        : new WdlResamplingSampleProvider(new RelabelledSampleRate(source, (int)Math.Round(source.WaveFormat.SampleRate * speed)), source.WaveFormat.SampleRate);
+
+    private sealed class RelabelledSampleRate(ISampleProvider source, int sampleRate) : ISampleProvider
+    {
+        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, source.WaveFormat.Channels);
+
+        public int Read(Span<float> buffer) => source.Read(buffer);
     }
 }

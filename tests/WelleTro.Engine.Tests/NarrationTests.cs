@@ -202,6 +202,20 @@ public class NarrationTests
         Assert.Equal(6, await Duration(ws.Resolve("Assets/narration.wav")), 1);
     }
 
+    [Fact]
+    public async Task A_preview_at_one_and_a_half_times_plays_a_take_in_two_thirds_of_its_length()
+    {
+        var take = Path.Combine(TestEnvironment.NewFolder(), "take.wav");
+        await Tone(take, 3);
+        using var reader = new NAudio.Wave.AudioFileReader(take);
+        var preview = AudioPreviewPlayer.AtSpeed(reader, 1.5);
+        var buffer = new float[preview.WaveFormat.SampleRate * preview.WaveFormat.Channels];
+        int read, total = 0;
+        while ((read = preview.Read(buffer)) > 0) total += read;
+        Assert.Equal(48000, preview.WaveFormat.SampleRate);
+        Assert.Equal(2.0, total / (double)(48000 * preview.WaveFormat.Channels), 1);
+    }
+
     private static Task Tone(string path, double seconds) => new ProcessRunner(null).RunAsync("ffmpeg",
         ["-v", "error", "-y", "-f", "lavfi", "-i", $"sine=frequency=330:duration={seconds.ToString(System.Globalization.CultureInfo.InvariantCulture)}", "-ar", "48000", path]);
 
