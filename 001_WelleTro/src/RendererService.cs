@@ -146,7 +146,8 @@ public sealed partial class RendererService
     /// <summary>
     /// Renders the project at <paramref name="quality"/> into the Output folder and returns the
     /// file. A Shorts project builds its previews and 1080p outputs in 9:16; the AI 4K quality renders
-    /// 1080p segments and upscales each with the AI upscaler.
+    /// 1080p segments and upscales each with the AI upscaler. A final quality first runs the preflight
+    /// at exact quality and refuses to render when it reports errors.
     /// </summary>
     public async Task<string> BuildAsync(
         FcProject project,
@@ -157,6 +158,10 @@ public sealed partial class RendererService
         IProgress<RenderBuildProgress>? progress = null)
     {
         quality = EffectiveQuality(project, quality);
+        var errors = quality is BuildQuality.Preview or BuildQuality.PortraitPreview ? []
+            : Preflight(project, state, exactQualityRequested: true).Where(x => x.StartsWith("ERROR:", StringComparison.Ordinal)).ToList();
+        if (errors.Count > 0)
+            throw new InvalidOperationException("The final build was refused by the technical preflight:\n" + string.Join("\n", errors));
         var settings = BuildSettings.For(quality, project.Fps <= 0 ? 30 : project.Fps, aiProfile);
         Directory.CreateDirectory(_workspace.OutputDir);
         var output = Path.Combine(_workspace.OutputDir, FcHash.SafeFileName(project.ProjectName) + "_" + settings.Name + ".mp4");
@@ -245,7 +250,7 @@ public sealed partial class RendererService
         if (height > 0 && height < required)
         {
             var severity = exactQualityRequested && !source.AllowBelowMinimum ? "ERROR" : "WARNING";
-            issues.Add($"{severity}: source '{sourceId}' is {height}p, below the required {required}p{(source.AllowBelowMinimum ? " (approved below minimum)" : "")}.");
+            issues.Add($"{severity}: '{sourceId}' is {height}p, below the required {required}p{(source.AllowBelowMinimum ? " (approved below minimum)" : "")}.");
         }
         if (source.QualityReviewPending)
             issues.Add($"WARNING: source '{sourceId}' is waiting for a quality review.");

@@ -157,6 +157,32 @@ public class DesktopTests
         lock (lines) Assert.Contains(lines, x => x.StartsWith("op1 ", StringComparison.Ordinal));
     });
 
+    /// <summary>The 240p clip of <see cref="WriteProject"/> is below the default 1080p minimum, which a preview builds with (above).</summary>
+    [Fact]
+    public void A_final_build_refuses_a_source_below_the_minimum_until_the_window_approves_it() => Desk.Run(async () =>
+    {
+        var path = WriteProject();
+        var ws = new Workspace(path);
+        var state = new FcProjectState();
+        state.Sources["a"] = new FcSourceState { LocalFile = "Sources/a.mp4", Width = 320, Height = 240, DurationSeconds = 4 };
+        ws.SaveState(state);
+        var platform = new WindowsPlatformServices();
+
+        var refused = await platform.ExecuteAsync(new PlatformCommandRequest("build.1080p", path));
+        Assert.False(refused.Success);
+        var extract = typeof(MainWindow).GetMethod("ExtractBelowMinimumPreflightSourceIds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        var ids = (string[])extract.Invoke(null, [refused.Message])!;
+        Assert.Equal(["a"], ids);
+        Assert.False(Directory.Exists(ws.OutputDir));
+
+        var approve = await platform.ExecuteAsync(new PlatformCommandRequest("timeline.quality_approve_below_minimum", path, Arguments: new Dictionary<string, string> { ["sourceIds"] = ids[0] }));
+        Assert.True(approve.Success, approve.Message);
+        var build = await platform.ExecuteAsync(new PlatformCommandRequest("build.1080p", path));
+        Assert.True(build.Success, build.Message);
+        var probe = await new MediaProbeService(new ToolLocator(), _ => { }).ProbeAsync(build.OutputPath!, CancellationToken.None);
+        Assert.Equal((1920, 1080), (probe.Width, probe.Height));
+    });
+
     [Fact]
     public void Scene_analysis_and_browser_review_publish_their_package_and_local_page() => Desk.Run(async () =>
     {

@@ -82,6 +82,7 @@ public class RenderingTests
     {
         var (ws, project) = NewProject();
         project.Timeline[0].Duration = 0.8;
+        project.QualityRules.MinimumSourceHeight = 0; // the 240p test clips pass a final build's preflight
         var stages = new List<string>();
         var output = await Renderer(ws).BuildAsync(project, ws.LoadState(), quality, CancellationToken.None,
             progress: new SynchronousProgress<RenderBuildProgress>(p => stages.Add(p.Stage)));
