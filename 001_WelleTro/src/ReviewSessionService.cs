@@ -417,7 +417,7 @@ public static partial class ReviewSessionService
         // Any alternative search still running for this marker is stopped before the candidate is
         // applied.
         ReviewCandidateSearchCoordinator.Stop(doc.Token, markerId.Trim());
-        return await ApplyApprovedCandidateAsync(doc, markerId.Trim(), candidateId.Trim(), ct).ConfigureAwait(false);
+        return await ApplyCandidateAsync(doc, markerId.Trim(), candidateId.Trim(), ct).ConfigureAwait(false);
     }
 
     public static bool RejectCandidateForProject(Workspace ws, string markerId, string candidateId) {

@@ -7,12 +7,12 @@ namespace WelleTro;
 /// <summary>
 /// Public phone/browser share of the local review server through the tunnel client that the
 /// ChatGPT integration settings name. The client is started as "share --url http://127.0.0.1:PORT"
-/// and announces the public https address on its output; one client runs per port for the life of
+/// and announces the public address on its output; one client runs per port for the life of
 /// the program. Null means no public share could be started, and the local/LAN review stays usable.
 /// </summary>
 public static class ReviewShareTunnelService
 {
-    private static readonly Regex PublicUrlRegex = new(@"https://[^\s""'<>]+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex PublicUrlRegex = new(@"https?://[^\s""'<>]+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly ConcurrentDictionary<int, (Process Process, string Url)> Running = new();
     private static readonly SemaphoreSlim Gate = new(1, 1);
 

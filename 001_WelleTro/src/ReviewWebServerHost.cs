@@ -810,7 +810,7 @@ internal sealed class ReviewWebServerHost
                 ReviewCandidateSearchCoordinator.Stop(decodedToken, body.MarkerId);
                 try
                 {
-                    return Results.Json(await ReviewSessionService.ApplyApprovedCandidateAsync(doc, body.MarkerId, body.CandidateId, CancellationToken.None).ConfigureAwait(false));
+                    return Results.Json(await ReviewSessionService.ApplyCandidateAsync(doc, body.MarkerId, body.CandidateId, CancellationToken.None).ConfigureAwait(false));
                 }
                 catch (Exception ex)
                 {

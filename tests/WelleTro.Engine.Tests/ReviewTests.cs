@@ -82,14 +82,35 @@ public class ReviewTests
         Assert.Equal(HttpStatusCode.OK, reject.StatusCode);
         Assert.Equal("rejected", ReviewSessionService.GetQueue(ws, false).Markers[0].Candidates.Single(x => x.CandidateId == rejected).Decision);
 
-        var apply = await http.PostAsJsonAsync(summary.LocalUrl + "/decision", new { MarkerId = markerId, CandidateId = chosen.GetProperty("candidateId").GetString(), Action = "approve" });
+        var pending = ReviewSessionService.GetQueue(ws, true).PendingCount;
+        var chosenId = chosen.GetProperty("candidateId").GetString();
+        var apply = await http.PostAsJsonAsync(summary.LocalUrl + "/decision", new { MarkerId = markerId, CandidateId = chosenId, Action = "approve" });
         var applied = await apply.Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(applied.GetProperty("applied").GetBoolean(), applied.ToString());
         var saved = ProjectDocument.Load(ws.ProjectFile).RenderProject!.Timeline[0];
         Assert.Equal((chosen.GetProperty("sourceId").GetString(), chosen.GetProperty("sourceStartSeconds").GetDouble()), (saved.SourceId, saved.SourceStart));
+        var queue = ReviewSessionService.GetQueue(ws, true);
+        Assert.Equal(("applied", chosenId, pending - 1), (queue.Markers[0].Status, queue.Markers[0].ApprovedCandidateId, queue.PendingCount));
 
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(summary.LocalUrl[..summary.LocalUrl.LastIndexOf('/')] + "/no-such-session/state")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync(summary.LocalUrl + "/decision", new { MarkerId = markerId, CandidateId = rejected, Action = "shrug" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task Public_share_runs_on_the_tunnel_stand_in_and_serves_the_review_page_through_it()
+    {
+        var (ws, project) = NewProject();
+        new ChatGptIntegrationSettings { TunnelClientPath = McpBridge.RepoFile("stubs", "tunnel-client", "tunnel-client") }.Save();
+
+        var summary = await ReviewSessionService.CreateAsync(ws, project, true, 24, CancellationToken.None);
+
+        Assert.StartsWith("http://127.0.0.1:", summary.PublicUrl);
+        Assert.NotEqual(summary.LocalUrl, summary.PublicUrl);
+        using var http = new HttpClient();
+        Assert.Contains("Film", await http.GetStringAsync(summary.PublicUrl));
+        var range = new HttpRequestMessage(HttpMethod.Get, summary.PublicUrl + "/video") { Headers = { Range = new(0, 99) } };
+        var part = await http.SendAsync(range);
+        Assert.Equal((HttpStatusCode.PartialContent, 100L), (part.StatusCode, part.Content.Headers.ContentLength));
     }
 
     [Fact]
