@@ -111,7 +111,7 @@ public sealed partial class MainWindow : Window
                     ? "Superseded — AI version in use"
                     : state?.Status ?? (string.IsNullOrWhiteSpace(source.LocalFile)
                         ? "Remote — not scouted"
-                        : File.Exists(source.LocalFile) ? "Local ✓" : "Local file missing");
+                        : File.Exists(Path.Combine(Path.GetDirectoryName(_session.FilePath) ?? "", source.LocalFile)) ? "Local ✓" : "Local file missing");
             _sourceRows.Add(new SourceRow
             {
                 Id = source.Id,

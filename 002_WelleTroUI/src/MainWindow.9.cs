@@ -232,12 +232,14 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The action argument is never attached. Children are rebuilt from dynamicItems each time the
-    /// submenu opens, so recent entries stay current.
+    /// The action argument is never attached. Children are built from dynamicItems at once, so the
+    /// item has a submenu to open, and rebuilt each time the submenu opens, so recent entries stay
+    /// current.
     /// </summary>
     private static MenuItem Item(string header, Action action, Func<IEnumerable<object>> dynamicItems)
     {
         var item = new MenuItem { Header = header };
+        foreach (var child in dynamicItems()) item.Items.Add(child);
         item.SubmenuOpened += (_, _) =>
         {
             item.Items.Clear();

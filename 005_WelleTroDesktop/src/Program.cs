@@ -8,6 +8,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Threading;
 using Avalonia.Themes.Fluent;
 using WelleTro.Application;
 using WelleTro.UI;
@@ -220,7 +221,7 @@ internal sealed class DesktopApp : Avalonia.Application
                 // non-numeric value keeps cue 1, and values below 1 become 1.
                 if (startIndex >= 0 && startIndex + 1 < _args.Length && int.TryParse(_args[startIndex + 1], out var start)) cueStart = Math.Max(1, start);
                 // Review mode without a project path exits instead of opening an empty window.
-                if (string.IsNullOrWhiteSpace(projectPath)) { lifetime.Shutdown(); return; }
+                if (string.IsNullOrWhiteSpace(projectPath)) { Dispatcher.UIThread.Post(() => lifetime.Shutdown()); return; }
                 var review = new AlignmentReviewWindow(projectPath, cueStart);
                 ApplyPrimaryWindowIcon(review);
                 lifetime.MainWindow = review;
@@ -233,13 +234,13 @@ internal sealed class DesktopApp : Avalonia.Application
             // process; background launches skip this check.
             if (!background && !string.IsNullOrWhiteSpace(projectPath) && ProjectWindowActivationService.TryActivateExistingProject(projectPath))
             {
-                lifetime.Shutdown();
+                Dispatcher.UIThread.Post(() => lifetime.Shutdown());
                 return;
             }
             // A duplicate Run-key launch must not start a second background UI while one is already live.
             if (background && BridgeInstanceCoordinator.HasLiveBackgroundStartupUi)
             {
-                lifetime.Shutdown();
+                Dispatcher.UIThread.Post(() => lifetime.Shutdown());
                 return;
             }
 

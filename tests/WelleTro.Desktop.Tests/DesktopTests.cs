@@ -74,6 +74,8 @@ public class DesktopTests
         var ws = new Workspace(path);
         var project = FcJson.Load<FcProject>(path);
         project.Sources.Add(new FcSource { Id = "b", Title = "Beta", Url = "http://127.0.0.1:9/b.mp4", MinHeight = 0 });
+        // No runtime state: its project-relative file is looked up beside the project, not in the working folder.
+        project.Sources.Add(new FcSource { Id = "c", Title = "Gamma", LocalFile = "Sources/a.mp4", MinHeight = 0 });
         FcJson.Save(path, project);
         var state = new FcProjectState();
         state.Sources["a"] = new FcSourceState { LocalFile = "Sources/a.mp4", Width = 320, Height = 240, DurationSeconds = 4 };
@@ -81,8 +83,8 @@ public class DesktopTests
         ws.SaveState(state);
 
         var window = Assert.IsType<MainWindow>(Start(path));
-        await Desk.Until(() => Rows(window, "SourceRow").Length == 2);
-        Assert.Equal(["a: Downloaded ✓", "b: Downloaded file missing"], Rows(window, "SourceRow").Select(r => Desk.Prop(r, "Id") + ": " + Desk.Prop(r, "Status")));
+        await Desk.Until(() => Rows(window, "SourceRow").Length == 3);
+        Assert.Equal(["a: Downloaded ✓", "b: Downloaded file missing", "c: Local ✓"], Rows(window, "SourceRow").Select(r => Desk.Prop(r, "Id") + ": " + Desk.Prop(r, "Status")));
         Assert.Equal(["s1", "s2"], Rows(window, "TimelineRow").Select(r => Desk.Prop(r, "Id")));
         window.Close();
 

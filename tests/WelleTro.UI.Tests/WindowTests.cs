@@ -102,4 +102,26 @@ public sealed class WindowTests
         Assert.Single(ProjectRecovery.FindBackups(path));
         window.Close();
     });
+
+    [Fact]
+    public void RecentProjectsSubmenuHoldsTheHistoryAndOpensTheClickedProject() => Ui.Run(async () =>
+    {
+        using var home = new TempHome();
+        FirstRunOnboardingStore.MarkShown();
+        var (alpha, beta) = (home.NewProject("Alpha"), home.NewProject("Beta"));
+        var store = new RecentProjectsStore();
+        store.Touch(alpha, "Alpha");
+        store.Touch(beta, "Beta");
+        var session = new ProjectSession();
+        var window = new MainWindow(session, new FakePlatform());
+        window.Show();
+
+        var recent = Ui.Find<MenuItem>(window, x => Equals(x.Header, "Recent Projects"));
+        Assert.Equal(["Beta", "Alpha"], recent.Items.Cast<MenuItem>().Select(x => x.Header));
+        recent.IsSubMenuOpen = true;
+        recent.Items.Cast<MenuItem>().Last().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        for (var i = 0; i < 50 && session.FilePath is null; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        Assert.Equal(alpha, session.FilePath);
+        window.Close();
+    });
 }
