@@ -172,11 +172,12 @@ public sealed partial class MainWindow
 
     /// <summary>
     /// Typing filters the recent projects; text that names an existing project file opens it, as
-    /// a pasted or dropped path does.
+    /// a pasted or dropped path does. The open project's own path, which the program puts into
+    /// the box, is not typing: TextChanged arrives after the silent set has returned.
     /// </summary>
     private async Task ProjectPathTextChangedAsync()
     {
-        if (_historyUpdating) return;
+        if (_historyUpdating || _projectPath.Text == _historyOriginalText) return;
         var text = (_projectPath.Text ?? "").Trim().Trim('"');
         ShowProjectHistory(text, forceShow: false);
         if (!File.Exists(text) || !ProjectFileTypes.IsProjectPath(text)) return;

@@ -113,15 +113,21 @@ public sealed class WindowTests
         store.Touch(alpha, "Alpha");
         store.Touch(beta, "Beta");
         var session = new ProjectSession();
-        var window = new MainWindow(session, new FakePlatform());
+        var window = new MainWindow(session, new FakePlatform(), beta);
         window.Show();
+        for (var i = 0; i < 50 && session.FilePath is null; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        var box = Ui.Find<TextBox>(window, x => x.PlaceholderText == "Type a project path or search recent projects…");
+        bool ListShown() => window.GetLogicalDescendants().OfType<TextBlock>().Any(x => x.Text == "RECENT PROJECTS" && x.FindLogicalAncestorOfType<Border>()!.IsVisible);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((beta, false), (box.Text, ListShown()));
 
         var recent = Ui.Find<MenuItem>(window, x => Equals(x.Header, "Recent Projects"));
         Assert.Equal(["Beta", "Alpha"], recent.Items.Cast<MenuItem>().Select(x => x.Header));
         recent.IsSubMenuOpen = true;
         recent.Items.Cast<MenuItem>().Last().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
-        for (var i = 0; i < 50 && session.FilePath is null; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
-        Assert.Equal(alpha, session.FilePath);
+        for (var i = 0; i < 50 && session.FilePath != alpha; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((alpha, alpha, false), (session.FilePath, box.Text, ListShown()));
         window.Close();
     });
 }
