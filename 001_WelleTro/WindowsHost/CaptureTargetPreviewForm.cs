@@ -114,9 +114,9 @@ public sealed class CaptureTargetPreviewForm : ProfessionalForm
             navigation.Controls.Add(nextButton);
             navigation.Controls.Add(refreshButton);
             Controls.Add(navigation);
-            // Bringing the bar to the front makes docking reserve its bottom strip before the
+            // Sending the bar to the back makes docking reserve its bottom strip before the
             // fill-docked picture is sized.
-            navigation.BringToFront();
+            navigation.SendToBack();
         }
 
         // Refreshing starts on Shown, not in the constructor, so the provider first runs against a
