@@ -336,8 +336,8 @@ public static class ChatGptEditorialRequestService
     }
 
     /// <summary>
-    /// A missing or unreadable manifest yields an empty queue, and the next save then overwrites
-    /// the file with only the new state.
+    /// A missing manifest yields an empty queue; an unreadable one raises its read error, so the
+    /// stored requests are never replaced by an empty list.
     /// </summary>
     private static ChatGptEditorialRequestManifest LoadUnlocked()
     {
@@ -353,7 +353,7 @@ public static class ChatGptEditorialRequestService
             manifest.Requests ??= new List<ChatGptEditorialRequest>();
             return manifest;
         }
-        catch
+        catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
         {
             return new ChatGptEditorialRequestManifest();
         }
