@@ -315,7 +315,7 @@ public static class ChatGptPronunciationResearchRequestService
             manifest.Requests ??= [];
             return manifest;
         }
-        catch { return new(); }
+        catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException) { return new(); }
     }
 
     static void SaveUnlocked(ChatGptPronunciationResearchManifest manifest)
