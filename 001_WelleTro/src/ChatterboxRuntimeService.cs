@@ -2291,6 +2291,9 @@ def generate_request(req):
         else:
             part = generate_verified_chunk(tts, model_name, chunk, language, expressiveness, cfg_weight, ffmpeg_path, pronunciation_map, temperature, repetition_penalty, min_p, top_p)
             generated_fresh = True
+            if part is None:
+                part = torch.zeros((1, 0))
+                generated_fresh = False
         if part.dim() == 1:
             part = part.unsqueeze(0)
         if hasattr(part, 'detach'):
