@@ -87,7 +87,8 @@ public sealed class DownloadService
     public static FcProject CreateFullSourceDownloadProject(FcProject project)
     {
         var roots = project.Sources
-            .Where(x => string.IsNullOrWhiteSpace(x.DerivedFromSourceId))
+            .Where(x => string.IsNullOrWhiteSpace(x.DerivedFromSourceId) ||
+                        !project.Sources.Any(p => string.Equals(p.Id, x.DerivedFromSourceId, StringComparison.OrdinalIgnoreCase)))
             .ToList();
 
         return new FcProject
@@ -323,8 +324,8 @@ public sealed class DownloadService
         _unsupportedWebpages.Clear();
         _failedSources.Clear();
 
-        // Full-source downloads remove derived clips from the project being
-        // processed.
+        // Full-source downloads remove derived clips whose parent is present from
+        // the project being processed.
         if (project.Sources.Any(x => !string.IsNullOrWhiteSpace(x.DerivedFromSourceId)))
             project = CreateFullSourceDownloadProject(project);
 
