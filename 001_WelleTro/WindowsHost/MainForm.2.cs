@@ -102,8 +102,9 @@ public sealed partial class MainForm : ProfessionalForm
                 _sources.Rows[e.RowIndex].Selected = true;
             }
             // Setting CurrentCell also keeps keyboard focus and the current-row marker on the
-            // clicked row; it is skipped for rows with no cells.
-            if (_sources.Rows[e.RowIndex].Cells.Count > 0)
+            // clicked row; it is skipped for rows with no cells and inside a multi-row selection,
+            // where moving it would collapse that selection.
+            if (_sources.SelectedRows.Count <= 1 && _sources.Rows[e.RowIndex].Cells.Count > 0)
                 _sources.CurrentCell = _sources.Rows[e.RowIndex].Cells[0];
         };
         // Rebuilds the whole context menu each time it opens, so item state always reflects the
