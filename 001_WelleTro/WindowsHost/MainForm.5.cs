@@ -162,24 +162,37 @@ public sealed partial class MainForm : ProfessionalForm
         try
         {
             using var probeCts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-            var result = await McpBridgeHost.ProbeProtocolAsync(
-                _integrationSettings.BridgePort,
-                probeCts.Token).ConfigureAwait(false);
+            bool healthy;
+            string detail;
+            try
+            {
+                var result = await McpBridgeHost.ProbeProtocolAsync(
+                    _integrationSettings.BridgePort,
+                    probeCts.Token).ConfigureAwait(false);
+                healthy = result.Healthy;
+                detail = result.Detail;
+            }
+            catch (OperationCanceledException) when (probeCts.IsCancellationRequested)
+            {
+                // A timed-out probe counts as an unhealthy round trip.
+                healthy = false;
+                detail = "probe timed out";
+            }
 
             // A single healthy round trip resets the count, so only two failures in a row lead to
             // recovery.
-            if (result.Healthy)
+            if (healthy)
             {
                 if (_mcpProtocolFailureCount > 0)
                 {
-                    Log("ChatGPT MCP protocol round-trip recovered: " + result.Detail);
+                    Log("ChatGPT MCP protocol round-trip recovered: " + detail);
                 }
                 _mcpProtocolFailureCount = 0;
                 return;
             }
 
             _mcpProtocolFailureCount++;
-            Log($"ChatGPT MCP protocol check failed ({_mcpProtocolFailureCount}/2): {result.Detail}");
+            Log($"ChatGPT MCP protocol check failed ({_mcpProtocolFailureCount}/2): {detail}");
 
             // After two failed protocol round-trips the owned bridge is
             // stopped and recreated on the same port.
@@ -240,9 +253,8 @@ public sealed partial class MainForm : ProfessionalForm
         }
         catch (OperationCanceledException)
         {
-            // A timed-out probe counts as a failure, but recovery is only attempted after a probe
-            // that returns an unhealthy result. Two timeouts alone raise the count without
-            // restarting anything.
+            // Probe timeouts are handled above and can lead to recovery. Any other cancellation
+            // here counts as a failure.
             _mcpProtocolFailureCount++;
             Log($"ChatGPT MCP protocol check timed out ({_mcpProtocolFailureCount}/2).");
         }
