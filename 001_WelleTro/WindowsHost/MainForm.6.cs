@@ -374,7 +374,8 @@ public sealed partial class MainForm : ProfessionalForm
         if (!IsCurrentProjectFile(projectFile)) return;
         var bySource = results
             .Where(x => !string.IsNullOrWhiteSpace(x.SourceId))
-            .ToDictionary(x => x.SourceId!, x => x, StringComparer.OrdinalIgnoreCase);
+            .GroupBy(x => x.SourceId!, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.Last(), StringComparer.OrdinalIgnoreCase);
         foreach (DataGridViewRow row in _sources.Rows)
         {
             var id = row.Cells["id"].Value?.ToString() ?? "";
