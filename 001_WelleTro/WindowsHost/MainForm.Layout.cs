@@ -38,6 +38,7 @@ public sealed partial class MainForm
             // everything else uses the neutral colour.
             guide.SelectionIndent = 24;
             guide.SelectionBullet = false;
+            guide.SelectionFont = guide.Font;
             guide.SelectionColor = optional ? UiDesignSystem.WarningText : UiDesignSystem.NeutralDark;
             guide.SelectedText = "• ";
             // Resets the colour after the glyph so that only the bullet marker is tinted and the
