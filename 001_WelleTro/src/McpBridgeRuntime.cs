@@ -125,11 +125,6 @@ public static class McpBridgeRuntime
         // null.
         if (!string.IsNullOrWhiteSpace(path))
             normalized = Path.GetFullPath(path);
-        lock (Sync)
-        {
-            _currentProjectFile = normalized;
-        }
-
         var targetInstanceId = CurrentTargetInstanceId;
         if (!string.IsNullOrWhiteSpace(targetInstanceId))
         {
@@ -138,6 +133,10 @@ public static class McpBridgeRuntime
         }
         else
         {
+            lock (Sync)
+            {
+                _currentProjectFile = normalized;
+            }
             var liveTargets = BridgeSharedState.ListLiveUiInstances();
             // A bridge child must not pick a project when several windows are open. The caller has
             // to bind an instance first.
