@@ -63,7 +63,7 @@ internal static class McpFastProjectService
         lock (EditSync)
         {
             var ws = McpBridgeRuntime.RequireWorkspace();
-            var project = GetRenderProjectCached(ws.ProjectFile);
+            var project = RequireRenderProject(ws.ProjectFile);
             using var doc = JsonDocument.Parse(patchJson);
             if (doc.RootElement.ValueKind != JsonValueKind.Object)
                 throw new InvalidOperationException("Audio patch must be a JSON object.");
@@ -85,6 +85,7 @@ internal static class McpFastProjectService
             if (root.TryGetProperty("subtitles", out var readSubtitles)) project.Subtitles = readSubtitles.ValueKind == JsonValueKind.Null ? null : readSubtitles.GetString();
             if (root.TryGetProperty("narration_overrides", out var readNarrationOverrides)) project.NarrationOverrides = JsonSerializer.Deserialize<List<FcNarrationOverride>>(readNarrationOverrides.GetRawText(), FcJson.Options) ?? new List<FcNarrationOverride>();
 
+            ValidateFastProject(project, ws);
             SaveInPlace(ws, project, "mcp_audio");
             McpBridgeRuntime.SetCurrentProject(ws.ProjectFile);
             McpBridgeRuntime.Log("Fast MCP project-audio patch applied.");
