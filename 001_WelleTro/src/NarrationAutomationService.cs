@@ -180,9 +180,11 @@ public sealed class NarrationAutomationService {
             }
         }
 
-        // This reuses the project loaded before the slow generation loop. Any project edits made
-        // while chapters were generating are overwritten by the save below.
-        var document = initialDocument;
+        // This reloads the project after the slow generation loop, so project edits made while
+        // chapters were generating are kept by the save below.
+        var document = ProjectDocument.Load(_workspace.ProjectFile);
+        if (document.Kind != ProjectRecipeKind.RenderReady)
+            throw new InvalidOperationException("Chapter narration can be attached only to a render-ready format-2 project.");
         var project = document.RenderProject!;
         project.NarrationParts = chapters.Select(chapter => new FcNarrationPart {
             Order = chapter.Order,
