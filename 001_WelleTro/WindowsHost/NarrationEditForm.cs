@@ -106,7 +106,11 @@ namespace WelleTro
             _grid.ContextMenuStrip = menu;
             // The grid is filled on Shown rather than in the constructor. Errors from loading the
             // project therefore surface only after the window exists.
-            Shown += (_, _) => RefreshGrid();
+            Shown += (_, _) =>
+            {
+                try { RefreshGrid(); }
+                catch (Exception ex) { MessageBox.Show(this, ex.Message, "Narration edit", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            };
         }
 
         /// <summary>
