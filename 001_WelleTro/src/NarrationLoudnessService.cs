@@ -17,8 +17,8 @@ namespace WelleTro;
 public sealed class NarrationLoudnessService
 {
     /// <summary>
-    /// Integrated loudness every speech range is pulled toward, in LUFS; also passed as loudnorm's
-    /// I= when measuring.
+    /// Integrated loudness speech ranges are pulled toward when anchored to the reference, in
+    /// LUFS; also passed as loudnorm's I= when measuring.
     /// </summary>
     private const double TargetLufs = -16.0;
     private const double TargetLra = 20.0; // cannot shrink genuine dynamic range
@@ -193,19 +193,28 @@ public sealed class NarrationLoudnessService
             // Phase one measures every range against the original audio before any file is
             // written.
             var measured = new List<SpeechRange>();
+            var takeFlags = new List<bool>();
+            int sourceIndex = 0;
             foreach (var (startRaw, endRaw) in ranges)
             {
                 ct.ThrowIfCancellationRequested();
+                var isTake = contextMatchedTakeIndices?.Contains(sourceIndex++) == true;
                 var start = Math.Clamp(startRaw, 0, Math.Max(0, totalDuration));
                 var end = Math.Clamp(endRaw, start, Math.Max(start, totalDuration));
                 if (end - start < 0.02)
                     continue;
                 var measurement = await MeasureRangeAsync(audioPath, start, end - start, TargetLufs, ct).ConfigureAwait(false);
                 measured.Add(new SpeechRange(start, end, measurement));
+                takeFlags.Add(isTake);
             }
 
             if (measured.Count == 0)
                 return false;
+
+            // Context loudness is the median of the measured ranges that are not replacement takes.
+            var contextLufs = Median(measured
+                .Where((r, k) => !takeFlags[k] && r.Measurement is not null)
+                .Select(r => r.Measurement!.InputI));
 
             var normalizedCount = 0;
             var unchangedCount = 0;
@@ -236,11 +245,14 @@ public sealed class NarrationLoudnessService
 
                 var speech = Path.Combine(tempRoot, $"speech_{i:0000}.wav");
                 bool ok;
+                var rangeTarget = anchorToReference ? TargetLufs
+                    : takeFlags[i] ? contextLufs
+                    : range.Measurement?.InputI ?? TargetLufs;
                 // A range is corrected when its loudness is at least 0.12 LU off target or its
                 // true peak exceeds -1.45 dBTP. A range whose measurement failed is extracted
                 // unchanged.
                 if (range.Measurement is not null &&
-                    (Math.Abs(range.Measurement.InputI - TargetLufs) >= MinimumUsefulCorrectionLu ||
+                    (Math.Abs(range.Measurement.InputI - rangeTarget) >= MinimumUsefulCorrectionLu ||
                      range.Measurement.InputTp > -1.45))
                 {
                     ok = await NormalizeRangeVerifiedAsync(
@@ -248,7 +260,7 @@ public sealed class NarrationLoudnessService
                         speech,
                         start,
                         end - start,
-                        TargetLufs,
+                        rangeTarget,
                         channels,
                         i,
                         ct).ConfigureAwait(false);
