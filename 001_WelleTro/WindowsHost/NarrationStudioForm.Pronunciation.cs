@@ -355,13 +355,21 @@ public sealed partial class NarrationStudioForm
                     else
                     {
                         var normalizedSentence = NormalizeSearch(sentence);
-                        // The SRT file is read again here for every unmapped match, and a read
-                        // failure here is not caught by the try above.
-                        var nearest = ReadSrtCues(generated.Value.SrtPath)
-                            .OrderByDescending(x => PronunciationTextOverlap(
-                                normalizedSentence,
-                                NormalizeSearch(x.Text)))
-                            .FirstOrDefault();
+                        // The SRT file is read again here for every unmapped match; a read
+                        // failure leaves the match unmapped.
+                        PreviewCue? nearest = null;
+                        try
+                        {
+                            nearest = ReadSrtCues(generated.Value.SrtPath)
+                                .OrderByDescending(x => PronunciationTextOverlap(
+                                    normalizedSentence,
+                                    NormalizeSearch(x.Text)))
+                                .FirstOrDefault();
+                        }
+                        catch
+                        {
+                            // Timestamps are optional; the occurrence remains actionable.
+                        }
 
                         var overlap = nearest is null
                             ? 0
