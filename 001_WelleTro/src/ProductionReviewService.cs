@@ -295,6 +295,7 @@ public sealed class ProductionReviewService
             // window of 11.25–13.35 s.
             start = Math.Max(item.TimelineStart, sync!.NarrationWordStart - 0.75);
             end = Math.Min(item.TimelineStart + item.Duration, sync.NarrationWordEnd + 0.95);
+            if (end <= start + 0.05) { start = item.TimelineStart; end = item.TimelineStart + item.Duration; }
             // The probe is the word midpoint, clamped into the padded window in case the locked
             // word lies partly outside the item.
             probe = Math.Clamp((sync.NarrationWordStart + sync.NarrationWordEnd) / 2, start, end);
@@ -309,6 +310,7 @@ public sealed class ProductionReviewService
             var word = project.NarrationWordTimings
                 .Where(x => x.StartSeconds >= cue.StartSeconds - 0.05 && x.EndSeconds <= cue.EndSeconds + 0.05)
                 .Where(x => IsForced(x.AlignmentMethod))
+                .Where(x => x.StartSeconds < item.TimelineStart + item.Duration && x.EndSeconds > item.TimelineStart)
                 .Select(x => new { Word = x, Score = important.Contains(NormalizeToken(x.Word)) ? 1 : 0 })
                 .OrderByDescending(x => x.Score)
                 .ThenBy(x => Math.Abs((x.Word.StartSeconds + x.Word.EndSeconds) / 2 - (cue.StartSeconds + cue.EndSeconds) / 2))
