@@ -176,7 +176,7 @@ public static class PronunciationReferenceService
             // manifest missing the other's row.
             lock (Gate)
             {
-                var rows = LoadUnlocked();
+                var rows = LoadForUpdateUnlocked();
                 var previous = rows.FirstOrDefault(x => string.Equals(x.Written, written, StringComparison.OrdinalIgnoreCase));
                 // There is one reference per written form, matched case-insensitively. Importing
                 // "Hello" replaces "hello".
@@ -271,17 +271,22 @@ public static class PronunciationReferenceService
     }
 
     /// <summary>
-    /// Any read or parse error yields an empty list. The next save then writes a manifest built
-    /// from that empty list.
+    /// Any read or parse error yields an empty list. Saves read through LoadForUpdateUnlocked,
+    /// which throws on such errors instead.
     /// </summary>
     private static List<PronunciationReferenceRecord> LoadUnlocked()
     {
         try
         {
-            if (!File.Exists(ManifestPath)) return new();
-            return JsonSerializer.Deserialize<List<PronunciationReferenceRecord>>(File.ReadAllText(ManifestPath), FcJson.Options) ?? new();
+            return LoadForUpdateUnlocked();
         }
         catch { return new(); }
+    }
+
+    private static List<PronunciationReferenceRecord> LoadForUpdateUnlocked()
+    {
+        if (!File.Exists(ManifestPath)) return new();
+        return JsonSerializer.Deserialize<List<PronunciationReferenceRecord>>(File.ReadAllText(ManifestPath), FcJson.Options) ?? new();
     }
 
     private static void SaveUnlocked(List<PronunciationReferenceRecord> rows)
