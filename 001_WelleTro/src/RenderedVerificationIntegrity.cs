@@ -33,8 +33,13 @@ public static class RenderedVerificationIntegrity
         item.Transition,
         item.TransitionDuration,
         item.Overlay,
-        PanelLayout = item.PanelLayout?.Panels.Select(
-            p => new { p.SourceId, p.SourceStart, p.SourceDuration, p.Speed, p.FocusX, p.Label, p.HighlightStart, p.HighlightEnd }).ToArray()
+        // The arrangement sits inside the panel entry, so an item without panels keeps its hash.
+        PanelLayout = item.PanelLayout is null ? null : new
+        {
+            item.PanelLayout.Layout,
+            Panels = item.PanelLayout.Panels.Select(
+                p => new { p.SourceId, p.SourceStart, p.SourceDuration, p.Speed, p.FocusX, p.Label, p.HighlightStart, p.HighlightEnd }).ToArray()
+        }
     }, FcJson.Options));
 
     /// <summary>
