@@ -1101,16 +1101,26 @@ internal static class ReviewCandidateSearchCoordinator
         // The note becomes punctuation-free lowercase, so "don't want" becomes "don t want" and
         // does not match the "dont want" term. The other negative words still trigger.
         string normalized = Regex.Replace(note.ToLowerInvariant(), @"[^a-z0-9]+", " ");
-        // Rejections are added only when the note contains a negative word. Then any listed topic
-        // anywhere in the note is rejected, even one the reviewer asked for positively.
+        // Rejections are added only when the note contains a negative word. Then only listed topics
+        // that follow a negative word within the same clause are rejected.
         bool negative = Regex.IsMatch(normalized, @"\b(no|without|avoid|avoiding|dont want|do not want|not in)\b");
         if (!negative) return rejects;
+
+        var negatedParts = new List<string>();
+        foreach (var clause in Regex.Split(note.ToLowerInvariant(), @"[.;,!?\r\n]+|\bbut\b"))
+        {
+            string part = Regex.Replace(clause, @"[^a-z0-9]+", " ");
+            var neg = Regex.Match(part, @"\b(no|without|avoid|avoiding|dont want|do not want|not in)\b");
+            if (neg.Success)
+                negatedParts.Add(part.Substring(neg.Index));
+        }
+        string negated = string.Join(" ", negatedParts);
 
         void Add(string label, params string[] words)
         {
             // A label is added once even if several of its words match. Existing rejections
             // containing the label block it too.
-            if (!words.Any(w => normalized.Contains(w, StringComparison.OrdinalIgnoreCase))) return;
+            if (!words.Any(w => negated.Contains(w, StringComparison.OrdinalIgnoreCase))) return;
             if (!rejects.Any(x => x.Contains(label, StringComparison.OrdinalIgnoreCase))) rejects.Add(label);
         }
 
