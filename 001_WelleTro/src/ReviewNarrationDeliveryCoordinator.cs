@@ -237,11 +237,13 @@ static class ReviewNarrationDeliveryCoordinator
             "Manual review delivery");
         // Manual generation shares this gate with background comparison runs, so at most one
         // synthesis runs at a time across the process. A manual request waits behind a queued
-        // comparison, and cancelling ct while waiting throws before the gate is taken, so Release
-        // is never reached without a matching wait.
-        await GenerationGate.WaitAsync(ct).ConfigureAwait(false);
+        // comparison, and cancelling ct while waiting throws before the gate is taken, which marks
+        // the request failed; Release runs only after a successful wait.
+        var acquired = false;
         try
         {
+            await GenerationGate.WaitAsync(ct).ConfigureAwait(false);
+            acquired = true;
             var service = new NarrationAutomationService(
                 workspace,
                 new ToolLocator(null),
@@ -280,7 +282,7 @@ static class ReviewNarrationDeliveryCoordinator
         }
         finally
         {
-            GenerationGate.Release();
+            if (acquired) GenerationGate.Release();
         }
     }
 
