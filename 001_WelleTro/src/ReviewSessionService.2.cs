@@ -202,6 +202,8 @@ public static partial class ReviewSessionService
         var project = loaded.RenderProject;
         var segment = project.Timeline.FirstOrDefault(x => string.Equals(x.Id, marker.SegmentId, StringComparison.OrdinalIgnoreCase))
                       ?? throw new KeyNotFoundException("Timeline segment '" + marker.SegmentId + "' was not found.");
+        if (!project.Sources.Any(x => string.Equals(x.Id, candidate.SourceId, StringComparison.OrdinalIgnoreCase)))
+            throw new InvalidOperationException("Candidate source '" + candidate.SourceId + "' is not part of the project, so this option can only be previewed.");
         string decision;
         if (marker.PanelIndex is int panelIndex)
         {
@@ -500,7 +502,8 @@ public static partial class ReviewSessionService
         BridgeSharedState.NotifyProjectContentChanged(workspace.ProjectFile);
         McpBridgeRuntime.SetCurrentProject(workspace.ProjectFile);
         // The project is already saved at this point, so a cancelled or failed render does not
-        // undo it. The review document is persisted only after the render.
+        // undo it. The review document is persisted before the render and again after it.
+        PersistByToken(doc);
         var build = await new RendererService(workspace, new ToolLocator(), McpBridgeRuntime.Log)
             .BuildTimelineReviewAsync(project, workspace.LoadState(), ct)
             .ConfigureAwait(false);
