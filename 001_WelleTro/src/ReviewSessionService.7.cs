@@ -52,7 +52,10 @@ public static partial class ReviewSessionService
         var file = $"{safe}_{key}.mp4"; var output = Path.Combine(root, file);
         var tools = new ToolLocator(null); if (tools.FfmpegPath is null) throw new InvalidOperationException("FFmpeg is required to build the current-source preview.");
         var duration = 0.0;
+        // A failed or cancelled build deletes its partial file, so it is never served as a cache
+        // hit.
         if (!File.Exists(output))
+            try
             {
                 if (link.BrowseAvailable)
                 {
@@ -68,6 +71,7 @@ public static partial class ReviewSessionService
                 }
                 else duration = await new ReviewOnlineCandidateSearchService(ws, tools, McpBridgeRuntime.Log).RebuildBoundedPreviewAsync(url!, start, 180, 180, 1.0, output, ct).ConfigureAwait(false);
             }
+            catch { try { File.Delete(output); } catch { } throw; }
         // If probing fails but the file exists, it assumes the full 180-second length requested
         // from FFmpeg.
         if (duration <= 0) try { duration = (await new MediaProbeService(tools, McpBridgeRuntime.Log).ProbeAsync(output, ct).ConfigureAwait(false)).DurationSeconds; } catch { duration = File.Exists(output) ? 180 : 0; }
