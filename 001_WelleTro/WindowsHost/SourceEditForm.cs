@@ -28,6 +28,7 @@ public sealed class SourceEditForm:ProfessionalForm
     private readonly bool _allowLocal;
     private readonly bool _editing;
     private readonly string? _originalId;
+    private string? _suggestedId;
 
     public SourceEditForm(SourceInputKind initialKind,IReadOnlyCollection<string> existingIds,FcSource? existing=null,bool allowLocal=true)
     {
@@ -144,13 +145,14 @@ public sealed class SourceEditForm:ProfessionalForm
     }
     private void SuggestIdIfNeeded()
     {
-        // Suggestions run only when adding and only while the ID box is empty; once an ID is
-        // filled (by the user or a suggestion), later title or path edits no longer overwrite it.
-        if(_editing||!string.IsNullOrWhiteSpace(_id.Text)) return;
+        // Suggestions run only when adding and only while the ID box is empty or still holds the
+        // last suggestion; once the user enters another ID, later title or path edits no longer
+        // overwrite it.
+        if(_editing||(!string.IsNullOrWhiteSpace(_id.Text)&&_id.Text!=_suggestedId)) return;
         string seed=_title.Text.Trim();
         if(string.IsNullOrWhiteSpace(seed) && _kind.SelectedIndex==0 && Uri.TryCreate(_url.Text.Trim(),UriKind.Absolute,out Uri? uri)) seed=Path.GetFileNameWithoutExtension(uri.AbsolutePath.TrimEnd('/'));
         if(string.IsNullOrWhiteSpace(seed) && _kind.SelectedIndex==1 && !string.IsNullOrWhiteSpace(_local.Text)) seed=Path.GetFileNameWithoutExtension(_local.Text.Trim());
-        if(!string.IsNullOrWhiteSpace(seed)) _id.Text=SafeId(seed);
+        if(!string.IsNullOrWhiteSpace(seed)) _id.Text=_suggestedId=SafeId(seed);
     }
     private void Save(IReadOnlyCollection<string> existingIds)
     {
