@@ -539,7 +539,7 @@ public sealed class SourceScoutService
                     throw new InvalidOperationException($"Storyboard sheet {sheetNumber} was empty.");
                 return bytes;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }
