@@ -101,16 +101,17 @@ public sealed class StrictVisualQaService
                 // long so very short segments still yield frames; 0.1 s becomes 0.35 s.
                 var start = Math.Max(0, item.TimelineStart);
                 var len = Math.Max(.35, item.Duration);
+                var partialClip = Path.ChangeExtension(clip, ".part.mp4");
                 // Input seeking with -ss before -i; video only, scaled down and letterboxed to
                 // 854x480 so every clip reaches the verifier at the same size.
                 var extractArgs = new[]
                 {
                     "-hide_banner", "-loglevel", "error", "-ss", start.ToString("0.###", CultureInfo.InvariantCulture), "-t", len.ToString("0.###", CultureInfo.InvariantCulture), "-i", previewFile,
                     "-map", "0:v:0", "-an", "-vf", "scale=854:480:force_original_aspect_ratio=decrease,pad=854:480:(ow-iw)/2:(oh-ih)/2:black", "-c:v", "libx264", "-preset", "veryfast",
-                    "-crf", "25", "-pix_fmt", "yuv420p", "-movflags", "+faststart", "-y", clip
+                    "-crf", "25", "-pix_fmt", "yuv420p", "-movflags", "+faststart", "-y", partialClip
                 };
                 // A zero exit code with no output file is still treated as a failure.
-                if (await _runner.RunAsync(_tools.FfmpegPath, extractArgs, ct).ConfigureAwait(false) != 0 || !File.Exists(clip))
+                if (await _runner.RunAsync(_tools.FfmpegPath, extractArgs, ct).ConfigureAwait(false) != 0 || !File.Exists(partialClip))
                 {
                     // A clip that cannot be extracted clears any previous rendered verification
                     // rather than letting it stand.
@@ -118,6 +119,7 @@ public sealed class StrictVisualQaService
                     rows.Add(new StrictVisualQaRow(item.Id, VisualRolePolicy.Get(contract), false, false, "Could not extract the rendered QA clip.", RequestedVisual(contract)));
                     continue;
                 }
+                File.Move(partialClip, clip, true);
             }
             var requested = RequestedVisual(contract);
             // The contract's own reject list is widened with fixed real-person and wrong-game
