@@ -40,7 +40,7 @@ public sealed class SubtitleEditService
         // replacement SRT's path and write time, so changing any of these produces a new derived
         // file name.
         var identity = File.GetLastWriteTimeUtc(source).Ticks + "|" + JsonSerializer.Serialize(project.NarrationEdits, FcJson.Options);
-        foreach (var replacement in project.NarrationEdits.Where(x => x.Type.Equals("replace_range", StringComparison.OrdinalIgnoreCase)))
+        foreach (var replacement in project.NarrationEdits.Where(x => string.Equals(x.Type, "replace_range", StringComparison.OrdinalIgnoreCase)))
         {
             var replacementSubtitle = ResolveReplacementSubtitle(replacement);
             if (replacementSubtitle != null && File.Exists(replacementSubtitle)) identity += "|" + replacementSubtitle + "|" + File.GetLastWriteTimeUtc(replacementSubtitle).Ticks;
