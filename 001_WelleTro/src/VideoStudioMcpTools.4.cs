@@ -121,6 +121,7 @@ public static partial class VideoStudioMcpTools
                     ? Math.Clamp(rateValue, 0.75, 1.5)
                     : Math.Clamp(previous?.SpeechRate ?? 1.0, 0.75, 1.5);
                 var next = new NarrationPronunciationEntry { Written = written, SpeakAs = speakAs, SpeechRate = nextRate };
+                if (previous is not null) { next.ProblemPart = previous.ProblemPart; next.StressHint = previous.StressHint; }
                 // Preserve takes only when the actual inserted text is unchanged.
                 // Any text/rate edit invalidates the old guide/lock.
                 if (previous is not null && string.Equals(previous.SpeakAs, next.SpeakAs, StringComparison.Ordinal) && Math.Abs(previous.SpeechRate - next.SpeechRate) <= 0.0005)
