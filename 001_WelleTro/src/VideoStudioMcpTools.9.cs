@@ -248,9 +248,9 @@ public static partial class VideoStudioMcpTools
         return BridgeJobManager.Start("scene_analysis", async ct =>
         {
             var document = ProjectDocument.Load(projectPath);
-            // This service takes the workspace that is current when the job runs, while the
-            // project document is loaded from the path captured at start.
-            var analysis = new SceneAnalysisService(McpBridgeRuntime.RequireWorkspace(), message => McpBridgeRuntime.Log(message));
+            // This service takes a workspace built from the path captured at start, the same path
+            // the project document is loaded from.
+            var analysis = new SceneAnalysisService(new Workspace(projectPath), message => McpBridgeRuntime.Log(message));
             SceneAnalysisResult result;
             if (document.Kind == ProjectRecipeKind.RenderReady)
             {
