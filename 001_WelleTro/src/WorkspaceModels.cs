@@ -43,13 +43,18 @@ public static class NarrationTakeService
     {
         try
         {
-            var path = ManifestPath(ws);
-            if (!System.IO.File.Exists(path)) return new();
-            // Any read or parse error yields an empty list. A later Save would then overwrite a
-            // corrupt manifest with only the new entries.
-            return System.Text.Json.JsonSerializer.Deserialize<NarrationTakeManifest>(System.IO.File.ReadAllText(path), FcJson.Options)?.Takes ?? new();
+            // Any read or parse error yields an empty list. Methods that save read through
+            // LoadForUpdate, which throws instead, so a corrupt manifest is not overwritten.
+            return LoadForUpdate(ws);
         }
         catch { return new(); }
+    }
+
+    private static System.Collections.Generic.List<NarrationTakeEntry> LoadForUpdate(Workspace ws)
+    {
+        var path = ManifestPath(ws);
+        if (!System.IO.File.Exists(path)) return new();
+        return System.Text.Json.JsonSerializer.Deserialize<NarrationTakeManifest>(System.IO.File.ReadAllText(path), FcJson.Options)?.Takes ?? new();
     }
 
     public static void Save(Workspace ws, System.Collections.Generic.IEnumerable<NarrationTakeEntry> takes)
@@ -64,7 +69,7 @@ public static class NarrationTakeService
 
     public static NarrationTakeEntry Add(Workspace ws, NarrationTakeEntry entry)
     {
-        var takes = Load(ws);
+        var takes = LoadForUpdate(ws);
         takes.Add(entry);
         Save(ws, takes);
         return entry;
@@ -72,7 +77,7 @@ public static class NarrationTakeService
 
     public static void SetApproved(Workspace ws, string id, bool approved)
     {
-        var takes = Load(ws);
+        var takes = LoadForUpdate(ws);
         var target = takes.FirstOrDefault(x => string.Equals(x.Id, id, System.StringComparison.OrdinalIgnoreCase));
         if (target is null) return;
         if (approved)
@@ -137,17 +142,16 @@ public static class NarrationTakeService
     /// </summary>
     public static int ApproveAndDeleteOtherUnapprovedForSameSentence(Workspace ws, string id)
     {
-        var takes = Load(ws);
+        var takes = LoadForUpdate(ws);
         var target = takes.FirstOrDefault(x => string.Equals(x.Id, id, System.StringComparison.OrdinalIgnoreCase))
             ?? throw new System.InvalidOperationException("The selected narration take no longer exists.");
         if (!IsReusableSingleSentenceTake(target)) throw new System.InvalidOperationException("This command is available only for reusable single-sentence takes.");
 
+        // Victims are chosen before approvals change, so previously approved alternatives are kept.
+        var victims = takes.Where(x => !x.Approved && !string.Equals(x.Id, target.Id, System.StringComparison.OrdinalIgnoreCase) && SameReusableSentence(x, target)).ToList();
         // The target matches itself here. It is cleared and then reapproved on the next line.
         foreach (var other in takes.Where(x => SameReusableSentence(x, target))) other.Approved = false;
         target.Approved = true;
-        // After the loop above, every same-sentence take other than the target is unapproved. So
-        // this removes all alternatives for the sentence, whatever the summary says.
-        var victims = takes.Where(x => !x.Approved && !string.Equals(x.Id, target.Id, System.StringComparison.OrdinalIgnoreCase) && SameReusableSentence(x, target)).ToList();
         foreach (var victim in victims)
         {
             takes.Remove(victim);
@@ -174,7 +178,7 @@ public static class NarrationTakeService
         // an all-blank request never touches the file.
         var requested = new System.Collections.Generic.HashSet<string>(ids.Where(x => !string.IsNullOrWhiteSpace(x)), System.StringComparer.OrdinalIgnoreCase);
         if (requested.Count == 0) return 0;
-        var takes = Load(ws);
+        var takes = LoadForUpdate(ws);
         var victims = takes.Where(x => requested.Contains(x.Id)).ToList();
         if (victims.Count == 0) return 0;
         foreach (var take in victims)
@@ -189,7 +193,7 @@ public static class NarrationTakeService
 
     public static int DeleteAllUnapproved(Workspace ws)
     {
-        var takes = Load(ws);
+        var takes = LoadForUpdate(ws);
         var victims = takes.Where(x => !x.Approved).ToList();
         if (victims.Count == 0) return 0;
         foreach (var take in victims)
