@@ -352,7 +352,7 @@ public sealed partial class MainWindow:Window{
             var elapsedDetail=p.Elapsed.HasValue?" • elapsed "+FormatProgressDuration(p.Elapsed.Value):"";
             // The ETA is skipped when the status text already carries one, to avoid showing it
             // twice.
-            var sourceEta=p.Eta.HasValue&&!p.SourceStatus.Contains("ETA",StringComparison.OrdinalIgnoreCase)?" • ETA "+FormatProgressDuration(p.Eta.Value):"";
+            var sourceEta=p.Eta.HasValue&&!(p.SourceStatus?.Contains("ETA",StringComparison.OrdinalIgnoreCase)??false)?" • ETA "+FormatProgressDuration(p.Eta.Value):"";
             var etaDetail=p.Eta.HasValue?sourceEta:" • ETA calculating…";
             if(p.Stage.Equals("Source scout",StringComparison.OrdinalIgnoreCase))
                 _status.Text=p.SourceTotalCount>0?$"Scout: {p.SourceDownloadedCount}/{p.SourceTotalCount} ready{failed} • {p.SourceRemainingCount} left{ordinal}{sourceEta}":p.Stage+" • "+p.Detail+sourceEta;
