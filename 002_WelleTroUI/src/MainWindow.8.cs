@@ -121,12 +121,19 @@ public sealed partial class MainWindow : Window
                 continue;
             }
 
+            // A line with an operation id but no name takes the display name of its command, so
+            // the group filter matches it.
+            if (!string.IsNullOrWhiteSpace(line.OperationId) && string.IsNullOrWhiteSpace(line.OperationName))
+            {
+                line.OperationName = DiagnosticOperationDisplayName(line.Command);
+            }
+
             // The first line seen for an unknown operation id creates its group. If neither the
             // name nor the command maps to a display name, the line is still shown but gets no
             // group button.
             if (!string.IsNullOrWhiteSpace(line.OperationId) && !_diagnosticOperations.ContainsKey(line.OperationId))
             {
-                string groupName = string.IsNullOrWhiteSpace(line.OperationName) ? DiagnosticOperationDisplayName(line.Command) : line.OperationName;
+                string groupName = line.OperationName;
                 if (!string.IsNullOrWhiteSpace(groupName))
                 {
                     DiagnosticOperation operation = new()
