@@ -85,7 +85,7 @@ internal sealed class TimelineTimingWindow : Window
         // comma is the decimal separator.
         if (!normalized.Contains(':'))
         {
-            return (double.TryParse(normalized, out totalSeconds)
+            return (double.TryParse(normalized, NumberStyles.Float, CultureInfo.CurrentCulture, out totalSeconds)
                 || double.TryParse(normalized, NumberStyles.Float, CultureInfo.InvariantCulture, out totalSeconds))
                 && double.IsFinite(totalSeconds) && totalSeconds >= 0;
         }
@@ -112,7 +112,7 @@ internal sealed class TimelineTimingWindow : Window
         }
 
         // Seconds must fall in [0, 60) and may carry a fraction, so "1:02:03.400" gives 3723.4.
-        if (!double.TryParse(secondsText, out var seconds)
+        if (!double.TryParse(secondsText, NumberStyles.Float, CultureInfo.CurrentCulture, out var seconds)
             && !double.TryParse(secondsText, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds)
             || !double.IsFinite(seconds) || seconds is < 0 or >= 60)
             return false;
