@@ -93,9 +93,9 @@ internal sealed class RecentProjectsStore
                 var document = JsonSerializer.Deserialize<HistoryDocument>(File.ReadAllText(_path), FcJson.Options);
                 _items = document?.Projects ?? [];
             }
-            // The legacy list is merged every load; Normalize drops duplicates, keeping whichever
-            // copy has the newer timestamp.
-            if (File.Exists(_legacyListPath))
+            // The legacy list is merged only while no main history file exists; Normalize drops
+            // duplicates, keeping whichever copy has the newer timestamp.
+            if (!File.Exists(_path) && File.Exists(_legacyListPath))
             {
                 var old = JsonSerializer.Deserialize<List<string>>(File.ReadAllText(_legacyListPath)) ?? [];
                 var lastWrite = File.GetLastWriteTimeUtc(_legacyListPath);
@@ -114,8 +114,7 @@ internal sealed class RecentProjectsStore
         }
         catch
         {
-            // Any read or parse failure discards history, including entries already loaded from
-            // the main file.
+            // Any read or parse failure discards history.
             _items = [];
         }
         // Saving after load writes merged legacy entries into the main file.
