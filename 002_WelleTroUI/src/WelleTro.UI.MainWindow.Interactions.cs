@@ -274,6 +274,12 @@ public sealed partial class MainWindow
 
         ProjectWorkspaceStorage.Ensure(root);
         var path = System.IO.Path.Combine(root, UiProjectHelpers.SafeId(name, "project") + ".ftproject");
+        if (File.Exists(path))
+        {
+            _status.Text = "A project with that name already exists in the chosen folder.";
+            await ShowReportAsync("New WELTETEC Project", "A project file already exists at " + path + ". Choose another name or folder.");
+            return;
+        }
         // The trimmed name is stored as the project name, while the untrimmed name was only used
         // through SafeId for paths.
         _session.NewProject(name.Trim());
