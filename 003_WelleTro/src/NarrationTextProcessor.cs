@@ -104,7 +104,7 @@ namespace WelleTro
                             ? $"[[fcvs-guide:{guideTakeId}]]{speakAs}[[/fcvs-guide]]"
                             : Math.Abs(speed - 1d) < 0.005
                             ? speakAs
-                            : $"[[fcvs-rate:{speed:0.###}]]{speakAs}[[/fcvs-rate]]";
+                            : $"[[fcvs-rate:{speed.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}]]{speakAs}[[/fcvs-rate]]";
                         // The matched text is encoded, not the configured Written value, so the
                         // subtitle keeps the casing the script actually used. The match is
                         // case-insensitive, so that casing can differ from the entry.
@@ -243,7 +243,7 @@ namespace WelleTro
         // A colon between two letters with no whitespace marks a joined label.
         // Digit colons (for example, "12:34" and "5:1") remain outside this branch.
         private static readonly Regex InlineNameColonPattern = new(
-            @"(?<=\p{L}):(?=\p{L})",
+            @"(?<=\p{L})(?<!\[\[fcvs-punct):(?=\p{L})",
             RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         // Any remaining normal clause colon is an intentional verb/meaning pause.
