@@ -226,7 +226,7 @@ public static partial class VideoStudioMcpTools
                     double? percent = value.TransferPercent is { } q && double.IsFinite(q) ? q / 100 : null;
                     BridgeJobManager.ReportProgress("Downloading project sources", local, percent, currentItem: value.SourceId, completedItems: value.TotalCount > 0 ? Math.Max(0, value.CurrentIndex - 1) : null, totalItems: value.TotalCount > 0 ? value.TotalCount : null);
                 },
-                preScanResults: availability.ToDictionary(x => x.SourceId, StringComparer.OrdinalIgnoreCase)).ConfigureAwait(false);
+                preScanResults: availability.GroupBy(x => x.SourceId, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Last(), StringComparer.OrdinalIgnoreCase)).ConfigureAwait(false);
             var failed = service.FailedSources.Count + service.UnsupportedWebpages.Count;
             return $"{(failed == 0 ? "Source download complete." : $"Download complete with {failed} failed source(s).")} Pre-scan summary: {availability.Count(x => x.Available)} available, {unavailable.Count} unavailable, {warnings.Count} warning/inconclusive. Source videos were saved locally and were not uploaded.";
         });
