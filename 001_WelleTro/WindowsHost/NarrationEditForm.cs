@@ -146,7 +146,7 @@ namespace WelleTro
                     return;
                 }
                 var edit = project.NarrationEdits[index];
-                if (!edit.Type.Equals("insert_pause", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(edit.Type, "insert_pause", StringComparison.OrdinalIgnoreCase))
                 {
                     MessageBox.Show(this, "That row is not an inserted pause. Select an Insert pause row, then click Edit Selected Pause.", "Edit pause", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
@@ -185,7 +185,7 @@ namespace WelleTro
             if (editIndex < 0 || editIndex >= project.NarrationEdits.Count)
                 throw new InvalidOperationException("The selected narration edit no longer exists.");
             var edit = project.NarrationEdits[editIndex];
-            if (!edit.Type.Equals("insert_pause", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(edit.Type, "insert_pause", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("The selected narration edit is not an inserted pause.");
             // Durations are clamped to at least 1ms, and a change of 0.5ms or less counts as no
             // change. In that case nothing is saved and no backup is made.
@@ -435,7 +435,7 @@ namespace WelleTro
                 // The first column shows a 1-based position, while the edit's Id goes into the row
                 // Tag for lookups. A zero or negative duration is shown as a dash, and the speed
                 // is shown only for speed edits.
-                var rowIndex = _grid.Rows.Add(i + 1, Friendly(e.Type), Time(e.StartSeconds), e.Duration > 0 ? $"{e.Duration:0.###}s" : "—", e.Type.Equals("speed_range", StringComparison.OrdinalIgnoreCase) ? $"{e.Speed:0.###}x" : "—",
+                var rowIndex = _grid.Rows.Add(i + 1, Friendly(e.Type), Time(e.StartSeconds), e.Duration > 0 ? $"{e.Duration:0.###}s" : "—", string.Equals(e.Type, "speed_range", StringComparison.OrdinalIgnoreCase) ? $"{e.Speed:0.###}x" : "—",
                     string.IsNullOrWhiteSpace(e.Asset) ? "—" : Path.GetFileName(e.Asset), string.IsNullOrWhiteSpace(e.SubtitleAsset) ? "—" : Path.GetFileName(e.SubtitleAsset), $"{e.TimelineDeltaSeconds:+0.###;-0.###;0}s");
                 _grid.Rows[rowIndex].Tag = e.Id;
             }
