@@ -313,7 +313,7 @@ namespace WelleTro
             // rate tags, for example 0.8 becomes "[[fcvs-rate:0.8]]word[[/fcvs-rate]]".
             var rateText = Math.Abs(clampedRate - 1.0) < 0.005
                 ? speakAs.Trim()
-                : $"[[fcvs-rate:{clampedRate:0.###}]]{speakAs.Trim()}[[/fcvs-rate]]";
+                : $"[[fcvs-rate:{clampedRate.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}]]{speakAs.Trim()}[[/fcvs-rate]]";
             // A blank speak-as trims to an empty string and produces no preview. This returns null
             // rather than throwing.
             if (string.IsNullOrWhiteSpace(rateText)) return null;
