@@ -88,6 +88,22 @@ public class FileAndNarrationRulesTests
     }
 
     [Fact]
+    public void RateMarkersAreWrittenWithAPeriodUnderACommaCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            Assert.Equal("[[fcvs-sub:QUk]][[fcvs-rate:1.25]]A I[[/fcvs-rate]][[/fcvs-sub]]",
+                NarrationTextProcessor.ApplyPronunciations("AI", [Entry("AI", "A I", 1.25)]));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void LaterPronunciationsDoNotWrapEarlierMarkers()
         => Assert.Equal("[[fcvs-sub:QUk]]A I[[/fcvs-sub]] and [[fcvs-sub:QQ]]ay[[/fcvs-sub]]",
             NarrationTextProcessor.ApplyPronunciations("AI and A", [Entry("AI", "A I"), Entry("A", "ay")]));
@@ -99,6 +115,7 @@ public class FileAndNarrationRulesTests
         var prepared = NarrationTextProcessor.PrepareForChatterbox("# Title\n[[excited]]Meet the AI: at 12:34 in Part Two: The Return.[[/]] x:y", "turbo", entries);
         Assert.Equal("Meet the AI: at 12:34 in Part Two: The Return! x:y", NarrationTextProcessor.ProviderTextToSubtitle(prepared, entries));
         Assert.Equal("Meet the A I; at 12:34 in Part Two The Return! xy", NarrationTextProcessor.ProviderTextToSynthesisText(prepared));
+        Assert.Equal(prepared, NarrationTextProcessor.PrepareForChatterbox(prepared, "turbo", entries));
         var simple = NarrationTextProcessor.PrepareForChatterbox("[[excited]]The AI: now.[[/]]", "turbo", entries);
         Assert.Equal(simple, NarrationTextProcessor.PrepareForChatterbox(simple, "turbo", entries));
         Assert.Equal(2, NarrationTextProcessor.CountTitleColonSpeechRisks("Part Two: The Return and Chapter 3: Go, but not this: no"));

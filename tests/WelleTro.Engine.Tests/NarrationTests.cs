@@ -151,6 +151,31 @@ public class NarrationTests
     }
 
     [Fact]
+    public void Approving_a_sentence_take_deletes_only_unapproved_alternatives_and_an_unreadable_manifest_is_kept()
+    {
+        var ws = NewProject();
+        NarrationTakeEntry Take(bool approved)
+        {
+            var audio = Path.Combine(NarrationScriptService.TakesFolder(ws), Guid.NewGuid().ToString("N") + ".wav");
+            Directory.CreateDirectory(Path.GetDirectoryName(audio)!);
+            File.WriteAllText(audio, "");
+            return NarrationTakeService.Add(ws, new NarrationTakeEntry { ChapterTitle = "Arrival", ChunkText = "Gulls circled overhead.", AudioFile = audio, Approved = approved });
+        }
+        var kept = Take(true);
+        var leftover = Take(false);
+        var chosen = Take(false);
+
+        Assert.Equal(1, NarrationTakeService.ApproveAndDeleteOtherUnapprovedForSameSentence(ws, chosen.Id));
+        Assert.Equal(new[] { kept.Id, chosen.Id }.Order(), NarrationTakeService.Load(ws).Select(x => x.Id).Order());
+        Assert.True(File.Exists(kept.AudioFile));
+        Assert.False(File.Exists(leftover.AudioFile));
+
+        File.WriteAllText(NarrationTakeService.ManifestPath(ws), "{ damaged");
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => NarrationTakeService.Add(ws, new NarrationTakeEntry { ChunkText = "By noon the ship was gone." }));
+        Assert.Equal("{ damaged", File.ReadAllText(NarrationTakeService.ManifestPath(ws)));
+    }
+
+    [Fact]
     public async Task A_runtime_that_is_not_installed_is_reported_before_any_work()
     {
         Assert.False(QwenRuntimeService.IsInstalled);

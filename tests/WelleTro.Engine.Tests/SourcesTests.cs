@@ -80,12 +80,16 @@ public class SourcesTests
         await using var server = await LocalFileServer.StartAsync();
         TestEnvironment.MakeClip(Path.Combine(server.Folder, "a.mp4"), 2);
         TestEnvironment.MakeClip(Path.Combine(server.Folder, "b.mp4"), 3, 426, 240);
-        var (ws, project) = NewProject(Remote("a", server.Url("a.mp4")), Remote("b", server.Url("b.mp4")));
+        var orphan = Remote("clip", server.Url("b.mp4"));
+        orphan.DerivedFromSourceId = "removed";
+        var (ws, project) = NewProject(Remote("a", server.Url("a.mp4")), Remote("b", server.Url("b.mp4")), orphan);
         var service = new DownloadService(ws, Tools, _ => { });
 
         var one = await service.DownloadOneAsync(project, "a", CancellationToken.None);
         Assert.Equal("Sources/a.mp4", one.Sources["a"].LocalFile);
         Assert.False(one.Sources.ContainsKey("b"));
+        // A derived clip whose parent is no longer in the project is downloaded as itself.
+        Assert.True((await service.DownloadOneAsync(project, "clip", CancellationToken.None)).Sources.ContainsKey("clip"));
 
         var all = await service.DownloadAllAsync(project, CancellationToken.None);
         Assert.Empty(service.FailedSources);

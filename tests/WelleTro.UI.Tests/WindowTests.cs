@@ -11,6 +11,23 @@ namespace WelleTro.UI.Tests;
 public sealed class WindowTests
 {
     [Fact]
+    public void TimingFieldsReadPeriodAndCommaDecimalsUnderACommaCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var read = new[] { "52.5", "52,5", "1:02:03.400" }
+                .Select(text => TimelineTimingWindow.TryParseTime(text, out var seconds) ? seconds : double.NaN);
+            Assert.Equal([52.5, 52.5, 3723.4], read);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void OverlayEditorSavesValidatedOverlayKeepsUneditedFieldsAndRemoves() => Ui.Run(async () =>
     {
         var owner = new Window();
