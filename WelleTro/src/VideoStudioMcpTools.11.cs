@@ -1,5 +1,0 @@
-namespace WelleTro;
-
-public static partial class VideoStudioMcpTools
-{
-}
