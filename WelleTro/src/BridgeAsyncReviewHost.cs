@@ -1,4 +1,0 @@
-using System.Collections.Concurrent;
-using System.Text.Json;
-
-namespace WelleTro;
