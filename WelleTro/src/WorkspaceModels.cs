@@ -83,8 +83,8 @@ public static class NarrationTakeService
         if (approved)
         {
             // Approving a chapter take unapproves every other chapter take with the same title and
-            // equivalent target text, including the target itself. Line 89 then sets the target's
-            // final state, so at most one stays approved.
+            // equivalent target text, including the target itself. The assignment after this block
+            // sets the target's final state, so at most one stays approved.
             if (string.Equals(target.Scope, "chapter", System.StringComparison.OrdinalIgnoreCase))
             {
                 foreach (var other in takes.Where(x => string.Equals(x.Scope, "chapter", System.StringComparison.OrdinalIgnoreCase)
