@@ -38,6 +38,8 @@ public sealed class StoreTests
         Assert.Equal([existing], store.ExistingEntries.Select(x => x.Path));
         Assert.Equal(499, store.RemoveMissing());
         Assert.Single(store.Entries);
+        // Once migrated, the legacy list is not merged again, so removed entries stay removed.
+        Assert.Single(new RecentProjectsStore().Entries);
     }
 
     [Fact]
