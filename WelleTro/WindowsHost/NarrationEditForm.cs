@@ -316,7 +316,7 @@ namespace WelleTro
                 var edit = project.NarrationEdits[^1];
                 project.NarrationEdits.RemoveAt(project.NarrationEdits.Count - 1);
                 if (Math.Abs(edit.TimelineDeltaSeconds) > 0.0005)
-                    Ripple(project, edit.StartSeconds, -edit.TimelineDeltaSeconds);
+                    Ripple(project, edit.StartSeconds + Math.Min(0, edit.TimelineDeltaSeconds), -edit.TimelineDeltaSeconds);
                 FcJson.Save(_workspace.ProjectFile, project);
                 McpBridgeRuntime.SetCurrentProject(_workspace.ProjectFile);
                 var file = new SubtitleEditService(_workspace, _log).Materialize(project, true);
@@ -374,7 +374,7 @@ namespace WelleTro
                     var narrationDelta = await editing.EstimateDeltaAsync(edit, CancellationToken.None);
                     project.NarrationEdits.RemoveAt(index);
                     if (Math.Abs(edit.TimelineDeltaSeconds) > 0.0005)
-                        Ripple(project, edit.StartSeconds, -edit.TimelineDeltaSeconds);
+                        Ripple(project, edit.StartSeconds + Math.Min(0, edit.TimelineDeltaSeconds), -edit.TimelineDeltaSeconds);
                     // After RemoveAt, the edit that followed the deleted one is now at the same
                     // index, so the loop starts there. Start times are clamped at zero.
                     for (var i = index; i < project.NarrationEdits.Count; i++)

@@ -339,19 +339,20 @@ internal static class McpFastProjectService
                         var removed = project.NarrationEdits[^1];
                         project.NarrationEdits.RemoveAt(project.NarrationEdits.Count - 1);
                         // This undoes the ripple the removed edit applied, using the delta stored
-                        // on it rather than a fresh estimate.
-                        RippleNarration(project, removed.StartSeconds, -removed.TimelineDeltaSeconds, changed);
+                        // on it rather than a fresh estimate. A negative delta pulled segments before
+                        // the edit point, so the undo starts where they now sit.
+                        RippleNarration(project, removed.StartSeconds + Math.Min(0, removed.TimelineDeltaSeconds), -removed.TimelineDeltaSeconds, changed);
                     }
                     break;
                 case "clear":
                     // The ripples are undone newest first, the reverse of the order they were
-                    // applied. Each negative delta then shifts the same segments its own add
-                    // moved, so the timeline returns to its state before the edits. The list is
+                    // applied. Each undo starts where its own add left the segments it moved,
+                    // so the timeline returns to its state before the edits. The list is
                     // only cleared once every ripple has been undone.
                     for (int i = project.NarrationEdits.Count - 1; i >= 0; i--)
                     {
                         var removed = project.NarrationEdits[i];
-                        RippleNarration(project, removed.StartSeconds, -removed.TimelineDeltaSeconds, changed);
+                        RippleNarration(project, removed.StartSeconds + Math.Min(0, removed.TimelineDeltaSeconds), -removed.TimelineDeltaSeconds, changed);
                     }
                     project.NarrationEdits.Clear();
                     break;

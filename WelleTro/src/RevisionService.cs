@@ -153,11 +153,11 @@ public sealed class RevisionService
                 if (project.NarrationEdits.Count == 0) break;
                 var last = project.NarrationEdits[^1];
                 project.NarrationEdits.RemoveAt(project.NarrationEdits.Count - 1);
-                Ripple(project, last.StartSeconds, -last.TimelineDeltaSeconds);
+                Ripple(project, last.StartSeconds + Math.Min(0, last.TimelineDeltaSeconds), -last.TimelineDeltaSeconds);
                 break;
             case "clear":
                 for (var i = project.NarrationEdits.Count - 1; i >= 0; i--)
-                    Ripple(project, project.NarrationEdits[i].StartSeconds, -project.NarrationEdits[i].TimelineDeltaSeconds);
+                    Ripple(project, project.NarrationEdits[i].StartSeconds + Math.Min(0, project.NarrationEdits[i].TimelineDeltaSeconds), -project.NarrationEdits[i].TimelineDeltaSeconds);
                 project.NarrationEdits.Clear();
                 break;
             default:

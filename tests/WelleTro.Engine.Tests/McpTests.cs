@@ -79,6 +79,11 @@ public class McpTests
         var edited = FcJson.Load<FcProject>(file);
         Assert.Equal(1.5, edited.Timeline.Single(x => x.Id == "s1").Duration);
         Assert.Equal(1.5, edited.Timeline.Single(x => x.Id == "s2").TimelineStart);
+        // Undoing a rippled removal moves back the segments it pulled before the edit point.
+        await bridge.CallAsync("edit_narration", new() { ["operation_json"] = """{"action":"add","edit":{"type":"remove_range","start_seconds":1.2,"duration":0.5}}""" });
+        Assert.Equal(1.0, FcJson.Load<FcProject>(file).Timeline.Single(x => x.Id == "s2").TimelineStart, 3);
+        await bridge.CallAsync("edit_narration", new() { ["operation_json"] = """{"action":"remove_last"}""" });
+        Assert.Equal(1.5, FcJson.Load<FcProject>(file).Timeline.Single(x => x.Id == "s2").TimelineStart, 3);
 
         var revised = await bridge.CallAsync("apply_revision", new() { ["revision_json"] = """{"format_version":1,"operations":[{"segment_id":"s2","action":"update","patch":{"source_start":0.5,"duration":1}}]}""" });
         Assert.Equal(file, revised.GetProperty("file").GetString());

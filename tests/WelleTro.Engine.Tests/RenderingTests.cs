@@ -216,6 +216,14 @@ public class RenderingTests
         var before = File.ReadAllText(ws.ProjectFile);
         Assert.Throws<KeyNotFoundException>(() => new RevisionService().Apply(ws.ProjectFile, revision));
         Assert.Equal(before, File.ReadAllText(ws.ProjectFile));
+
+        // Clearing a rippled removal moves back the segment it pulled before the edit point.
+        File.WriteAllText(revision, """{ "narration_operations": [ { "action": "add", "edit": { "type": "remove_range", "start_seconds": 2.4, "duration": 0.5 } } ] }""");
+        new RevisionService().Apply(ws.ProjectFile, revision);
+        Assert.Equal(2.0, ProjectDocument.Load(ws.ProjectFile).RenderProject.Timeline[1].TimelineStart);
+        File.WriteAllText(revision, """{ "narration_operations": [ { "action": "clear" } ] }""");
+        new RevisionService().Apply(ws.ProjectFile, revision);
+        Assert.Equal(0.5, ProjectDocument.Load(ws.ProjectFile).RenderProject.Timeline[1].TimelineStart);
     }
 
     [Fact]
