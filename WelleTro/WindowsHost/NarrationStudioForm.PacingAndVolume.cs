@@ -399,8 +399,9 @@ public sealed partial class NarrationStudioForm : ProfessionalForm
                 NarrationLoudnessService.WriteMarker(path);
             return;
         }
-        // Generate-time normalization for Chatterbox is per generated chunk.
-        if (await loudness.NormalizeGeneratedChunksInPlaceAsync(path, segments, ct, anchorToReference: true))
+        // Generate-time normalization for Chatterbox is per generated chunk. A standalone take keeps
+        // its performance: its chunks are not anchored to the reference.
+        if (await loudness.NormalizeGeneratedChunksInPlaceAsync(path, segments, ct, anchorToReference: !preserveStandalonePerformance))
             NarrationLoudnessService.WriteMarker(path);
     }
 
