@@ -450,7 +450,7 @@ public sealed class PronunciationDictionaryForm : ProfessionalForm
             string speakAs = (Convert.ToString(row.Cells["SpeakAs"].Value) ?? "").Trim();
             string problemPart = (Convert.ToString(row.Cells["ProblemPart"].Value) ?? "").Trim();
             string stressHint = (Convert.ToString(row.Cells["StressHint"].Value) ?? "").Trim();
-            string speedText = (Convert.ToString(row.Cells["Speed"].Value) ?? "1.00").Trim();
+            string speedText = (Convert.ToString(row.Cells["Speed"].Value) is { Length: > 0 } typedSpeed ? typedSpeed : "1.00").Trim();
             // Rows with both fields blank are silently dropped; rows with only one of them filled
             // stop the save.
             if (written.Length == 0 && speakAs.Length == 0) continue;
