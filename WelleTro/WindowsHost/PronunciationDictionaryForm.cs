@@ -491,13 +491,13 @@ public sealed class PronunciationDictionaryForm : ProfessionalForm
                 CultureInfo.InvariantCulture, out double initialRate);
             // Any change to Speak as, problem part, stress or speed drops both the guide and the
             // locked take, because that audio was recorded for the old wording. Written is not
-            // compared, so renaming the term keeps its audio. The 0.0005 tolerance covers display
-            // rounding: a loaded rate of 1.2345 shows as "1.23", and that shown value reads back
-            // within tolerance unchanged.
+            // compared, so renaming the term keeps its audio. The initial rate is rounded as the
+            // Speed column shows it: a loaded rate of 1.2345 shows as "1.23", and that shown value
+            // reads back unchanged.
             if (!string.Equals(speakAs, initialSpeakAs, StringComparison.Ordinal)
                 || !string.Equals(problemPart, initialProblem, StringComparison.Ordinal)
                 || !string.Equals(stressHint, initialStress, StringComparison.Ordinal)
-                || Math.Abs(rate - initialRate) > 0.0005)
+                || Math.Abs(rate - Math.Round(initialRate, 2, MidpointRounding.AwayFromZero)) > 0.0005)
             {
                 guideId = null;
                 guidePath = null;
